@@ -1,0 +1,59 @@
+using System;
+using LorveNo.Domain.DTO;
+using LorveNo.Domain.Models;
+using LorveNo.Domain.Services;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
+using LorveNo.Application.Parsers;
+
+namespace LorveNo.Application.Controllers.Device
+{
+    [Route("api/[controller]")]
+    public class GeolocationDeviceController : BaseController
+    {
+        public GeolocationDeviceController(IGeolocationService geolocationService, IAnimalService animalService)
+        {
+            _geolocationService = geolocationService;
+            _animalService = animalService;
+        }
+
+        [HttpPost()]
+        public void Post([FromBody] GeolocationDeviceDTO geolocationDevice)
+        {
+            GeolocationParse.ParseDTO(geolocationDevice);
+            var propertyId = GetPropertyId();
+        }
+
+        [HttpGet("{propertyCode}/{serialNumber}/{dateTime}/{geolocation}")]
+        public void Get(string propertyCode, string serialNumber, string dateTime, string geolocation)
+        {
+            if (!string.IsNullOrEmpty(propertyCode)
+            && !string.IsNullOrEmpty(propertyCode)
+            && !string.IsNullOrEmpty(propertyCode)
+            && !string.IsNullOrEmpty(propertyCode))
+            {
+                try
+                {
+                    var geolocationObject = new Geolocation();
+                    geolocationObject.DateTimeEvent = Convert.ToDateTime(dateTime);
+
+                    geolocationObject.Animal = _animalService.GetByDeviceCode(serialNumber);
+
+                    geolocation = geolocation.Replace("]", "").Replace("[", "");
+                    geolocation = geolocation.Replace(",", "|");
+
+                    var point = new Point();
+                    point.X = double.Parse(geolocation.Split('|')[0]);
+                    point.Y = double.Parse(geolocation.Split('|')[1]);
+                    geolocationObject.Coordinate = point;
+                    _geolocationService.Create(geolocationObject, propertyCode);
+                }
+                catch (Exception e)
+                {
+                    var teste = e.Message;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using System.Collections.Generic;
+using System.Linq;
+using LorveNo.Application.Parsers;
+using LorveNo.Domain.Models;
+using LorveNo.Domain.Services;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+
+
+namespace LorveNo.Application.Controllers.Entries
+{
+    [Authorize]
+    [Route("api/[controller]")]
+    public class GeolocationController : BaseController
+    {
+        public GeolocationController(IGeolocationService geolocationService)
+        {
+            _geolocationService = geolocationService;
+        }
+
+        [HttpGet("{trajectoryId}")]
+        public ICollection<Geolocation> GetGeoLocations(long trajectoryId)
+        {
+            return _geolocationService.GetGeoLocations(trajectoryId);
+        }
+
+        [HttpGet("getlast/{numberOfGeolocations}")]
+        public JsonResult GetLastGeolocations(long NumberOfGeolocations)
+        {
+            var propertyId = GetPropertyId();
+            var result = _geolocationService.GetLastGeolocations(NumberOfGeolocations, propertyId)
+                .OrderByDescending(x =>  x.DateTimeEvent)
+                .Select(s => new {
+                latitude = s.Coordinate.X,
+                 longitude = s.Coordinate.Y });
+            return Json(result);
+        }
+    }
+}

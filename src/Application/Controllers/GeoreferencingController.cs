@@ -1,0 +1,23 @@
+using LorveNo.Domain.Models;
+using LorveNo.Domain.Services;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+
+namespace LorveNo.Application.Controllers
+{
+    [Authorize]
+    [Route("api/[controller]")]
+    public class GeoreferencingController : BaseController
+    {
+        public GeoreferencingController(IGeoreferencingService georeferencingService)
+        {
+            _georeferencingService = georeferencingService;
+        }
+
+        [HttpGet("{id}")]
+        public Georeferencing Get(long id)
+        {
+            return _georeferencingService.GetById(id);
+        }
+    }
+}

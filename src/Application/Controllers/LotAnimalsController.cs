@@ -1,0 +1,29 @@
+using LorveNo.Domain.DTO;
+using LorveNo.Domain.Services;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+
+namespace LorveNo.Application.Controllers
+{
+    [Authorize]
+    [Route("api/[controller]")]
+    public partial class LotAnimalsController : BaseController
+    {
+        public LotAnimalsController(ILotAnimalsService LotAnimalsService)
+        {
+            this._LotAnimalsService = LotAnimalsService;
+        }
+
+        [HttpPost]
+        public void Post([FromBody]LotAnimalsDTO animals)
+        {            
+            var username = this.GetUser().Username;
+            var userId = this.GetUser().Id;
+
+            if (animals.Itens.Count > 0)
+            {
+                _LotAnimalsService.Association(animals, username, userId);
+            }
+        }
+    }
+}

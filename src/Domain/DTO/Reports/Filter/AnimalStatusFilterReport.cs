@@ -1,0 +1,15 @@
+using LorveNo.Domain.Models;
+using System;
+
+namespace LorveNo.Domain.DTO.Reports.Filter
+{
+public class AnimalStatusFilterReport
+{
+        public Animal Animal { get; set; }
+        public int PeriodOption { get; set; }
+        public DateTime? StartDate { get; set; }
+        public DateTime? EndDate { get; set; }
+        public bool OnlyValid { get; set; }
+        public string Language { get; set; }
+    }
+}

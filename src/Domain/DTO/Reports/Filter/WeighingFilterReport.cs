@@ -1,0 +1,16 @@
+using LorveNo.Domain.Models;
+using System;
+
+namespace LorveNo.Domain.DTO.Reports.Filter
+{
+public class WeighingFilterReport
+{
+        public int TypeOption { get; set; }
+        public Animal Animal { get; set; }
+        public Lot Lot { get; set; }
+        public int PeriodOption { get; set; }
+        public DateTime? StartDate { get; set; }
+        public DateTime? EndDate { get; set; }
+        public string Language { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace LorveNo
+{
+    public class ServiceResource
+    {
+        public ServiceResource() { }
+    }
+}
