@@ -14,6 +14,9 @@ namespace LorveNo.Controllers
     [Route("api/[controller]")]
     public partial class EventController : BaseController
     {
+        private readonly IEventService _eventService;
+        private readonly IUserService _userService;
+
         public EventController(IEventService eventService, IUserService userService)
         {
             this._eventService = eventService;

@@ -10,6 +10,8 @@ namespace LorveNo.Controllers
     [Route("api/[controller]")]
     public partial class EventDayController : BaseController
     {
+        private readonly IEventService _eventService;
+
         public EventDayController(IEventService eventService)
         {
             this._eventService = eventService;

@@ -15,7 +15,7 @@ namespace LorveNo.Controllers
         public string Get()
         {
             var serverVersion = String.Empty;
-            var version = Environment.GetEnvironmentVariable("versionDeploy");
+            var version = System.Environment.GetEnvironmentVariable("versionDeploy");
             if (version != null)
             {
                 serverVersion = version;

@@ -11,6 +11,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class AddressController : BaseController
     {
+        private readonly IAddressService _addressService;
+
         public AddressController(IAddressService addressService)
         {
             _addressService = addressService;
@@ -64,7 +66,7 @@ namespace LorveNo.Application.Controllers
         [HttpPut]
         public void Update([FromBody] Address address)
         {
-            var existing = _addressService.GetById(address.Id);
+            var existing = _addressService.GetById(address.AddressId ?? 0);
             if (existing == null || existing.PropertyId != GetPropertyId())
                 return;
             _addressService.Update(address);

@@ -15,6 +15,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class AnimalController : BaseController
     {
+        private readonly IAnimalService _animalService;
+
         public AnimalController(IAnimalService animalService)
         {
             _animalService = animalService;

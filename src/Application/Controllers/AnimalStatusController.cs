@@ -12,6 +12,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class AnimalStatusController : BaseController
     {
+        private readonly IAnimalStatusService _animalStatusService;
+
         public AnimalStatusController(IAnimalStatusService animalStatusService)
         {
             _animalStatusService = animalStatusService;

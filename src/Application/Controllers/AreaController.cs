@@ -12,6 +12,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class AreaController : BaseController
     {
+        private readonly IAreaService _areaService;
+
         public AreaController(IAreaService areaService)
         {
             _areaService = areaService;

@@ -12,6 +12,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class BusinessTypeController : BaseController
     {
+        private readonly IBusinessTypeService _businessTypeService;
+
         public BusinessTypeController(IBusinessTypeService businessTypeService)
         {
             _businessTypeService = businessTypeService;

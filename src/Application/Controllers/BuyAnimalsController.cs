@@ -12,6 +12,9 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public partial class BuyAnimalsController : BaseController
     {
+        private readonly IAnimalService _animalService;
+        private readonly ITransactionService _transactionService;
+
         public BuyAnimalsController(IAnimalService animalService, ITransactionService transactionService)
         {
             this._animalService = animalService;
@@ -24,7 +27,7 @@ namespace LorveNo.Application.Controllers
             var propertyId = this.GetPropertyId();
 
             var dtRequest = DataTableParser.FormPost(this.Request.Form);
-            return this._animalService.ListDataTable(dtRequest, propertyId, IsVoluntaryDeath: null, transactionType: (byte)0);
+            return this._animalService.ListDataTable(dtRequest, propertyId, InLot: null, BuySale: (byte)0, Slaughtered: null);
         }
 
         [HttpPost]

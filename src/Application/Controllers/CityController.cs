@@ -12,6 +12,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class CityController : BaseController
     {
+        private readonly ICityService _cityService;
+
         public CityController(ICityService cityService)
         {
             _cityService = cityService;

@@ -13,6 +13,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class ClassificationController : BaseController
     {
+        private readonly IClassificationService _classificationService;
+
         public ClassificationController(IClassificationService classificationService)
         {
             _classificationService = classificationService;

@@ -12,6 +12,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class ClassificationTypeController : BaseController
     {
+        private readonly IClassificationTypeService _classificationTypeService;
+
         public ClassificationTypeController(IClassificationTypeService classificationTypeService)
         {
             _classificationTypeService = classificationTypeService;

@@ -9,6 +9,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class ConcentrationController : BaseController
     {
+        private readonly IKnowlodgeService _knowlodgeService;
+
         public ConcentrationController(
             IKnowlodgeService knowlodgeService
         )

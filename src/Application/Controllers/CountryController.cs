@@ -11,6 +11,8 @@ namespace LorveNo.Application.Controllers
     public class CountryController : BaseController
     {
 
+        private readonly ICountryService _countryService;
+
         public CountryController(ICountryService countryService)
         {
             _countryService = countryService;

@@ -11,6 +11,8 @@ namespace LorveNo.Application.Controllers
     public class CurrencyController : BaseController
     {
 
+        private readonly ICurrencyService _currencyService;
+
         public CurrencyController(ICurrencyService currencyService)
         {
             _currencyService = currencyService;

@@ -13,6 +13,8 @@ namespace LorveNo.Application.Controllers
     public class CustomerSupplierController : BaseController
     {
 
+        private readonly ICustomerSupplierService _customerSupplierService;
+
         public CustomerSupplierController(ICustomerSupplierService customerSupplierService)
         {
             _customerSupplierService = customerSupplierService;

@@ -12,6 +12,8 @@ namespace LorveNo.Application.Controllers
     public class DeviceController : BaseController
     {
 
+        private readonly IDeviceService _deviceService;
+
         public DeviceController(IDeviceService deviceService)
         {
             _deviceService = deviceService;
@@ -56,7 +58,7 @@ namespace LorveNo.Application.Controllers
             }
         }
 
-        [HttpGet("GetAll/{propertyId}")]
+        [HttpGet("GetAll/{propertyId:long}")]
         public ICollection<Device> GetAll(long propertyId)
         {
             return _deviceService.GetAll(propertyId);
@@ -78,7 +80,7 @@ namespace LorveNo.Application.Controllers
             return _deviceService.ListDataTable(request, propertyId);
         }
 
-        [HttpGet("getall/{OnlyActives}")]
+        [HttpGet("getall/{OnlyActives:bool}")]
         public ICollection<Device> GetAll(bool OnlyActives = false)
         {
             long account = GetPropertyId();

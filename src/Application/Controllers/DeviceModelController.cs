@@ -11,6 +11,8 @@ namespace LorveNo.Application.Controllers
     public class DeviceModelController : BaseController
     {
 
+        private readonly IDeviceModelService _deviceModelService;
+
         public DeviceModelController(IDeviceModelService deviceModelService)
         {
             _deviceModelService = deviceModelService;

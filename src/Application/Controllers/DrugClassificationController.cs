@@ -12,6 +12,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class DrugClassificationController : BaseController
     {
+        private readonly IDrugClassificationService _DrugClassificationService;
+
         public DrugClassificationController(IDrugClassificationService DrugClassificationService)
         {
             _DrugClassificationService = DrugClassificationService;

@@ -12,6 +12,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class DrugController : BaseController
     {
+        private readonly IDrugService _DrugService;
+
         public DrugController(IDrugService DrugService)
         {
             _DrugService = DrugService;

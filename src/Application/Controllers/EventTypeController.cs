@@ -12,6 +12,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class EventTypeController : BaseController
     {
+        private readonly IEventTypeService _eventTypeService;
+
         public EventTypeController(IEventTypeService eventTypeService)
         {
             _eventTypeService = eventTypeService;

@@ -13,6 +13,8 @@ namespace LorveNo.Application.Controllers
     public class GatewayController : BaseController
     {
 
+        private readonly IGatewayService _gatewayService;
+
         public GatewayController(IGatewayService gatewayService)
         {
             _gatewayService = gatewayService;

@@ -9,6 +9,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class GeoreferencingController : BaseController
     {
+        private readonly IGeoreferencingService _georeferencingService;
+
         public GeoreferencingController(IGeoreferencingService georeferencingService)
         {
             _georeferencingService = georeferencingService;

@@ -12,6 +12,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class IngredientController : BaseController
     {
+        private readonly IIngredientService _ingredientService;
+
         public IngredientController(IIngredientService ingredientService)
         {
             _ingredientService = ingredientService;

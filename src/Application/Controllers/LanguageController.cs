@@ -10,6 +10,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class LanguageController : BaseController
     {
+        private readonly ILanguageService _languageService;
+
         public LanguageController(ILanguageService languageService)
         {
             _languageService = languageService;

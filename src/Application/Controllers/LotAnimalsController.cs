@@ -9,6 +9,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public partial class LotAnimalsController : BaseController
     {
+        private readonly ILotAnimalsService _LotAnimalsService;
+
         public LotAnimalsController(ILotAnimalsService LotAnimalsService)
         {
             this._LotAnimalsService = LotAnimalsService;

@@ -13,6 +13,8 @@ namespace LorveNo.Application.Controllers
     public class LotController : BaseController
     {
 
+        private readonly ILotService _lotService;
+
         public LotController(ILotService lotService)
         {
             _lotService = lotService;

@@ -11,6 +11,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public partial class LotsAnimalsController : BaseController
     {
+        private readonly ILotAnimalsService _LotAnimalsService;
+
         public LotsAnimalsController(ILotAnimalsService LotAnimalsService)
         {
             this._LotAnimalsService = LotAnimalsService;

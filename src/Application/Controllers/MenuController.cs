@@ -10,6 +10,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class MenuController : BaseController
     {
+        private readonly IMenuService _menuService;
+
         public MenuController(IMenuService menuService)
         {
             _menuService = menuService;

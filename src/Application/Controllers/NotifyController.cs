@@ -13,6 +13,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class NotifyController : BaseController
     {
+        private readonly INotifyService _notifyService;
+
         public NotifyController(INotifyService notifyService)
         {
             _notifyService = notifyService;
@@ -60,7 +62,7 @@ namespace LorveNo.Application.Controllers
         {
             var user = GetUser();
             Console.Write("GetTop50Geo()");
-            var response = new DataTableResponseDTO() { Data = _notifyService.GetTop50GeoByUser(user.Username, property_id: GetPropertyId()) };
+            var response = new DataTableResponseDTO() { Data = _notifyService.GetTop50GeoByUser(user.Username, null, null, GetPropertyId()) };
             return response;
         }
 
@@ -68,7 +70,7 @@ namespace LorveNo.Application.Controllers
         public DataTableResponseDTO GetTop50Geo(bool Readed, int? id)
         {
             var user = GetUser();
-            var response = new DataTableResponseDTO() { Data = _notifyService.GetTop50GeoByUser(user.Username, readed: Readed, device_id: id, property_id: GetPropertyId()) };
+            var response = new DataTableResponseDTO() { Data = _notifyService.GetTop50GeoByUser(user.Username, Readed, id, GetPropertyId()) };
             return response;
         }
 

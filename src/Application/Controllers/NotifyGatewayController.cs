@@ -8,6 +8,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class NotifyGatewayController : BaseController
     {
+        private readonly INotifyGatewayService _notifyGatewayService;
+
         public NotifyGatewayController(INotifyGatewayService notifyGatewayService)
         {
             _notifyGatewayService = notifyGatewayService;

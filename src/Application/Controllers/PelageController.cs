@@ -12,6 +12,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class PelageController : BaseController
     {
+        private readonly IPelageService _pelageService;
+
         public PelageController(IPelageService pelageService)
         {
             _pelageService = pelageService;

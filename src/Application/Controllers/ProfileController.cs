@@ -10,6 +10,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class ProfileController : BaseController
     {
+        private readonly IProfileService _profileService;
+
         public ProfileController(IProfileService profileService)
         {
             _profileService = profileService;

@@ -13,6 +13,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class PropertyController : BaseController
     {
+        private readonly IPropertyService _propertyService;
+
         public PropertyController(IPropertyService propertyService)
         {
             _propertyService = propertyService;

@@ -9,6 +9,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public partial class PropertyGeolocationController : BaseController
     {
+        private readonly IGeolocationService _geolocationService;
+
         public PropertyGeolocationController(IGeolocationService geolocationService)
         {
             this._geolocationService = geolocationService;

@@ -11,6 +11,8 @@ namespace LorveNo.Application.Controllers
     public partial class ResetPasswordController : BaseController
     {
 
+        private readonly IResetPasswordService _resetPasswordService;
+
         public ResetPasswordController(IResetPasswordService resetPasswordService)
         {
             this._resetPasswordService = resetPasswordService;

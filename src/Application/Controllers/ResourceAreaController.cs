@@ -11,6 +11,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class ResourceAreaController : BaseController
     {
+        private readonly IResourceAreaService _resourceAreaService;
+
         public ResourceAreaController(IResourceAreaService resourceService)
         {
             _resourceAreaService = resourceService;

@@ -12,6 +12,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class ResourceController : BaseController
     {
+        private readonly IResourceService _resourceService;
+
         public ResourceController(IResourceService resourceService)
         {
             _resourceService = resourceService;

@@ -10,6 +10,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class ResourceTypeController : BaseController
     {
+        private readonly IResourceTypeService _resourceTypeService;
+
         public ResourceTypeController(IResourceTypeService resourceTypeService)
         {
             _resourceTypeService = resourceTypeService;

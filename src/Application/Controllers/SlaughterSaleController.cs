@@ -13,6 +13,9 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class SlaughterSaleController : BaseController
     {
+        private readonly IAnimalService _animalService;
+        private readonly ITransactionService _transactionService;
+
         public SlaughterSaleController(IAnimalService animalService,
             ITransactionService transactionService)
         {

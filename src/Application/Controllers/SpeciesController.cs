@@ -12,6 +12,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class SpeciesController : BaseController
     {
+        private readonly ISpeciesService _speciesService;
+
         public SpeciesController(ISpeciesService speciesService)
         {
             _speciesService = speciesService;

@@ -10,6 +10,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class StateController : BaseController
     {
+        private readonly IStateService _stateService;
+
         public StateController(IStateService stateService)
         {
             _stateService = stateService;

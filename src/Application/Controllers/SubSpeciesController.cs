@@ -12,6 +12,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class SubSpeciesController : BaseController
     {
+        private readonly ISubSpeciesService _subSpeciesService;
+
         public SubSpeciesController(ISubSpeciesService subSpeciesService)
         {
             _subSpeciesService = subSpeciesService;

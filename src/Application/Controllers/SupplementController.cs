@@ -12,6 +12,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class SupplementController : BaseController
     {
+        private readonly ISupplementService _supplementService;
+
         public SupplementController(ISupplementService supplementService)
         {
             _supplementService = supplementService;

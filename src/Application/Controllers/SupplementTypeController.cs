@@ -10,6 +10,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class SupplementTypeController : BaseController
     {
+        private readonly ISupplementService _supplementService;
+
         public SupplementTypeController(ISupplementService supplementService)
         {
             _supplementService = supplementService;

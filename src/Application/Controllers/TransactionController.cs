@@ -12,6 +12,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class TransactionController : BaseController
     {
+        private readonly ITransactionService _transactionService;
+
         public TransactionController(
             ITransactionService transactionService)
         {

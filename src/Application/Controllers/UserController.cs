@@ -11,6 +11,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class UserController : BaseController
     {
+        private readonly IUserService _userService;
+
         public UserController(IUserService userService)
         {
             this._userService = userService;
@@ -72,7 +74,7 @@ namespace LorveNo.Application.Controllers
             var draw = Request.Form;
 
             // parse the received content
-            DataTableRequestDTO dataDTO = Parsers.DataTableParser.FormPost(draw);
+            DataTableRequestDTO dataDTO = LorveNo.Parsers.DataTableParser.FormPost(draw);
 
             // delegate the listing to the application
             // return the data

@@ -13,6 +13,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class WeighAnimalsController : BaseController
     {
+        private readonly IHistoryWeightService _historyWeightService;
+
         public WeighAnimalsController(IHistoryWeightService historyWeightService)
         {
             _historyWeightService = historyWeightService;

@@ -13,6 +13,8 @@ namespace LorveNo.Application.Controllers
     [Route("api/[controller]")]
     public class WeightLotController : BaseController
     {
+        private readonly IHistoryWeightService _historyWeightService;
+
         public WeightLotController(IHistoryWeightService historyWeightService)
         {
             _historyWeightService = historyWeightService;

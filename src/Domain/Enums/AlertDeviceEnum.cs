@@ -9,7 +9,8 @@ public enum AlertDeviceEnum
         SDCardDiskSpace,
         SecurityCableTampered,
         DeviceReset,
-        FallenDevice
+        FallenDevice,
+        All
     }
     public enum AlertEnum
     {

@@ -116,7 +116,7 @@ namespace LorveNo.Domain.Report
                 worksheetPart.Worksheet.Save();
                 // Close flushes the package into the stream before it is returned; the stream is
                 // left open for the caller.
-                document.Close();
+                document.Dispose();
             }
 
             return stream;

@@ -1,6 +1,5 @@
 using LorveNo.Domain.DTO.Reports;
 using LorveNo.Domain.Models;
-using LorveNo.Resource;
 using LorveNo.Infrastructure.Date;
 using LorveNo.Infrastructure.Report;
 using iTextSharp.text;

@@ -4,7 +4,6 @@ using System.IO;
 using LorveNo.Domain.DTO.Reports;
 using LorveNo.Domain.DTO.Reports.Filter;
 using LorveNo.Domain.Repository;
-using LorveNo.Infrastructure.Constants;
 using LorveNo.Infrastructure.Date;
 
 using LorveNo.Infrastructure.Report;

@@ -124,7 +124,7 @@ namespace LorveNo.Domain.Report
 
                 // Closing writes the package into the MemoryStream, whose position is not reset
                 // before it is returned.
-                document.Close();
+                document.Dispose();
             }
 
             return stream;

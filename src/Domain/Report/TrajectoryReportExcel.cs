@@ -1,5 +1,4 @@
 using LorveNo.Domain.Models;
-using LorveNo.Resource;
 using LorveNo.Infrastructure.Report;
 using Microsoft.Extensions.Localization;
 using System;
@@ -172,7 +171,7 @@ namespace LorveNo.Domain.Report
                }
 
                worksheetPart.Worksheet.Save();
-               spreadsheetDocument.Close();
+               spreadsheetDocument.Dispose();
             }
 
             return stream;

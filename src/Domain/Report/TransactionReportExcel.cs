@@ -1,6 +1,5 @@
 using LorveNo.Domain.DTO.Reports.Filter;
 using LorveNo.Domain.Models;
-using LorveNo.Resource;
 using LorveNo.Infrastructure.Report;
 using Microsoft.Extensions.Localization;
 using System;
@@ -232,7 +231,7 @@ namespace LorveNo.Domain.Report
                 #endregion
 
                 worksheetPart.Worksheet.Save();
-                spreadsheetDocument.Close();
+                spreadsheetDocument.Dispose();
             }
 
             return stream;

@@ -6,7 +6,6 @@ using LorveNo.Domain.DTO.Reports.Filter;
 using LorveNo.Domain.Models;
 using LorveNo.Domain.Repository;
 using LorveNo.Infrastructure.Conversion;
-using LorveNo.Infrastructure.Constants;
 using LorveNo.Infrastructure.Date;
 using LorveNo.Infrastructure.Report;
 using iTextSharp.text;

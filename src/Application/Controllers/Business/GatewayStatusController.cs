@@ -9,6 +9,8 @@ namespace LorveNo.Application.Controllers.Business
     [Route("api/[controller]")]
     public class GatewayStatusController : BaseController
     {
+        private readonly IGatewayStatusService _gatewayStatusService;
+
         public GatewayStatusController(IGatewayStatusService gatewayStatusService)
         {
             _gatewayStatusService = gatewayStatusService;

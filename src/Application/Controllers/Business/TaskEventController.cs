@@ -14,6 +14,10 @@ namespace LorveNo.Application.Controllers.Business
     [Route("api/[controller]")]
     public class TaskEventController : BaseController
     {
+        private readonly ITaskEventService _taskEventService;
+        private readonly IHistoryWeightService _historyWeightService;
+        private readonly IStringLocalizer<ServiceResource> _localizer;
+
         public TaskEventController(ITaskEventService taskEventService, IHistoryWeightService historyWeightService, IStringLocalizer<ServiceResource> localizer)
         {
             _taskEventService = taskEventService;
@@ -96,7 +100,7 @@ namespace LorveNo.Application.Controllers.Business
             weighing.History.InputType = Domain.Enums.InputTypeEnum.Animal;
             weighing.History.User = GetUser();
             weighing.Weight = weightDTO.Weight;
-            weighing.History.Animal = weightDTO.Animal;
+            ((HistoryAnimal)weighing.History).Animal = weightDTO.Animal;
 
             _historyWeightService.CreateAnimal(weighing, accountId, propertyId);
         }

@@ -10,6 +10,9 @@ namespace LorveNo.Application.Controllers.Chart
     [Route("api/[controller]")]
     public class AnimalChartController: BaseController
     {
+        private readonly IAnimalService _animalService;
+        private readonly IHistoryWeightService _historyWeightService;
+
         public AnimalChartController(IAnimalService animalService, IHistoryWeightService historyWeightService)
         {
             _animalService = animalService;

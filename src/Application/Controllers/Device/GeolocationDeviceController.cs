@@ -7,11 +7,14 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
 using LorveNo.Application.Parsers;
 
-namespace LorveNo.Application.Controllers.Device
+namespace LorveNo.Application.Controllers.Devices
 {
     [Route("api/[controller]")]
     public class GeolocationDeviceController : BaseController
     {
+        private readonly IGeolocationService _geolocationService;
+        private readonly IAnimalService _animalService;
+
         public GeolocationDeviceController(IGeolocationService geolocationService, IAnimalService animalService)
         {
             _geolocationService = geolocationService;
@@ -21,8 +24,9 @@ namespace LorveNo.Application.Controllers.Device
         [HttpPost()]
         public void Post([FromBody] GeolocationDeviceDTO geolocationDevice)
         {
-            GeolocationParse.ParseDTO(geolocationDevice);
+            var geolocation = GeolocationParse.ParseDTO(geolocationDevice);
             var propertyId = GetPropertyId();
+            _geolocationService.Create(geolocation, HttpContext.RequestServices.GetService<IPropertyService>().GetById(propertyId).Name);
         }
 
         [HttpGet("{propertyCode}/{serialNumber}/{dateTime}/{geolocation}")]
@@ -38,7 +42,7 @@ namespace LorveNo.Application.Controllers.Device
                     var geolocationObject = new Geolocation();
                     geolocationObject.DateTimeEvent = Convert.ToDateTime(dateTime);
 
-                    geolocationObject.Animal = _animalService.GetByDeviceCode(serialNumber);
+                    geolocationObject.Animal = _animalService.GetByDeviceCode(serialNumber, 0);
 
                     geolocation = geolocation.Replace("]", "").Replace("[", "");
                     geolocation = geolocation.Replace(",", "|");

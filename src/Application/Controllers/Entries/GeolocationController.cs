@@ -13,6 +13,8 @@ namespace LorveNo.Application.Controllers.Entries
     [Route("api/[controller]")]
     public class GeolocationController : BaseController
     {
+        private readonly IGeolocationService _geolocationService;
+
         public GeolocationController(IGeolocationService geolocationService)
         {
             _geolocationService = geolocationService;

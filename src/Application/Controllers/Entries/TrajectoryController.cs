@@ -14,6 +14,8 @@ namespace LorveNo.Application.Controllers.Entries
     [Route("api/[controller]")]
     public class TrajectoryController : BaseController
     {
+        private readonly ITrajectoryService _trajectoryService;
+
         public TrajectoryController(ITrajectoryService trajectoryService)
         {
             _trajectoryService = trajectoryService;

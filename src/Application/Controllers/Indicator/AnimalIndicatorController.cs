@@ -10,6 +10,8 @@ namespace LorveNo.Application.Controllers.Indicator
     [Route("api/[controller]")]
     public class AnimalIndicatorController : BaseController
     {
+        private readonly IAnimalService _animalService;
+
         public AnimalIndicatorController(IAnimalService animalService)
         {
             _animalService = animalService;

@@ -9,6 +9,8 @@ namespace LorveNo.Application.Controllers.Indicator
     [Route("api/[controller]")]
     public class MonitoringIndicatorController : BaseController
     {
+        private readonly ITrajectoryService _trajectoryService;
+
         public MonitoringIndicatorController(ITrajectoryService trajectoryService)
         {
             _trajectoryService = trajectoryService;

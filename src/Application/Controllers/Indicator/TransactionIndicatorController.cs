@@ -10,6 +10,8 @@ namespace LorveNo.Application.Controllers.Indicator
     [Route("api/[controller]")]
     public class TransactionIndicatorController : BaseController
     {
+        private readonly ITransactionService _transactionService;
+
         public TransactionIndicatorController(ITransactionService transactionService)
         {
             _transactionService = transactionService;
@@ -24,7 +26,7 @@ namespace LorveNo.Application.Controllers.Indicator
         {
             return new TransactionIndicatorDTO
             {
-                List = _transactionService.GetCustomerSupplierProportion(GetPropertyId(), isCustomer: true)
+                List = _transactionService.GetCustomerSupplierProportion(GetPropertyId(), type: 1)
             };
         }
 
@@ -37,7 +39,7 @@ namespace LorveNo.Application.Controllers.Indicator
         {
             return new TransactionIndicatorDTO
             {
-                List = _transactionService.GetCustomerSupplierProportion(GetPropertyId(), isCustomer: false)
+                List = _transactionService.GetCustomerSupplierProportion(GetPropertyId(), type: 0)
             };
         }
 

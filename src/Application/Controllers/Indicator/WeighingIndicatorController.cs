@@ -11,6 +11,9 @@ namespace LorveNo.Application.Controllers.Indicator
     [Route("api/[controller]")]
     public class WeighingIndicatorController : BaseController
     {
+        private readonly IAnimalService _animalService;
+        private readonly IHistoryWeightService _historyWeightService;
+
         public WeighingIndicatorController(IAnimalService animalService, IHistoryWeightService historyWeightService)
         {
             _animalService = animalService;

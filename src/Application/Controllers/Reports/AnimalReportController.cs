@@ -15,6 +15,8 @@ namespace LorveNo.Application.Controllers.Reports
     [Route("api/[controller]")]
     public class AnimalReportController : BaseController
     {
+        private readonly IAnimalService _animalService;
+
         public AnimalReportController(
             IAnimalService animalService
         )

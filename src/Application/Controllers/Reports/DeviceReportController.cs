@@ -15,6 +15,8 @@ namespace LorveNo.Application.Controllers.Reports
     [Route("api/[controller]")]
     public class DeviceReportController : BaseController
     {
+        private readonly IDeviceService _deviceService;
+
         public DeviceReportController(
             IDeviceService deviceService
         )

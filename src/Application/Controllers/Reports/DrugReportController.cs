@@ -11,6 +11,8 @@ namespace LorveNo.Application.Controllers.Reports
     [Route("api/[controller]")]
     public class DrugReportController : BaseController
     {
+        private readonly IDrugService _drugService;
+
         public DrugReportController(
             IDrugService drugService
         )

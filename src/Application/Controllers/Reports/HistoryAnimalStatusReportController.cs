@@ -16,6 +16,8 @@ namespace LorveNo.Application.Controllers.Reports
     [Route("api/[controller]")]
     public class HistoryAnimalStatusReportController : BaseController
     {
+        private readonly IHistoryAnimalStatusService _historyAnimalStatusService;
+
         public HistoryAnimalStatusReportController(
             IHistoryAnimalStatusService historyAnimalStatusService
         )

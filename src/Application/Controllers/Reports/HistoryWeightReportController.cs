@@ -16,6 +16,8 @@ namespace LorveNo.Application.Controllers.Reports
     [Route("api/[controller]")]
     public class HistoryWeightReportController : BaseController
     {
+        private readonly IHistoryWeightService _historyWeightService;
+
         public HistoryWeightReportController(
             IHistoryWeightService historyWeightService
         )

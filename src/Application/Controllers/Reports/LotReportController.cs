@@ -15,6 +15,8 @@ namespace LorveNo.Application.Controllers.Reports
     [Route("api/[controller]")]
     public class LotReportController : BaseController
     {
+        private readonly ILotService _lotService;
+
         public LotReportController(
             ILotService lotService
         )

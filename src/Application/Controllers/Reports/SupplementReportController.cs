@@ -10,6 +10,8 @@ namespace LorveNo.Application.Controllers.Reports
     [Route("api/[controller]")]
     public class SupplementReportController : BaseController
     {
+        private readonly ISupplementService _supplementService;
+
         public SupplementReportController(
             ISupplementService supplementService
         )

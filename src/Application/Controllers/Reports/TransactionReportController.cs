@@ -16,6 +16,8 @@ namespace LorveNo.Application.Controllers.Reports
     [Route("api/[controller]")]
     public class TransactionReportController : BaseController
     {
+        private readonly ITransactionService _transactionService;
+
         public TransactionReportController(
             ITransactionService transactionService
         )

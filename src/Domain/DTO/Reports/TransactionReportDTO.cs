@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Threading;
 using LorveNo.Domain.Models;
 
-namespace LorveNo.Domain.DTO.Reports
+namespace LorveNo.Domain.DTO.Reports.Filter
 {
 public class TransactionReportDTO : ReportBaseModel
     {

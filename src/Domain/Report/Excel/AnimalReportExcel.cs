@@ -167,7 +167,7 @@ namespace LorveNo.Domain.Report.Excel
                 worksheetPart.Worksheet.Save();
                 // Closing flushes the package into the stream. The stream must not be returned
                 // before this point.
-                document.Close();
+                document.Dispose();
             }
 
 

@@ -110,7 +110,7 @@ namespace LorveNo.Domain.Report.Excel
                 worksheetPart.Worksheet.Save();
                 // Closing writes the package into the stream, and the stream is returned still
                 // open for the caller.
-                document.Close();
+                document.Dispose();
             }
 
 

@@ -109,7 +109,7 @@ namespace LorveNo.Domain.Report.Excel
                 //Has to be at the end
                 worksheetPart.Worksheet.Save();
                 // Closing flushes the package into the stream before it is returned.
-                document.Close();
+                document.Dispose();
             }
 
 

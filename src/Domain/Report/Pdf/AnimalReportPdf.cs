@@ -2,7 +2,6 @@ using LorveNo.Domain.DTO.Reports.Filter;
 using LorveNo.Domain.Models;
 using LorveNo.Domain.Repository;
 using LorveNo.Infrastructure.Date;
-using LorveNo.Infrastructure.Exceptions;
 using LorveNo.Infrastructure.Report;
 using iTextSharp.text;
 using iTextSharp.text.pdf;

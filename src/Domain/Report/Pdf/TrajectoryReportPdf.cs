@@ -3,7 +3,6 @@ using LorveNo.Domain.Enums;
 using LorveNo.Domain.Models;
 using LorveNo.Domain.Repository;
 using LorveNo.Infrastructure.Date;
-using LorveNo.Infrastructure.Exceptions;
 using LorveNo.Infrastructure.Report;
 using iTextSharp.text;
 using iTextSharp.text.pdf;

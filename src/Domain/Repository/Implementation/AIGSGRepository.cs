@@ -5,8 +5,6 @@ using Npgsql;
 using NpgsqlTypes;
 using LorveNo.Domain.Models;
 using System;
-using LorveNo.Domain.Attributes;
-using LorveNo.Domain.Repository.Interface;
 
 namespace LorveNo.Domain.Repository.Implementation
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http.Headers;
 using System.Text;
-using LorveNo.Domain.Core;
 using LorveNo.Domain.Enums;
 using LorveNo.Domain.Exceptions;
 using LorveNo.Domain.Models;
@@ -81,9 +80,9 @@ namespace LorveNo.Domain.Repository.Implementation
                             result.DateBirth = (dataReader["DateBirth"] != DBNull.Value) ? Convert.ToDateTime(dataReader["DateBirth"]) : (DateTime?)null;
                             result.DateCastrate = (dataReader["DateCastrate"] != DBNull.Value) ? Convert.ToDateTime(dataReader["DateCastrate"]) : (DateTime?)null;
                             result.DateWeaning = (dataReader["DateWeaning"] != DBNull.Value) ? Convert.ToDateTime(dataReader["DateWeaning"]) : (DateTime?)null;
-                            // A null Gender maps to GenderEnum.None. Any other value is cast
+                            // A null Gender maps to GenderEnum.Default. Any other value is cast
                             // directly from the stored integer.
-                            result.Gender = (string.IsNullOrEmpty(dataReader["Gender"].ToString()) == true) ? GenderEnum.None : (GenderEnum)Convert.ToInt32(dataReader["Gender"].ToString());
+                            result.Gender = (string.IsNullOrEmpty(dataReader["Gender"].ToString()) == true) ? GenderEnum.Default : (GenderEnum)Convert.ToInt32(dataReader["Gender"].ToString());
 
                             // A null weight becomes 0, so 0 cannot be told apart from a missing
                             // weight.
@@ -212,7 +211,7 @@ namespace LorveNo.Domain.Repository.Implementation
                             result.DateBirth = (dataReader["DateBirth"] != DBNull.Value) ? Convert.ToDateTime(dataReader["DateBirth"]) : (DateTime?)null;
                             result.DateCastrate = (dataReader["DateCastrate"] != DBNull.Value) ? Convert.ToDateTime(dataReader["DateCastrate"]) : (DateTime?)null;
                             result.DateWeaning = (dataReader["DateWeaning"] != DBNull.Value) ? Convert.ToDateTime(dataReader["DateWeaning"]) : (DateTime?)null;
-                            result.Gender = (string.IsNullOrEmpty(dataReader["Gender"].ToString()) == true) ? GenderEnum.None : (GenderEnum)Convert.ToInt32(dataReader["Gender"].ToString());
+                            result.Gender = (string.IsNullOrEmpty(dataReader["Gender"].ToString()) == true) ? GenderEnum.Default : (GenderEnum)Convert.ToInt32(dataReader["Gender"].ToString());
 
                             // The device is filled from the joined row, so its Code is the one the
                             // animal was found by.

@@ -1,6 +1,5 @@
 using LorveNo.Domain.Enums;
 using LorveNo.Domain.Exceptions;
-using LorveNo.Domain.Filters;
 using LorveNo.Domain.Models;
 using LorveNo.Domain.Repository;
 using Microsoft.Extensions.Localization;

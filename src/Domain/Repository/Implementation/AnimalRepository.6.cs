@@ -6,8 +6,6 @@ using LorveNo.Domain.DTO.Reports.Filter;
 using LorveNo.Domain.Enums;
 using LorveNo.Domain.Exceptions;
 using LorveNo.Domain.Models;
-using LorveNo.Domain.Repository.Implementation.Base;
-using LorveNo.Domain.Repository.Interface;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using Npgsql;

@@ -18,7 +18,7 @@ namespace LorveNo.Domain.Repository.Implementation
 	/// <summary>
 	/// Default Repository to AnimalRepository 
 	/// </summary>
-	public class AnimalRepository : NpgsqlBaseRepository, IAnimalRepository
+	public partial class AnimalRepository : NpgsqlBaseRepository, IAnimalRepository
 	{
 		/// <summary>
 		/// Variável de logger

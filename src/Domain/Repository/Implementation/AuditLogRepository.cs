@@ -1,6 +1,5 @@
 using System;
 using LorveNo.Domain.Models;
-using LorveNo.Domain.Repository.Interface;
 using Npgsql;
 using NpgsqlTypes;
 using Microsoft.Extensions.Localization;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using LorveNo.Domain.Repository.Interface;
 using LorveNo.Domain.Models;
 
 using Npgsql;

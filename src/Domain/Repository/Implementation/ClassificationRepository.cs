@@ -1,8 +1,6 @@
 using LorveNo.Domain.Enums;
 using LorveNo.Domain.Exceptions;
 using LorveNo.Domain.Models;
-using LorveNo.Domain.Repository.Interface;
-using LorveNo.Domain.Resources;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Localization;
 using Npgsql;
@@ -374,7 +372,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         cmdText.AppendLine("FROM public.\"Classification\" c ");
                         // The Gender and Active conditions are appended only for a specific
                         // gender. With Both, the query has no WHERE clause at all.
-                        if(gender != GenderEnum.Both)
+                        if(gender != GenderEnum.Default)
                         {
                             cmdText.AppendLine("WHERE c.\"Gender\" = @gender ");
                             cmdText.AppendLine("AND c.\"Active\" = true ");
@@ -385,7 +383,7 @@ namespace LorveNo.Domain.Repository.Implementation
 
                         // The parameter is added only when the @gender placeholder was written
                         // into the SQL, keeping the parameter list and the text in step.
-                        if (gender != GenderEnum.Both)
+                        if (gender != GenderEnum.Default)
                         {
                             cmd.Parameters.AddWithValue("gender", (int)gender);
                         }

@@ -1,4 +1,3 @@
-using LorveNo.Domain.Commons.Resources;
 using LorveNo.Domain.DTO;
 using LorveNo.Domain.Enums;
 using LorveNo.Domain.Exceptions;
@@ -530,7 +529,7 @@ namespace LorveNo.Domain.Repository.Implementation
 
                         // The values are passed as short to match the smallint comparison in SQL.
                         // The business type is always BuySell here.
-                        cmd.Parameters.AddWithValue("BusinessType", (short)BusinessTypeEnum.BuySell);
+                        cmd.Parameters.AddWithValue("BusinessType", (short)BusinessTypeEnum.BuySellAnimals);
                         cmd.Parameters.AddWithValue("customerAndSupplierClass", (short)CustomerSupplierEnum.CustomerAndSupplier);
                         cmd.Parameters.AddWithValue("customerClass", (short)custSuppEnum);
                         cmd.Parameters.AddWithValue("AccountId", accountId);
@@ -810,7 +809,7 @@ namespace LorveNo.Domain.Repository.Implementation
 
                         // The business type is always Slaugther and the class is always Customer,
                         // plus CustomerAndSupplier. This method has no supplier-only variant.
-                        cmd.Parameters.AddWithValue("BusinessType", (short)BusinessTypeEnum.Slaugther);
+                        cmd.Parameters.AddWithValue("BusinessType", (short)BusinessTypeEnum.SlaughterHouse);
                         cmd.Parameters.AddWithValue("customerAndSupplierClass", (short)CustomerSupplierEnum.CustomerAndSupplier);
                         cmd.Parameters.AddWithValue("customerClass", (short)CustomerSupplierEnum.Customer);
                         cmd.Parameters.AddWithValue("AccountId", accountId);

@@ -1,7 +1,6 @@
 using LorveNo.Domain.Exceptions;
 using LorveNo.Domain.Models;
 using LorveNo.Domain.Repository.Implementation;
-using LorveNo.Domain.Repository.Interface;
 using Microsoft.Extensions.Logging;
 using Npgsql;
 using NpgsqlTypes;
@@ -55,7 +54,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         command.CommandText = query.ToString();
                         // The event time is sent as timestamptz, so its Kind decides how it is
                         // converted to UTC.
-                        command.Parameters.AddWithValue("dateTimeEvent", NpgsqlDbType.TimestampTZ).Value = geolocation.DateTimeEvent;
+                        command.Parameters.AddWithValue("dateTimeEvent", NpgsqlDbType.TimestampTz).Value = geolocation.DateTimeEvent;
                         command.Parameters.AddWithValue("coordinate", ParsePoint(geolocation.Coordinate));
                         // Animal must be set on the geolocation, since its Id is read here.
                         command.Parameters.AddWithValue("animalId", geolocation.Animal.Id);
@@ -360,11 +359,11 @@ namespace LorveNo.Domain.Repository.Implementation
                         {
                             // The value is sent as a timestamp and cast to time in SQL, so only
                             // the time of day of timeStart matters.
-                            command.Parameters.AddWithValue("initialTime", NpgsqlDbType.TimestampTZ).Value = timeStart;
+                            command.Parameters.AddWithValue("initialTime", NpgsqlDbType.TimestampTz).Value = timeStart;
                         }
                         if (endTime)
                         {
-                            command.Parameters.AddWithValue("endTime", NpgsqlDbType.TimestampTZ).Value = endStart;
+                            command.Parameters.AddWithValue("endTime", NpgsqlDbType.TimestampTz).Value = endStart;
                         }
                         NpgsqlDataReader dr = command.ExecuteReader(CommandBehavior.Default);
                         Geolocation geolocation = null;

@@ -4,7 +4,6 @@ using System.Data.Common;
 using System.Text;
 using LorveNo.Domain.Exceptions;
 using LorveNo.Domain.Models;
-using LorveNo.Domain.Repository.Context;
 using Microsoft.Extensions.Logging;
 using Npgsql;
 using NpgsqlTypes;

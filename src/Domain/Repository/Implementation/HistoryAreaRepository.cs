@@ -1,7 +1,6 @@
 using LorveNo.Domain.Enums;
 using LorveNo.Domain.Exceptions;
 using LorveNo.Domain.Models;
-using LorveNo.Domain.Repository.Contract;
 using Microsoft.Extensions.Logging;
 using Npgsql;
 using System;

@@ -1,5 +1,4 @@
 using LorveNo.Domain.Models;
-using LorveNo.Domain.Repository.Contract;
 using Microsoft.Extensions.Logging;
 using Npgsql;
 using System.Text;

@@ -2,7 +2,6 @@ using LorveNo.Domain.DTO.Reports;
 using LorveNo.Domain.DTO.Reports.Filter;
 using LorveNo.Domain.Exceptions;
 using LorveNo.Domain.Models;
-using LorveNo.Domain.Repository.Interface;
 using Microsoft.Extensions.Logging;
 using Npgsql;
 using NpgsqlTypes;

@@ -1,12 +1,10 @@
 using LorveNo.Domain.Models;
-using LorveNo.Domain.Repository.Interfaces;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Localization;
 using Npgsql;
 using System;
 using System.Collections.Generic;
 using LorveNo.Domain.Exceptions;
-using LorveNo.Domain.Models.VO;
 using System.Text;
 
 namespace LorveNo.Domain.Repository.Implementation

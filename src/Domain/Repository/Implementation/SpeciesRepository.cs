@@ -1,6 +1,5 @@
 using LorveNo.Domain.Exceptions;
 using LorveNo.Domain.Models;
-using LorveNo.Domain.Repository.Interface;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using Npgsql;

@@ -1,6 +1,4 @@
-using LorveNo.Core.Context;
 using LorveNo.Domain.Models;
-using LorveNo.Domain.Data.Repository;
 using LorveNo.Domain.Exceptions;
 
 using Microsoft.Extensions.Configuration;

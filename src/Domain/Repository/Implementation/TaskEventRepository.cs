@@ -1,4 +1,3 @@
-using LorveNo.Shared;
 using LorveNo.Domain.DTO;
 using LorveNo.Domain.DTO.Mobile;
 using LorveNo.Domain.Enums;

@@ -178,7 +178,7 @@ namespace LorveNo.Domain.Repository.Implementation
                             };
                             historyAnimal = _historyAnimalRepository.CreateCommand(historyAnimal, connection);
 
-                            history.HistoryAnimalId = historyAnimal.HistoryAnimalId;
+                            ((HistoryAnimal)history).HistoryAnimalId = historyAnimal.HistoryAnimalId;
 
                             var historyAnimalStatus = new HistoryAnimalStatus
                             {
@@ -407,7 +407,7 @@ namespace LorveNo.Domain.Repository.Implementation
 
                                     historyAnimal = _historyAnimalRepository.CreateCommand(historyAnimal, connection);
 
-                                    history.HistoryAnimalId = historyAnimal.HistoryAnimalId;
+                                    ((HistoryAnimal)history).HistoryAnimalId = historyAnimal.HistoryAnimalId;
 
                                     var historyAnimalStatus = new HistoryAnimalStatus
                                     {

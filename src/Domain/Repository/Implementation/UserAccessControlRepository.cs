@@ -1,6 +1,4 @@
 using LorveNo.Domain.Exceptions;
-using LorveNo.Domain.Resources;
-using LorveNo.Domain.Utils;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Localization;
 using Npgsql;

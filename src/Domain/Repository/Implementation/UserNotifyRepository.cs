@@ -1,5 +1,4 @@
 using LorveNo.Domain.Exceptions;
-using LorveNo.Domain.Interface;
 using LorveNo.Domain.Models;
 using Microsoft.Extensions.Logging;
 using Npgsql;

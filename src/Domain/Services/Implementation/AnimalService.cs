@@ -80,7 +80,7 @@ namespace LorveNo.Domain.Services.Implementation
                     },
                     Animal = animal
                 };
-                history.History.Animal = animal;
+                ((HistoryAnimal)history.History).Animal = animal;
                 _historyAnimalStatusService.Create(history);
                 // animal.Property must be non-null here; ValidateSave has already rejected a null
                 // Property.
@@ -132,7 +132,7 @@ namespace LorveNo.Domain.Services.Implementation
                         },
                         Animal = animal
                     };
-                    history.History.Animal = animal;
+                    ((HistoryAnimal)history.History).Animal = animal;
                     _historyAnimalStatusService.Create(history);
                     // Counted only after both the animal and its status history were created
                     // without a RepositoryException.
@@ -177,7 +177,7 @@ namespace LorveNo.Domain.Services.Implementation
                     history.History.HistoryType = HistoryTypeEnum.Status;
                     history.History.InputType = InputTypeEnum.Animal;
                     history.Animal = animal;
-                    history.History.Animal = animal;
+                    ((HistoryAnimal)history.History).Animal = animal;
                     _historyAnimalStatusService.Create(history);
                 }
 

@@ -4,7 +4,6 @@ using System.Linq;
 using LorveNo.Domain.DTO;
 using LorveNo.Domain.Enums;
 using LorveNo.Domain.Exceptions;
-using LorveNo.Domain.Extended;
 using LorveNo.Domain.Models;
 using LorveNo.Domain.Repository;
 using LorveNo.Domain.Services;

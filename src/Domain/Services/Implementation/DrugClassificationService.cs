@@ -3,7 +3,6 @@ using LorveNo.Domain.Models;
 using System.Collections.Generic;
 using LorveNo.Domain.Repository;
 using LorveNo.Domain.Exceptions;
-using LorveNo.Domain.Services.Interface;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Localization;
 using LorveNo.Domain.DTO;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using LorveNo.Domain.DTO;
-using LorveNo.Domain.Util;
 using LorveNo.Domain.Exceptions;
 using LorveNo.Domain.Models;
 using LorveNo.Domain.Repository;
@@ -12,7 +11,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.AspNetCore.Mvc.Rendering;
-using LorveNo.Models;
 using System.Resources;
 using System.IO;
 using Microsoft.Extensions.Configuration;

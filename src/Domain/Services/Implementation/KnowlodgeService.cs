@@ -1,4 +1,3 @@
-using LorveNo.Domain.Infrastructure.Extensions;
 using LorveNo.Domain.Models;
 using LorveNo.Domain.Services;
 using LorveNo.Domain.Repository;

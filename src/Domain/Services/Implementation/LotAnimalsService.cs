@@ -1,7 +1,6 @@
 using LorveNo.Domain.DTO;
 using LorveNo.Domain.Enums;
 using LorveNo.Domain.Exceptions;
-using LorveNo.Domain.Exceptions.Validation;
 using LorveNo.Domain.Models;
 using LorveNo.Domain.Repository;
 using LorveNo.Domain.Repository.Implementation;

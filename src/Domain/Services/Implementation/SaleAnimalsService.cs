@@ -1,4 +1,3 @@
-using LorveNo.Domain.DTO.Response;
 using LorveNo.Domain.Exceptions;
 using LorveNo.Domain.Models;
 using LorveNo.Domain.Repository;

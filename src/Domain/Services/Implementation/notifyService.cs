@@ -266,10 +266,10 @@ namespace LorveNo.Domain.Services.Implementation
             {
 
                 // Any type other than Device is handled as a gateway notification.
-                if (notify.Type == NotifyTypeEnum.Device)
+                if (notify.Type == AlertEnum.Device)
                 {
                     NotifyDeviceDTO notifyDevice = notify.NotifyDevice;
-                    if (notifyDevice.Type == AlertDeviceEnum.BatteryLow)
+                    if (notifyDevice.Type == AlertDeviceEnum.Battery)
                     {
                         // 16 to 60 percent inclusive gives the "getting low" text. Everything
                         // else, at or below 15 and also above 60, gives "almost empty". For
@@ -341,7 +341,7 @@ namespace LorveNo.Domain.Services.Implementation
                 {
                     NotifyGatewayDTO notifyGateway = notify.NotifyGateway;
                     // Only Offline gets the offline text; any other status is reported as online.
-                    if (notifyGateway.Status == DeviceStatusEnum.Offline)
+                    if (notifyGateway.Status == GatewayStatusEnum.Offline)
                     {
                         // The gateway is shown as description and MAC, for example "Barn
                         // (00:11:22:33:44:55)".
