@@ -5,7 +5,7 @@
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 
-if [ ! -d /usr/share/postgresql/15/extension ] || ! ls /usr/share/postgresql/15/extension/postgis.control >/dev/null 2>&1; then
+if [ ! -f /usr/share/postgresql/15/extension/postgis.control ]; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql-15 postgresql-15-postgis-3 >/dev/null
 fi
@@ -14,14 +14,16 @@ pg_lsclusters -h | grep -q '^15 *main' || pg_createcluster 15 main
 pg_ctlcluster 15 main start 2>/dev/null || true
 until pg_isready -q -h localhost -p 5432; do sleep 1; done
 
-psql_admin() { su postgres -c "psql -v ON_ERROR_STOP=1 -q $*"; }
-psql_admin "-d postgres -c \"DROP DATABASE IF EXISTS lorveno WITH (FORCE)\""
-psql_admin "-d postgres -c \"DROP ROLE IF EXISTS lorveno\""
-psql_admin "-d postgres -c \"CREATE ROLE lorveno LOGIN PASSWORD '<DB_PASSWORD>'\""
-psql_admin "-d postgres -c \"CREATE DATABASE lorveno OWNER lorveno\""
-psql_admin "-d lorveno -c \"CREATE EXTENSION IF NOT EXISTS postgis\""
+export PGOPTIONS='-c client_min_messages=warning'
+su postgres -c "psql -v ON_ERROR_STOP=1 -q -d postgres" <<'SQL'
+DROP DATABASE IF EXISTS lorveno WITH (FORCE);
+DO $$BEGIN IF NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'lorveno') THEN CREATE ROLE lorveno LOGIN; END IF; END$$;
+ALTER ROLE lorveno PASSWORD '<DB_PASSWORD>';
+CREATE DATABASE lorveno OWNER lorveno;
+\c lorveno
+CREATE EXTENSION IF NOT EXISTS postgis;
+SQL
 
-export PGPASSWORD='<DB_PASSWORD>'
-psql -v ON_ERROR_STOP=1 -q -h localhost -U lorveno -d lorveno -f "$here/schema.sql"
-[ -f "$here/schema.b.sql" ] && psql -v ON_ERROR_STOP=1 -q -h localhost -U lorveno -d lorveno -f "$here/schema.b.sql"
-psql -v ON_ERROR_STOP=1 -q -h localhost -U lorveno -d lorveno -f "$here/seed.sql"
+for file in schema.sql seed.sql; do
+    PGPASSWORD='<DB_PASSWORD>' psql -v ON_ERROR_STOP=1 -q -o /dev/null -h localhost -U lorveno -d lorveno -f "$here/$file"
+done

@@ -18,7 +18,7 @@ namespace LorveNo.Tests
 
             var property = account.Get("api/Property/" + account.PropertyId);
 
-            Assert.Equal(account.PropertyName, (string)property["Name"]);
+            Assert.Equal(account.PropertyName, (string)property["name"]);
             Assert.True(account.AccountId > 1);
         }
 

@@ -106,7 +106,7 @@ namespace LorveNo.Tests
             var first = JObject.Parse(Token(("username", Username), ("password", Password), ("grant_type", "password")).Content.ReadAsStringAsync().Result);
             UserId = (long)first["user_id"];
             Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)first["access_token"]);
-            PropertyId = (long)Get("api/Property/getall")[0]["Id"];
+            PropertyId = (long)Get("api/Property/getall")[0]["id"];
             var second = JObject.Parse(Token(("grant_type", "refresh_token"), ("property_id", PropertyId.ToString()),
                 ("refresh_token", (string)first["refresh_token"]), ("username", Username)).Content.ReadAsStringAsync().Result);
             AccountId = (long)second["account_id"];

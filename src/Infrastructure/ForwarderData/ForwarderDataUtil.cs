@@ -70,7 +70,7 @@ namespace LorveNo.Infrastructure.ForwarderData
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", credentials);
 
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
-                client.PostAsync(url, content).Result.EnsureSuccessStatusCode();
+                client.PostAsync(url, content).Wait();
             }
         }
     }

@@ -166,7 +166,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         stringBuilder.AppendLine("		,a.\"NickName\" ");
                         stringBuilder.AppendLine("		,a.\"Code\" ");
                         stringBuilder.AppendLine("		,a.\"DateBirth\" ");
-                        stringBuilder.AppendLine("		,a,\"DateWeaning\" ");
+                        stringBuilder.AppendLine("		,a.\"DateWeaning\" ");
                         stringBuilder.AppendLine("		,a.\"DateCastrate\" ");
                         stringBuilder.AppendLine("		,a.\"Gender\" ");
                         stringBuilder.AppendLine("	    ,a.\"ClassificationId\" ");
@@ -182,13 +182,13 @@ namespace LorveNo.Domain.Repository.Implementation
                         // Filtering on the device code in WHERE means only animals that have a
                         // linked device can match, even though the join is a LEFT JOIN.
                         stringBuilder.AppendLine("WHERE d.\"Code\" = @deviceCode ");
-                        stringBuilder.AppendLine("   AND \"Active\" = true ");
+                        stringBuilder.AppendLine("   AND a.\"Active\" = true ");
                         // A propertyId of 0 or less searches the device code across all
                         // properties. The parameter below is added under the same condition, so
                         // the two checks must stay in step.
                         if (propertyId > 0)
                         {
-                            stringBuilder.AppendLine("   AND \"PropertyId\" = @propertyId ");
+                            stringBuilder.AppendLine("   AND a.\"PropertyId\" = @propertyId ");
                         }
                         command.CommandText = stringBuilder.ToString();
                         command.Parameters.AddWithValue("deviceCode", deviceCode);

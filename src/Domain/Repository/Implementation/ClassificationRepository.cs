@@ -457,7 +457,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         cmdText.AppendLine("		,ROW_NUMBER() OVER(ORDER BY \"Name\" ASC) AS Number ");
                         cmdText.AppendLine("FROM public.\"Classification\" ");
                         cmdText.AppendLine("WHERE \"Name\" LIKE @search ");
-                        cmdText.AppendLine("		OR \"Gender\" LIKE @search  ");
+                        cmdText.AppendLine("		OR \"Gender\"::text LIKE @search  ");
                         cmdText.AppendLine("		AND \"Active\" = true  ");
                         cmdText.AppendLine(") ");
                         cmdText.AppendLine("SELECT * FROM CTE, ");

@@ -529,7 +529,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         // A result row exists only when the animal's newest position falls outside
                         // its property's boundary polygon, so "outside" is taken from st_contains
                         // returning false for that single point.
-                        query.AppendLine("       AND NOT public.st_contains(gr.\"Coordinates\"::geometry, gll.\"Coordinates\"::geometry)   ");
+                        query.AppendLine("       AND NOT public.st_contains(gr.\"Coordinates\"::geometry, gll.\"Coordinate\"::geometry)   ");
                         query.AppendLine("       AND a.\"Id\" = @AnimalId    ");
                         query.AppendLine("ORDER BY gll.\"DateTimeEvent\" DESC ");
                         query.AppendLine("LIMIT 1;");
