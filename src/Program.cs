@@ -39,7 +39,7 @@ namespace LorveNo
 
             builder.Services.AddLocalization();
             builder.Services.AddControllers(options => options.Filters.Add(new ExceptionHandlerFilterAttribute()))
-                .AddNewtonsoftJson();
+                .AddNewtonsoftJson(options => options.SerializerSettings.ReferenceLoopHandling = Newtonsoft.Json.ReferenceLoopHandling.Ignore);
 
             builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
                 .AddJwtBearer(options => options.TokenValidationParameters = new TokenValidationParameters

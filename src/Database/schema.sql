@@ -244,7 +244,8 @@ CREATE TABLE public."Gateway" (
     "Active" boolean DEFAULT true
 );
 
--- "TrajectoryId" is filled by the trajectory trigger further down.
+-- "TrajectoryId" is filled by the trajectory trigger further down. The unique key is the duplicate that
+-- GeolocationRepository.Create reports (23505) for one animal and event time.
 CREATE TABLE public."Geolocation" (
     "Id" bigserial PRIMARY KEY,
     "AnimalId" bigint,
@@ -255,7 +256,8 @@ CREATE TABLE public."Geolocation" (
     "BatteryPercentage" double precision,
     "AccelAxisX" double precision,
     "AccelAxisY" double precision,
-    "AccelAxisZ" double precision
+    "AccelAxisZ" double precision,
+    UNIQUE ("AnimalId", "DateTimeEvent")
 );
 
 CREATE TABLE public."Georeferencing" (
@@ -602,10 +604,11 @@ CREATE TABLE public."TaskEventUser" (
 );
 
 -- One animal's positions from one device on one date; rows are made by the trigger on "Geolocation" below,
--- and a trajectory takes the id of its first position.
+-- and a trajectory takes the id of its first position. "DateTrajectory" is a timestamp (midnight of the date), as
+-- the code reads it with Convert.ToDateTime and casts it ::date where it needs the day.
 CREATE TABLE public."Trajectory" (
     "Id" bigint PRIMARY KEY,
-    "DateTrajectory" date,
+    "DateTrajectory" timestamp,
     "AnimalId" bigint,
     "DeviceId" bigint,
     "PropertyId" bigint,
@@ -643,7 +646,7 @@ CREATE TABLE public."User" (
 CREATE TABLE public."UserAccessControl" (
     "Id" bigserial PRIMARY KEY,
     "UserId" bigint,
-    "DateTrajectoryLimit" date
+    "DateTrajectoryLimit" timestamp
 );
 
 CREATE TABLE public."UserNotify" (
@@ -747,19 +750,20 @@ LEFT JOIN public."Classification" c ON c."Id" = a."ClassificationId"
 WHERE a."Active" = true
 ORDER BY a."Id", g."DateTimeEvent" DESC;
 
--- Births (by "DateBirth") and deaths (status changes to 'animalStatus.dead') per month.
+-- Births (by "DateBirth") and deaths (status changes to 'animalStatus.dead') per month and property.
 CREATE VIEW public.vw_birthdeath_indicator AS
 SELECT EXTRACT(MONTH FROM a."DateBirth")::integer AS month, EXTRACT(YEAR FROM a."DateBirth")::integer AS year,
-       COUNT(*)::integer AS qtd, 'birth' AS type
+       COUNT(*)::integer AS qtd, 'birth' AS type, a."PropertyId" AS propertyid
 FROM public."Animal" a
 WHERE a."DateBirth" IS NOT NULL
-GROUP BY 1, 2
+GROUP BY 1, 2, 5
 UNION ALL
 SELECT EXTRACT(MONTH FROM h."CreatedDateTime")::integer, EXTRACT(YEAR FROM h."CreatedDateTime")::integer,
-       COUNT(*)::integer, 'death'
+       COUNT(*)::integer, 'death', a."PropertyId"
 FROM public."HistoryAnimalStatus" has
 JOIN public."AnimalStatus" s ON s."Id" = has."AnimalStatusId" AND s."Label" = 'animalStatus.dead'
 JOIN public."HistoryAnimal" ha ON ha."Id" = has."HistoryAnimalId"
 JOIN public."History" h ON h."Id" = ha."HistoryId"
+JOIN public."Animal" a ON a."Id" = ha."AnimalId"
 WHERE has."IsActive" = true
-GROUP BY 1, 2;
+GROUP BY 1, 2, 5;

@@ -34,7 +34,10 @@ INSERT INTO public."AnimalStatus" ("Label", "Description", "DefaultValue", "Acti
 
 INSERT INTO public."Currency" ("Name", "Code", "Symbol", "Locale", "Mask") VALUES
     ('Real', 'BRL', 'R$', 'pt-BR', 'R$ #.##0,00'),
-    ('Dólar americano', 'USD', 'US$', 'en-US', '$ #,##0.00');
+    ('Dolar', 'USD', 'US$', 'en-US', '$ #,##0.00');
+
+-- A tracker model for devices to point at.
+INSERT INTO public."DeviceModel" ("Name", "GPSAccuracy") VALUES ('GPS Tracker', 2.5);
 
 INSERT INTO public."Country" ("Name", "CurrencyId", "LanguageCode", "WeightUnit")
 SELECT 'Brasil', "Id", 'pt-BR', 'kg' FROM public."Currency" WHERE "Code" = 'BRL';

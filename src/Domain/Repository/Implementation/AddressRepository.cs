@@ -119,14 +119,14 @@ namespace LorveNo.Domain.Repository.Implementation
                         // row read is the one kept.
                         while (reader.Read())
                         {
-                            // Values are parsed from their string form, so a NULL in Number,
-                            // CityId or Active makes Parse throw a FormatException, which is not
-                            // wrapped. Complement is never null here, because a database NULL
-                            // comes back as DBNull rather than null.
+                            // Values are parsed from their string form, so a NULL in CityId or
+                            // Active makes Parse throw a FormatException, which is not wrapped; a
+                            // NULL Number stays null. Complement is never null here, because a
+                            // database NULL comes back as DBNull rather than null.
                             retorno = new Address
                             {
                                 AddressId = id,
-                                Number = Int32.Parse(reader["Number"].ToString()),
+                                Number = reader["Number"] is DBNull ? (int?)null : Int32.Parse(reader["Number"].ToString()),
                                 Complement = reader["Complement"] == null ? "" : reader["Complement"].ToString(),
                                 CityId = Int64.Parse(reader["CityId"].ToString()),
                                 Active = bool.Parse(reader["Active"].ToString()),
@@ -189,7 +189,7 @@ namespace LorveNo.Domain.Repository.Implementation
                             var Address = new Address
                             {
                                 AddressId = Int64.Parse(reader["Id"].ToString()),
-                                Number = Int32.Parse(reader["Number"].ToString()),
+                                Number = reader["Number"] is DBNull ? (int?)null : Int32.Parse(reader["Number"].ToString()),
                                 Complement = reader["Complement"] == null ? "" : reader["Complement"].ToString(),
                                 CityId = Int64.Parse(reader["CityId"].ToString()),
                                 Active = bool.Parse(reader["Active"].ToString()),
@@ -258,7 +258,7 @@ namespace LorveNo.Domain.Repository.Implementation
                             {
                                 AddressId = Int64.Parse(reader["Id"].ToString()),
                                 Street = reader["Street"].ToString(),
-                                Number = Int32.Parse(reader["Number"].ToString()),
+                                Number = reader["Number"] is DBNull ? (int?)null : Int32.Parse(reader["Number"].ToString()),
                                 Complement = reader["Complement"].ToString(),
                                 CityId = Int64.Parse(reader["CityId"].ToString()),
                                 Active = active,

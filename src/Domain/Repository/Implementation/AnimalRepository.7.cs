@@ -557,7 +557,8 @@ namespace LorveNo.Domain.Repository.Implementation
 
         /// <summary>
         /// Reads monthly birth and death figures from vw_birthdeath_indicator, oldest month first.
-        /// When a month or year is given, only months from that one onward are returned.
+        /// Only the property's rows are read; when a month or year is given, only months from
+        /// that one onward are returned.
         /// </summary>
         public ICollection<AnimalIndicator> GetBirthDeathIndicators(int? month, int? year, long propertyId)
         {
@@ -577,11 +578,12 @@ namespace LorveNo.Domain.Repository.Implementation
                     {
                         var query = new StringBuilder();
                         query.AppendLine("SELECT * FROM vw_birthdeath_indicator ");
+                        query.AppendLine("WHERE propertyid = @PropertyId ");
+                        command.Parameters.AddWithValue("PropertyId", propertyId);
                         // The month and year filter is applied only when at least one of them is
-                        // given. With both null, every row in the view is returned.
+                        // given. With both null, every row of the property is returned.
                         if (month != null || year != null)
                         {
-                            query.AppendLine("WHERE 1=1 ");
                             // The view's month and year columns are joined into a date with the
                             // format 'mm YYYY', so the comparison is chronological. For example, 3
                             // and 2021 give 1 March 2021.

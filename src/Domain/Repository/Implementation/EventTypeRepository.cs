@@ -49,11 +49,13 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("INSERT INTO public.\"EventType\" ");
                         sql.AppendLine("           (\"EventTypeFatherId\" ");
                         sql.AppendLine("           ,\"Name\" ");
-                        sql.AppendLine("           ,\"HistoryTypeId\") ");
+                        sql.AppendLine("           ,\"HistoryTypeId\" ");
+                        sql.AppendLine("           ,\"AccountId\") ");
                         sql.AppendLine("VALUES ");
                         sql.AppendLine("           (@eventTypeFatherId ");
                         sql.AppendLine("           ,@Name ");
-                        sql.AppendLine("           ,@HistoryTypeId); ");
+                        sql.AppendLine("           ,@HistoryTypeId ");
+                        sql.AppendLine("           ,@AccountId); ");
                         // lastval() returns the last sequence value produced in this session. It
                         // runs in the same command and connection as the INSERT, so it yields the
                         // new row's id. The cast to long needs the bigint that lastval returns.
@@ -71,6 +73,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         // SpecificEvent is stored as its integer value in the HistoryTypeId
                         // column; the read methods cast it back.
                         cmd.Parameters.AddWithValue("HistoryTypeId", (int)eventType.SpecificEvent);
+                        cmd.Parameters.AddWithValue("AccountId", eventType.Account.Id);
                         eventType.Id = (long)cmd.ExecuteScalar();
                     }
                 }
@@ -218,6 +221,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("		,et.\"FatherTypeId\" ");
                         sql.AppendLine("		,et.\"HistoryTypeId\" ");
                         sql.AppendLine("		,evt.\"Name\" AS FatherName ");
+                        sql.AppendLine("		,et.\"AccountId\" ");
                         sql.AppendLine("FROM public.\"EventType\" et ");
                         // The LEFT JOIN keeps types without a father; FatherName is then NULL.
                         sql.AppendLine("LEFT JOIN public.\"EventType\" evt ");
@@ -238,7 +242,8 @@ namespace LorveNo.Domain.Repository.Implementation
                                 Id = string.IsNullOrEmpty(reader["Id"].ToString()) ? 0 : Convert.ToInt64(reader["Id"].ToString()),
                                 Name = string.IsNullOrEmpty(reader["Name"].ToString()) ? null : reader["Name"].ToString(),
                                 Default = !string.IsNullOrEmpty(reader["Default"].ToString()) && Convert.ToBoolean(reader["Default"]),
-                                Label = string.IsNullOrEmpty(reader["Label"].ToString()) ? null : reader["Label"].ToString()
+                                Label = string.IsNullOrEmpty(reader["Label"].ToString()) ? null : reader["Label"].ToString(),
+                                Account = new Account() { Id = string.IsNullOrEmpty(reader["AccountId"].ToString()) ? 0 : Convert.ToInt64(reader["AccountId"].ToString()) }
                             };
 
 
@@ -323,6 +328,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("		,et.\"Name\" ");
                         sql.AppendLine("		,et.\"Default\" ");
                         sql.AppendLine("		,et.\"Label\" ");
+                        sql.AppendLine("		,et.\"AccountId\" ");
                         sql.AppendLine("FROM public.\"EventType\" et ");
                         sql.AppendLine("WHERE LOWER(et.\"Name\") LIKE LOWER(@name) ");
                         sql.AppendLine("AND  et.\"Active\" = true ");
@@ -339,7 +345,8 @@ namespace LorveNo.Domain.Repository.Implementation
                                 Id = string.IsNullOrEmpty(reader["Id"].ToString()) ? 0 : Convert.ToInt64(reader["Id"].ToString()),
                                 Name = string.IsNullOrEmpty(reader["Name"].ToString()) ? null : reader["Name"].ToString(),
                                 Default = !string.IsNullOrEmpty(reader["Default"].ToString()) && Convert.ToBoolean(reader["Default"]),
-                                Label = string.IsNullOrEmpty(reader["Label"].ToString()) ? null : reader["Label"].ToString()
+                                Label = string.IsNullOrEmpty(reader["Label"].ToString()) ? null : reader["Label"].ToString(),
+                                Account = new Account() { Id = string.IsNullOrEmpty(reader["AccountId"].ToString()) ? 0 : Convert.ToInt64(reader["AccountId"].ToString()) }
                             };
 
                             if (eventType.Default)

@@ -523,9 +523,9 @@ namespace LorveNo.Domain.Repository.Implementation
                         // an animal with no positions produces no row.
                         query.AppendLine("INNER JOIN (select * from public.\"Geolocation\" gllAux where gllAux.\"AnimalId\" = @AnimalId order by gllAux.\"DateTimeEvent\" desc limit 1) gll  ");
                         query.AppendLine("   ON gll.\"AnimalId\" = a.\"Id\" ");
-                        // Animals without a DeviceCode are never reported as outside, whatever
+                        // Animals without a device are never reported as outside, whatever
                         // their positions say.
-                        query.AppendLine("WHERE a.\"DeviceCode\" is not null   ");
+                        query.AppendLine("WHERE a.\"DeviceId\" is not null   ");
                         // A result row exists only when the animal's newest position falls outside
                         // its property's boundary polygon, so "outside" is taken from st_contains
                         // returning false for that single point.

@@ -188,18 +188,10 @@ namespace LorveNo.Domain.Repository.Implementation
                     connection.Open();
                     using (var command = connection.CreateCommand())
                     {
-                        StringBuilder sb = new StringBuilder("SELECT ");
-                        sb.AppendLine("   n.\"Id\"");
-                        sb.AppendLine("  ,n.\"Type\"");
-                        sb.AppendLine("  ,n.\"Date\"");
-                        sb.AppendLine("FROM public.\"Notify\" n");
-                        sb.AppendLine("LEFT JOIN public.\"UserNotify\" un");
-                        sb.AppendLine("       ON n.\"Id\" = un.\"NotifyId\" ");
-                        // The filter on un."UserId" and un."Read" drops every row where the LEFT
-                        // JOIN found no UserNotify match. The join therefore acts as an inner
-                        // join: only alerts linked to this user are returned.
-                        sb.AppendLine("WHERE un.\"UserId\" = @UserId AND un.\"Read\" = false ");
-                        sb.AppendLine("AND n.\"Active\" = true ");
+                        // vw_notify holds the user's active alerts with their device and gateway
+                        // columns, which the message built from this alert reads.
+                        StringBuilder sb = new StringBuilder("SELECT * FROM public.\"vw_notify\" n ");
+                        sb.AppendLine("WHERE n.\"UserId\" = @UserId AND n.\"Read\" = false ");
                         sb.AppendLine("ORDER BY n.\"Date\" DESC");
                         sb.AppendLine("LIMIT 1");
 
@@ -215,7 +207,21 @@ namespace LorveNo.Domain.Repository.Implementation
                             {
                                 Id = !string.IsNullOrEmpty(reader["Id"].ToString()) ? Convert.ToInt64(reader["Id"].ToString()) : 0,
                                 Type = (AlertEnum)(!string.IsNullOrEmpty(reader["Type"].ToString()) ? Convert.ToInt32(reader["Type"].ToString()) : 0),
-                                Date = reader["Date"] == DBNull.Value ? DateTime.Now : Convert.ToDateTime(reader["Date"])
+                                Date = reader["Date"] == DBNull.Value ? DateTime.Now : Convert.ToDateTime(reader["Date"]),
+                                NotifyDevice = new NotifyDeviceDTO()
+                                {
+                                    Type = (AlertDeviceEnum)(string.IsNullOrEmpty(reader["AlertType"].ToString()) ? 0 : Convert.ToInt32(reader["AlertType"].ToString())),
+                                    Code = string.IsNullOrEmpty(reader["DeviceCode"].ToString()) ? null : reader["DeviceCode"].ToString(),
+                                    GeolocationId = string.IsNullOrEmpty(reader["GeolocationId"].ToString()) ? 0 : Convert.ToInt64(reader["GeolocationId"].ToString()),
+                                    BatteryPercentage = string.IsNullOrEmpty(reader["BatteryPercentage"].ToString()) ? 0 : Convert.ToDouble(reader["BatteryPercentage"].ToString()),
+                                    AreaId = string.IsNullOrEmpty(reader["AreaId"].ToString()) ? 0 : Convert.ToInt64(reader["AreaId"].ToString())
+                                },
+                                NotifyGateway = new NotifyGatewayDTO()
+                                {
+                                    GatewayDescription = reader["Description"].ToString(),
+                                    GatewayMAC = reader["MacAddress"].ToString(),
+                                    Status = (GatewayStatusEnum)(string.IsNullOrEmpty(reader["Status"].ToString()) ? 0 : Convert.ToInt32(reader["Status"].ToString()))
+                                }
                             };
                     }
                 }
@@ -423,11 +429,12 @@ namespace LorveNo.Domain.Repository.Implementation
                         sb.AppendLine("	   ,n.\"Date\" ");
                         sb.AppendLine("	   ,un.\"Read\" ");
                         sb.AppendLine("	   ,un.\"UserId\" ");
-                        sb.AppendLine("	   ,d.\"Type\" AS NotifyDeviceType ");
+                        sb.AppendLine("	   ,d.\"Type\" AS AlertType ");
                         sb.AppendLine("	   ,dev.\"Code\" AS DeviceCode ");
                         sb.AppendLine("	   ,d.\"GeolocationId\" ");
                         sb.AppendLine("	   ,d.\"AreaId\" ");
                         sb.AppendLine("	   ,g.\"Coordinate\" ");
+                        sb.AppendLine("	   ,g.\"BatteryPercentage\" ");
                         sb.AppendLine("	   ,d.\"Id\" AS NotifyDeviceId ");
                         sb.AppendLine("FROM public.\"Notify\" n ");
                         sb.AppendLine("INNER JOIN public.\"UserNotify\" un ");
@@ -438,7 +445,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sb.AppendLine("   ON d.\"GeolocationId\" = g.\"Id\" ");
                         sb.AppendLine("LEFT JOIN public.\"Device\" dev ");
                         sb.AppendLine("   ON d.\"DeviceId\" = dev.\"Id\" ");
-                        sb.AppendLine("WHERE n.\"UserId\" = @UserId ");
+                        sb.AppendLine("WHERE un.\"UserId\" = @UserId ");
                         sb.AppendLine("AND n.\"Active\" = true ");
                         // This filter compares against the LEFT JOINed Device table. Rows with no
                         // matching device have a null PropertyId there, so they are excluded.

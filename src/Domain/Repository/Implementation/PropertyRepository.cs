@@ -46,6 +46,8 @@ namespace LorveNo.Domain.Repository.Implementation
                                 sql.AppendLine("           ,\"OwnerName\" ");
                                 sql.AppendLine("           ,\"AccountId\" ");
                                 sql.AppendLine("           ,\"GeoreferencingId\" ");
+                                sql.AppendLine("           ,\"Timezone\" ");
+                                sql.AppendLine("           ,\"OffsetUTC\" ");
                                 sql.AppendLine("           ,\"Email\") ");
                                 sql.AppendLine("VALUES ");
                                 sql.AppendLine("           (@Name ");
@@ -56,6 +58,8 @@ namespace LorveNo.Domain.Repository.Implementation
                                 sql.AppendLine("           ,@OwnerName ");
                                 sql.AppendLine("           ,@AccountId ");
                                 sql.AppendLine("           ,@GeoreferencingId ");
+                                sql.AppendLine("           ,@Timezone ");
+                                sql.AppendLine("           ,@OffsetUTC ");
                                 sql.AppendLine("           ,@Email); ");
                                 // lastval() returns the last sequence value produced in this
                                 // session, so it must directly follow the insert on the same

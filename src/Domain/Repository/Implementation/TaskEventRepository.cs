@@ -1310,6 +1310,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("		,t.\"EndTime\" ");
                         sql.AppendLine("		,ed.\"Date\" ");
                         sql.AppendLine("		,et.\"Label\" ");
+                        sql.AppendLine("		,et.\"Name\" ");
                         sql.AppendLine("FROM \"TaskEvent\" t ");
                         sql.AppendLine("INNER JOIN \"TaskEventUser\" teu ");
                         sql.AppendLine("   ON teu.\"TaskEventId\" = t.\"Id\"  ");
@@ -1344,7 +1345,7 @@ namespace LorveNo.Domain.Repository.Implementation
                                 StartTime = TimeSpan.Parse(reader["StartTime"].ToString()),
                                 EndTime = TimeSpan.Parse(reader["EndTime"].ToString()),
                                 Date = Convert.ToDateTime(reader["Date"]),
-                                EventTypeDescription = _localizer[string.IsNullOrEmpty(reader["Label"].ToString()) ? null : reader["Label"].ToString()]
+                                EventTypeDescription = string.IsNullOrEmpty(reader["Label"].ToString()) ? reader["Name"].ToString() : _localizer[reader["Label"].ToString()].Value
                             };
                             taskUserDTO.Add(taskUser);
                         }

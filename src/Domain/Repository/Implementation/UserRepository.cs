@@ -924,7 +924,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("  ,u.\"Username\" ");
                         sql.AppendLine("  ,u.\"Active\" ");
                         sql.AppendLine("  ,u.\"RoleId\" ");
-                        sql.AppendLine("  ,COUNT(a.\"OwnerId\") AS CountAccount ");
+                        sql.AppendLine("  ,COUNT(CASE WHEN a.\"OwnerId\" = u.\"Id\" THEN 1 END) AS CountAccount ");
                         sql.AppendLine("  ,(SELECT COUNT(*) FROM public.\"TaskEventUser\" t WHERE t.\"UserId\" = u.\"Id\") AS CountTask ");
                         sql.AppendLine("FROM public.\"UserProperty\" up ");
                         sql.AppendLine("LEFT JOIN public.\"User\" u ON up.\"UserId\" = u.\"Id\" ");

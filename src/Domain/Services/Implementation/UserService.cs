@@ -366,10 +366,8 @@ namespace LorveNo.Domain.Services.Implementation
 
             user.Email = user.Email?.Trim();
 
-            // A clash is reported only when another user holds the address and the stored text
-            // differs from the trimmed input. An exact match held by another user therefore passes
-            // this check.
-            if (!string.IsNullOrEmpty(user.Email) && userByEmail != null && user.Id != userByEmail.Id && userByEmail.Email != user.Email)
+            // A clash is reported when another user holds the address.
+            if (!string.IsNullOrEmpty(user.Email) && userByEmail != null && user.Id != userByEmail.Id)
             {
                 throw new ValidationException(_localizer["User.EmailUsed"]);
             }
