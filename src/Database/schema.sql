@@ -619,7 +619,7 @@ CREATE TABLE public."Trajectory" (
 CREATE TABLE public."Transactions" (
     "Id" bigserial PRIMARY KEY,
     "Type" smallint,
-    "DateTransaction" date,
+    "DateTransaction" timestamp,
     "CustomerSupplierId" bigint,
     "CurrencyId" bigint,
     "TotalValue" numeric,

@@ -5,9 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.RegularExpressions;
-using LorveNo.Domain.Repository.Implementation;
 using Newtonsoft.Json.Linq;
-using Npgsql;
 using Xunit;
 
 namespace LorveNo.Tests
@@ -235,17 +233,6 @@ namespace LorveNo.Tests
         private System.Collections.Generic.List<JObject> MailTo(string address) =>
             _api.Mails().Where(m => m["to"].Any(t => string.Equals((string)t, address, StringComparison.OrdinalIgnoreCase))).ToList();
 
-        private static long Scalar(string sql, object p)
-        {
-            using (var conn = new NpgsqlConnection(new ErrorMobileRepository().GetConnectionString("WorkFlow")))
-            {
-                conn.Open();
-                using (var cmd = new NpgsqlCommand(sql, conn))
-                {
-                    cmd.Parameters.AddWithValue("p", p);
-                    return Convert.ToInt64(cmd.ExecuteScalar());
-                }
-            }
-        }
+        private static long Scalar(string sql, object p) => Convert.ToInt64(ApiFixture.Sql(sql, ("p", p)));
     }
 }

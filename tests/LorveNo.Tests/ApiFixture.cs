@@ -9,9 +9,11 @@ using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using LorveNo.Domain.Repository.Implementation;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Npgsql;
 using Xunit;
 
 namespace LorveNo.Tests
@@ -58,6 +60,20 @@ namespace LorveNo.Tests
                 catch (SocketException) { Thread.Sleep(100); }
             }
             throw new InvalidOperationException("stand-in did not start: " + script);
+        }
+
+        /// <summary>Runs one statement on the program's database, for rows that no route writes or shows.</summary>
+        public static object Sql(string sql, params (string, object)[] values)
+        {
+            using (var connection = new NpgsqlConnection(new UtilsRepository().GetConnectionString("WorkFlow")))
+            {
+                connection.Open();
+                using (var command = new NpgsqlCommand(sql, connection))
+                {
+                    foreach (var (name, value) in values) { command.Parameters.AddWithValue(name, value); }
+                    return command.ExecuteScalar();
+                }
+            }
         }
 
         /// <summary>The messages the SMTP stand-in has received, oldest first.</summary>

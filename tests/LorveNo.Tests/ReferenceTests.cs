@@ -2,9 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http.Headers;
-using LorveNo.Domain.Repository.Implementation;
 using Newtonsoft.Json.Linq;
-using Npgsql;
 using Xunit;
 
 namespace LorveNo.Tests
@@ -17,21 +15,7 @@ namespace LorveNo.Tests
 
         public ReferenceTests(ApiFixture api) { _api = api; }
 
-        /// <summary>The program's own connection string, for rows no route creates.</summary>
-        private class Db : NpgsqlBaseRepository { }
-
-        private static long Sql(string sql, params (string, object)[] values)
-        {
-            using (var connection = new NpgsqlConnection(new Db().GetConnectionString("WorkFlow")))
-            {
-                connection.Open();
-                using (var command = new NpgsqlCommand(sql, connection))
-                {
-                    foreach (var value in values) { command.Parameters.AddWithValue(value.Item1, value.Item2); }
-                    return Convert.ToInt64(command.ExecuteScalar() ?? 0L);
-                }
-            }
-        }
+        private static long Sql(string sql, params (string, object)[] values) => Convert.ToInt64(ApiFixture.Sql(sql, values) ?? 0L);
 
         private static string[] Names(JToken list) => list.Select(i => (string)i["name"]).ToArray();
 

@@ -7,9 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
-using LorveNo.Domain.Repository.Implementation;
 using Newtonsoft.Json.Linq;
-using Npgsql;
 using Xunit;
 
 namespace LorveNo.Tests
@@ -27,20 +25,7 @@ namespace LorveNo.Tests
 
         public TrackingTests(ApiFixture api) { _api = api; }
 
-        private class Db : NpgsqlBaseRepository { }
-
-        private static string Sql(string sql, params (string, object)[] args)
-        {
-            using (var connection = new NpgsqlConnection(new Db().GetConnectionString("WorkFlow")))
-            {
-                connection.Open();
-                using (var command = new NpgsqlCommand(sql, connection))
-                {
-                    foreach (var (name, value) in args) { command.Parameters.AddWithValue(name, value); }
-                    return command.ExecuteScalar()?.ToString();
-                }
-            }
-        }
+        private static string Sql(string sql, params (string, object)[] args) => ApiFixture.Sql(sql, args)?.ToString();
 
         /// <summary>A new account whose property has the square boundary and two alert addresses, and an animal wearing a tracker.</summary>
         private (Account, string Device, string Animal) Tracked()

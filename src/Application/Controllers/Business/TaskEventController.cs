@@ -100,6 +100,7 @@ namespace LorveNo.Application.Controllers.Business
             weighing.History.InputType = Domain.Enums.InputTypeEnum.Animal;
             weighing.History.User = GetUser();
             weighing.Weight = weightDTO.Weight;
+            weighing.DateWeighing = weightDTO.DateWeighing;
             ((HistoryAnimal)weighing.History).Animal = weightDTO.Animal;
 
             _historyWeightService.CreateAnimal(weighing, accountId, propertyId);

@@ -406,9 +406,9 @@ namespace LorveNo.Domain.Repository.Implementation
                         builder.AppendLine("	OR LOWER(a.\"Code\") LIKE LOWER(@search) ");
                         builder.AppendLine("	OR LOWER(pel.\"Name\") LIKE LOWER(@search) ");
                         builder.AppendLine("	OR LOWER(s.\"Name\") LIKE LOWER(@search) ");
+                        builder.AppendLine("	OR LOWER(d.\"Code\") LIKE LOWER(@search)) ");
                         builder.AppendLine("	AND ast.\"Label\" NOT IN ('animalStatus.sold','animalStatus.slaughtered','animalStatus.dead') ");
-                        builder.AppendLine("	OR LOWER(d.\"Code\") LIKE LOWER(@search) ");                        
-                        builder.AppendLine("   AND a.\"Active\" = true )) ");
+                        builder.AppendLine("   AND a.\"Active\" = true ) ");
 
                         builder.AppendLine("SELECT * FROM CTE, ");
                         // As in List, this attaches the filtered total to each row, and an empty

@@ -255,7 +255,7 @@ namespace LorveNo.Domain.Repository.Implementation
 
                                 cmd.CommandText = sql.ToString();
 
-                                cmd.Parameters.AddWithValue("TransactionId", trans.SlaughterSaleId);
+                                cmd.Parameters.AddWithValue("TransactionId", trans.Id);
                                 cmd.Parameters.AddWithValue("ValueByAtKg", trans.SlaughterSale.ValueByAtKg);
                                 cmd.Parameters.AddWithValue("CarcassYield", trans.SlaughterSale.CarcassYield);
                                 if (trans.SlaughterSale.TotalWeight > 0)

@@ -114,6 +114,8 @@ namespace LorveNo.Domain.Services.Implementation
                                 // The animal already has history; the lot row is attached to that
                                 // existing history record.
                                 historyAnimalLot = _historyAnimalLotRepository.GetHistoryByAnimal(item.AnimalId, transaction.Connection);
+                                // CreateCommand below puts the new row's id on historyAnimalLot.
+                                long previousHistoryAnimalLotId = historyAnimalLot.Id;
                                 historyAnimalLot.HistoryLot = new HistoryLot()
                                 {
                                     HistoryId = historyAnimalLot.HistoryAnimal.HistoryId,
@@ -139,7 +141,7 @@ namespace LorveNo.Domain.Services.Implementation
 
                                 // The previous animal-lot record stops being current once the new
                                 // one is written.
-                                _historyAnimalLotRepository.UpdateHistoryAnimalLotUnlink(historyAnimalLot.Id, transaction.Connection);
+                                _historyAnimalLotRepository.UpdateHistoryAnimalLotUnlink(previousHistoryAnimalLotId, transaction.Connection);
                             }
 
                             if (item.LotId == 0)

@@ -298,7 +298,26 @@ namespace LorveNo.Domain.Services.Implementation
 
         public void Association(long idAnimal, long idLot ,bool isNew, string username)
         {
-            
+            _logger.LogDebug("enter in: void Association(long idAnimal, long idLot, bool isNew, string username)");
+            _logger.LogDebug("idAnimal: [{0}]", idAnimal);
+            _logger.LogDebug("idLot: [{0}]", idLot);
+            _logger.LogDebug("isNew: [{0}]", isNew);
+
+            var utilsRepo = new Repository.Implementation.UtilsRepository();
+            using (var transaction = utilsRepo.ReturnTransaction())
+            {
+                try
+                {
+                    _lotRepository.Association(idAnimal, idLot, isNew, transaction.Connection);
+                    transaction.Commit();
+                }
+                finally
+                {
+                    utilsRepo.CloseResources(transaction.Connection);
+                }
+            }
+
+            _logger.LogDebug("exit: void Association(long idAnimal, long idLot, bool isNew, string username)");
         }
 
         /// <summary>
