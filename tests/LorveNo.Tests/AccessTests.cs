@@ -103,7 +103,7 @@ namespace LorveNo.Tests
             Assert.Equal(HttpStatusCode.NotFound, anonymous.GetAsync("api/User/recoverypwd/nobody-" + account.Email).Result.StatusCode);
             Account.Read(anonymous.GetAsync("api/User/recoverypwd/" + account.Email).Result);
 
-            var link = Regex.Match((string)MailTo(account.Email).Last()["body"], @"userid=(\d+)&tokenhash=([^']+)'");
+            var link = Regex.Match((string)_api.MailsTo(account.Email).Last()["body"], @"userid=(\d+)&tokenhash=([^']+)'");
             Assert.Equal(account.UserId.ToString(), link.Groups[1].Value);
             var ticket = link.Groups[1].Value + "/" + link.Groups[2].Value;
             Assert.True((bool)Account.Read(anonymous.GetAsync("api/ResetPassword/isTicketValid/" + ticket).Result));
@@ -130,7 +130,7 @@ namespace LorveNo.Tests
 
             account.Post("api/User/changepwd", new { CurrentPassword = account.Password, NewPassword = "secret2", ConfirmPassword = "secret2" });
 
-            Assert.Equal("New Password", (string)MailTo(account.Email).Last()["subject"]);
+            Assert.Equal("New Password", (string)_api.MailsTo(account.Email).Last()["subject"]);
             Assert.Equal(HttpStatusCode.BadRequest, account.Token(("username", account.Username), ("password", "secret1"), ("grant_type", "password")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, account.Token(("username", account.Username), ("password", "secret2"), ("grant_type", "password")).StatusCode);
         }
@@ -156,7 +156,7 @@ namespace LorveNo.Tests
 
             var id = (long)owner.Post("api/User", body)["id"];
 
-            var mail = MailTo(name + "@example.com").Single();
+            var mail = _api.MailsTo(name + "@example.com").Single();
             Assert.Equal("Usuário criado no Sistema Chipsfer", (string)mail["subject"]);
             var link = Regex.Match((string)mail["body"], @"userid=(\d+)&tokenhash=([^']+)'");
             Assert.Equal(id.ToString(), link.Groups[1].Value);
@@ -229,9 +229,6 @@ namespace LorveNo.Tests
             var part = jwt.Split('.')[1].Replace('-', '+').Replace('_', '/');
             return JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(part.PadRight(part.Length + (4 - part.Length % 4) % 4, '='))));
         }
-
-        private System.Collections.Generic.List<JObject> MailTo(string address) =>
-            _api.Mails().Where(m => m["to"].Any(t => string.Equals((string)t, address, StringComparison.OrdinalIgnoreCase))).ToList();
 
         private static long Scalar(string sql, object p) => Convert.ToInt64(ApiFixture.Sql(sql, ("p", p)));
     }

@@ -8,8 +8,10 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using LorveNo.Domain.Repository.Implementation;
+using iTextSharp.text.pdf;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -79,6 +81,29 @@ namespace LorveNo.Tests
         /// <summary>The messages the SMTP stand-in has received, oldest first.</summary>
         public List<JObject> Mails() => Directory.GetFiles(MailDir, "*.json").OrderBy(f => f)
             .Select(f => JObject.Parse(File.ReadAllText(f))).ToList();
+
+        /// <summary>The messages sent to one address.</summary>
+        public List<JObject> MailsTo(string address) =>
+            Mails().Where(m => m["to"].Any(t => string.Equals((string)t, address, StringComparison.OrdinalIgnoreCase))).ToList();
+
+        /// <summary>The strings a PDF's pages show.</summary>
+        public static string PdfText(byte[] pdf)
+        {
+            var reader = new PdfReader(pdf);
+            return string.Join("\n", Enumerable.Range(1, reader.NumberOfPages).SelectMany(page =>
+                Regex.Matches(Encoding.Latin1.GetString(reader.GetPageContent(page)), @"\(((?:\\.|[^\\)])*)\)\s*Tj")
+                    .Select(m => Regex.Replace(m.Groups[1].Value, @"\\(.)", "$1"))));
+        }
+
+        /// <summary>A client holding only the password grant's token, which carries no property.</summary>
+        public HttpClient WithoutProperty(Account account)
+        {
+            var token = JObject.Parse(account.Token(("username", account.Username), ("password", account.Password), ("grant_type", "password"))
+                .Content.ReadAsStringAsync().Result);
+            var client = Factory.CreateClient();
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token["access_token"]);
+            return client;
+        }
 
         /// <summary>Signs up a new account with its first property and returns its user, logged in on that property.</summary>
         public Account NewAccount()

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Net.Http.Headers;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -161,9 +160,7 @@ namespace LorveNo.Tests
             // Tasks come back through TaskEventHistoric, which only the (unused) hard day deletion fills.
             Assert.Empty(account.Get("api/TaskEvent/eventDayApp/" + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd")));
 
-            var first = JObject.Parse(account.Token(("username", account.Username), ("password", account.Password), ("grant_type", "password")).Content.ReadAsStringAsync().Result);
-            account.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)first["access_token"]);
-            Assert.Equal(HttpStatusCode.Unauthorized, account.Client.GetAsync("api/TaskEvent/eventDayApp/2020-01-01").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, _api.WithoutProperty(account).GetAsync("api/TaskEvent/eventDayApp/2020-01-01").Result.StatusCode);
         }
     }
 }

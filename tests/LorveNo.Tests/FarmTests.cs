@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace LorveNo.Tests
@@ -23,16 +21,6 @@ namespace LorveNo.Tests
         {
             Assert.Equal(status, response.StatusCode);
             Assert.Contains(message, response.Content.ReadAsStringAsync().Result);
-        }
-
-        /// <summary>A client holding only the password grant's token, which carries no property.</summary>
-        private HttpClient WithoutProperty(Account account)
-        {
-            var token = JObject.Parse(account.Token(("username", account.Username), ("password", account.Password), ("grant_type", "password"))
-                .Content.ReadAsStringAsync().Result);
-            var client = _api.Factory.CreateClient();
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token["access_token"]);
-            return client;
         }
 
         [Fact]
@@ -147,7 +135,7 @@ namespace LorveNo.Tests
                 HttpStatusCode.BadRequest, "A área não pode ser pai de si mesma.");
             AssertRefused(Send(account, HttpMethod.Put, "api/Area", new { Id = fatherId, Name = "Retiro", AreaFather = new { Id = childId } }),
                 HttpStatusCode.BadRequest, "A área pai informada é filha desta área.");
-            Assert.Equal(HttpStatusCode.Unauthorized, WithoutProperty(account).GetAsync("api/Area/getall").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, _api.WithoutProperty(account).GetAsync("api/Area/getall").Result.StatusCode);
         }
 
         [Fact]
@@ -251,7 +239,7 @@ namespace LorveNo.Tests
             Assert.Empty(account.Get("api/Device/GetAll/" + (account.PropertyId + 1000000)));
             Assert.Empty(account.Get("api/Device/getall/true"));
             Assert.Equal(id, (long)account.Get("api/Device/getall/false").Single()["id"]);
-            Assert.Equal(HttpStatusCode.Unauthorized, WithoutProperty(account).PostAsync("api/Device", Account.Json(new { Code = code + "-3" })).Result.StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, _api.WithoutProperty(account).PostAsync("api/Device", Account.Json(new { Code = code + "-3" })).Result.StatusCode);
         }
 
         [Fact]

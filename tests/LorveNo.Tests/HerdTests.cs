@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -213,9 +212,7 @@ namespace LorveNo.Tests
         public void AnimalRoutesNeedThePropertyClaim()
         {
             var account = _api.NewAccount();
-            var first = JObject.Parse(account.Token(("username", account.Username), ("password", account.Password), ("grant_type", "password")).Content.ReadAsStringAsync().Result);
-            var client = _api.Factory.CreateClient();
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)first["access_token"]);
+            var client = _api.WithoutProperty(account);
 
             Assert.Equal(HttpStatusCode.Unauthorized, client.GetAsync("api/Animal").Result.StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, client.PostAsync("api/Animal", Account.Json(new { Code = "A1" })).Result.StatusCode);

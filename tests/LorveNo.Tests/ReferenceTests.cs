@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Net.Http.Headers;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -193,8 +192,7 @@ namespace LorveNo.Tests
 
             Assert.Equal(HttpStatusCode.Unauthorized, client.GetAsync("api/Country/GetAll").Result.StatusCode);
 
-            var token = JObject.Parse(account.Token(("username", account.Username), ("password", account.Password), ("grant_type", "password")).Content.ReadAsStringAsync().Result);
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token["access_token"]);
+            client = _api.WithoutProperty(account);
             Assert.Equal(HttpStatusCode.OK, client.GetAsync("api/Currency/GetAll").Result.StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, client.GetAsync("api/Currency/getAllWithOneSelected").Result.StatusCode);
         }

@@ -4,11 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text;
-using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using iTextSharp.text.pdf;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -74,10 +71,7 @@ namespace LorveNo.Tests
             var pdf = Anonymous(_api, string.Format(url, "pdf"));
             Assert.Equal(HttpStatusCode.OK, pdf.StatusCode);
             Assert.Equal(title + ".pdf", pdf.Content.Headers.ContentDisposition.FileNameStar);
-            var reader = new PdfReader(pdf.Content.ReadAsByteArrayAsync().Result);
-            var text = string.Join("\n", Enumerable.Range(1, reader.NumberOfPages).SelectMany(page =>
-                Regex.Matches(Encoding.Latin1.GetString(reader.GetPageContent(page)), @"\(((?:\\.|[^\\)])*)\)\s*Tj")
-                    .Select(m => Regex.Replace(m.Groups[1].Value, @"\\(.)", "$1"))));
+            var text = ApiFixture.PdfText(pdf.Content.ReadAsByteArrayAsync().Result);
             Assert.Contains(title, text);
 
             var xlsx = Anonymous(_api, string.Format(url, "xlsx"));

@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -54,7 +53,6 @@ namespace LorveNo.Tests
         private static HttpResponseMessage Form(Account account, string url, params (string, string)[] form) =>
             account.Client.PostAsync(url, new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)))).Result;
 
-        private List<JObject> MailsTo(string address) => _api.Mails().Where(m => m["to"].Any(t => (string)t == address)).ToList();
 
         [Fact]
         public void FeedsAnswerTheStandInDocuments()
@@ -74,14 +72,14 @@ namespace LorveNo.Tests
             var (account, device, animal) = Tracked();
 
             Track(account, device, "2025-06-02T10:00:00", 0.005, 0.005);
-            Assert.Empty(MailsTo(account.Username + "-a@example.com"));
+            Assert.Empty(_api.MailsTo(account.Username + "-a@example.com"));
 
             Track(account, device, "2025-06-02T10:05:00", 0.02, 0.005);
             var positions = account.Get("api/Geolocation/" + Trajectories(account)["2025-06-02"]);
             Assert.Equal(new[] { 0.005, 0.02 }, positions.Select(p => (double)p["coordinate"]["x"]));
             foreach (var address in new[] { "-a@example.com", "-b@example.com" })
             {
-                var mail = Assert.Single(MailsTo(account.Username + address));
+                var mail = Assert.Single(_api.MailsTo(account.Username + address));
                 Assert.Equal("Alerta: animal fora da propriedade " + account.PropertyName, (string)mail["subject"]);
                 Assert.Contains($"O animal {animal} (Mimosa) saiu da área da propriedade.", (string)mail["body"]);
             }
@@ -152,27 +150,9 @@ namespace LorveNo.Tests
                 Assert.Equal(new[] { "0.001", "0.002", "02/06/2025 10:00:00" }, cells.Skip(5).Take(3));
                 Assert.Equal(new[] { "0.003", "0.004", "02/06/2025 10:01:00" }, cells.Skip(10).Take(3));
             }
-            Assert.Contains(device, PdfText(pdf));
-            Assert.Contains("10:01:00", PdfText(pdf));
-            Assert.Contains(device, PdfText(backup));
-        }
-
-        /// <summary>The text of a PDF's content streams (deflated or not), enough to find what it shows.</summary>
-        private static string PdfText(byte[] pdf)
-        {
-            var text = new StringBuilder();
-            var raw = Encoding.Latin1.GetString(pdf);
-            foreach (Match m in Regex.Matches(raw, "stream\r?\n(.*?)\r?\nendstream", RegexOptions.Singleline))
-            {
-                var bytes = Encoding.Latin1.GetBytes(m.Groups[1].Value);
-                try
-                {
-                    using (var inflate = new ZLibStream(new MemoryStream(bytes), CompressionMode.Decompress))
-                    using (var reader = new StreamReader(inflate, Encoding.Latin1)) { text.Append(reader.ReadToEnd()); }
-                }
-                catch (InvalidDataException) { text.Append(m.Groups[1].Value); }
-            }
-            return text.ToString();
+            Assert.Contains(device, ApiFixture.PdfText(pdf));
+            Assert.Contains("10:01:00", ApiFixture.PdfText(pdf));
+            Assert.Contains(device, ApiFixture.PdfText(backup));
         }
 
         [Fact]
@@ -296,7 +276,7 @@ namespace LorveNo.Tests
 
             var alert = Assert.Single(account.Get("api/Notify/gettop50geo")["data"]);
             Assert.Equal($"O gateway Sede ({mac}) está offline.", (string)alert["message"]);
-            var mail = Assert.Single(MailsTo(account.Email));
+            var mail = Assert.Single(_api.MailsTo(account.Email));
             Assert.Equal("Alerta de Gateway Offilne", (string)mail["subject"]);
             Assert.Contains("MAC: " + mac, (string)mail["body"]);
             var post = Assert.Single(Forwarded("fwd-" + account.Username));

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -136,11 +135,7 @@ namespace LorveNo.Tests
             Assert.Equal((name, "Mineral"), ((string)given["name"], (string)given["supplementType"]["name"]));
             Assert.Empty(_api.NewAccount().List("api/DrugReport/list/" + animal)["data"]);
 
-            // A token taken without property_id carries no PropertyId claim.
-            var bare = _api.Factory.CreateClient();
-            var first = JObject.Parse(account.Token(("username", account.Username), ("password", account.Password), ("grant_type", "password")).Content.ReadAsStringAsync().Result);
-            bare.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)first["access_token"]);
-            Assert.Equal(HttpStatusCode.Unauthorized, bare.PostAsync("api/DrugReport/list/" + animal, new FormUrlEncodedContent(new[] { new System.Collections.Generic.KeyValuePair<string, string>("length", "10") })).Result.StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, _api.WithoutProperty(account).PostAsync("api/DrugReport/list/" + animal, new FormUrlEncodedContent(new[] { new System.Collections.Generic.KeyValuePair<string, string>("length", "10") })).Result.StatusCode);
         }
 
         [Fact]
