@@ -14,10 +14,9 @@ namespace LorveNo.Tests
 
         public CalendarTests(ApiFixture api) { _api = api; }
 
-        /// <summary>The account's own copy of a top-level type (every account's copies are listed to everyone).</summary>
+        /// <summary>The account's own copy of a top-level type.</summary>
         private static long Father(Account account, string label) =>
-            account.Get("api/EventType/getallfather").Where(f => (string)f["label"] == label).Select(f => (long)f["id"])
-                .OrderByDescending(id => id).First(id => (long)account.Get("api/EventType/" + id)["account"]["id"] == account.AccountId);
+            (long)account.Get("api/EventType/getallfather").Single(f => (string)f["label"] == label)["id"];
 
         private static long NewType(Account account, string fatherLabel) =>
             (long)account.Post("api/EventType", new { name = "T" + Guid.NewGuid().ToString("N").Substring(0, 10), eventTypeFather = new { id = Father(account, fatherLabel) } })["id"];
@@ -48,6 +47,10 @@ namespace LorveNo.Tests
             var listed = account.List("api/EventType/list", 10, name)["data"].Single();
             Assert.Equal("Vacinação", (string)listed["eventTypeFather"]["name"]);
 
+            Assert.Equal(5, account.Get("api/EventType/getallfather").Count());
+            var other = _api.NewAccount();
+            other.Post("api/EventType", new { name, eventTypeFather = new { id = Father(other, "eventType.vaccination") } });
+            Assert.DoesNotContain(other.List("api/EventType/list", 10, name)["data"], t => (long)t["id"] == id);
             var dup = account.Client.PostAsync("api/EventType", Account.Json(new { name, eventTypeFather = new { id = vaccination } })).Result;
             Assert.Equal("Já existe um tipo de evento com este nome.", Error(account, dup));
             var empty = account.Client.PostAsync("api/EventType", Account.Json(new { name = "", eventTypeFather = new { id = vaccination } })).Result;

@@ -184,8 +184,8 @@ namespace LorveNo.Tests
             var noCode = Send(account, HttpMethod.Post, "api/Animal", NewAnimal(c, "", "Other", 1));
             var unborn = Send(account, HttpMethod.Post, "api/Animal", NewAnimal(c, "A9", "Other", 1, birth: DateTime.Today.AddDays(2)));
             account.Put("api/Animal", NewAnimal(c, "A1", "Mimosa2", 1, id, status: 5));
-            var mobile = Id(account.Post("api/Animal/mobile", new { Code = "M1", NickName = "Mob", Property = new { Id = account.PropertyId } }));
-            account.Put("api/Animal/mobile", new { Id = mobile, Code = "M1", NickName = "Mob2", Property = new { Id = account.PropertyId } });
+            var mobile = Id(account.Post("api/Animal/mobile", new { Code = "M1", NickName = "Mob", Father = new { Id = id }, Property = new { Id = account.PropertyId } }));
+            account.Put("api/Animal/mobile", new { Id = mobile, Code = "M1", NickName = "Mob2", Father = new { Id = id }, Property = new { Id = account.PropertyId } });
             var group = account.Post("api/Animal/postgroup", new
             {
                 Quantity = 3, AnimalStatusGroup = new { Id = 4 }, Pelage = new { Id = c.Coat }, SubSpeciesGroup = new { Id = c.Breed },
@@ -197,7 +197,7 @@ namespace LorveNo.Tests
             Assert.Equal(HttpStatusCode.BadRequest, unborn.Item1);
             var animal = account.Get("api/Animal/" + id);
             Assert.Equal(("Mimosa2", 5L, c.Breed), ((string)animal["nickName"], Id(animal["animalStatus"]), Id(animal["subSpecies"])));
-            Assert.Equal("Mob2", (string)account.Get("api/Animal/" + mobile)["nickName"]);
+            Assert.Equal(("Mob2", id), ((string)account.Get("api/Animal/" + mobile)["nickName"], Id(account.Get("api/Animal/" + mobile)["father"])));
             Assert.Equal(3, (int)group);
             Assert.Equal(3, account.Get("api/Animal").Count(a => ((string)a["nickName"]).StartsWith("B")));
             var statuses = Report(account, "api/HistoryAnimalStatusReport/list", new { Animal = new { Id = id }, PeriodOption = 0 })["data"];
@@ -312,6 +312,9 @@ namespace LorveNo.Tests
 
             account.Post($"api/Lot/Association/{mimosa}/{second}/true", null);
             Assert.Equal(new[] { "A1", "C1" }, Codes(account.Get($"api/Animal/getByLotId/{second}")));
+            Assert.Contains(Report(account, "api/LotReport/list", new { Lot = new { Id = second }, PeriodOption = 1 })["data"], r => (string)r["animalName"] == "Mimosa - A1");
+            account.Post("api/LotAnimals", new { LotId = first, Itens = new[] { new { AnimalId = mimosa, LotId = second, ForDeletion = false } } });
+            Assert.Equal(new[] { "A1" }, Codes(account.Get($"api/Animal/getByLotId/{first}")));
         }
     }
 }

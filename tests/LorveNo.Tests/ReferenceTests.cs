@@ -178,10 +178,7 @@ namespace LorveNo.Tests
         {
             var names = Names(_api.NewAccount().Get("api/SupplementType"));
 
-            Assert.Contains("Mineral", names);
-            Assert.Contains("Proteinado", names);
-            Assert.Contains("Ração", names);
-            Assert.DoesNotContain(names, n => n.StartsWith("supplementType."));
+            Assert.Equal(new[] { "Mineral", "Proteinado", "Ração" }, names.OrderBy(n => n));
         }
 
         [Fact]

@@ -122,12 +122,23 @@ namespace LorveNo.Tests
                 Name = name, ProductBrand = "X", SupplementType = new { Id = (long)account.Get("api/SupplementType")[0]["id"] },
                 Ingredient = new[] { new { Id = corn["id"], Percentage = 100.0 } }
             })["id"];
-            // No route writes these histories, so the rows go in as HistoryDrugRepository and HistorySupplementRepository write them.
-            foreach (var (table, column, id) in new[] { ("HistoryAnimalDrug", "DrugId", drug), ("HistoryAnimalSupplement", "SupplementId", supplement) })
+            var vaccination = (long)account.Post("api/EventType", new { name = "Vermifugar", eventTypeFather = new { id = (long)account.Get("api/EventType/getallfather").Single(f => (string)f["label"] == "eventType.vaccination")["id"] } })["id"];
+            var feed = (long)account.Get("api/EventType").SelectMany(f => f["eventTypes"]).Single(t => (string)t["label"] == "eventType.supplement")["id"];
+            var lot = (long)account.Post("api/Lot", new { Name = "Lote 1" })["id"];
+            account.Post($"api/Lot/Association/{animal}/{lot}/true", null);
+            foreach (var (route, type, item, input) in new[] { ("drug", vaccination, (object)new { drug = new { id = drug } }, (object)new { inputType = 1, animal = new { id = animal } }),
+                ("supplement", feed, new { supplement = new { id = supplement } }, new { inputType = 2, lot = new { id = lot } }) })
             {
-                ApiFixture.Sql($"WITH h AS (INSERT INTO \"History\" (\"UserId\", \"CreatedDateTime\") VALUES (@user, now()) RETURNING \"Id\"), " +
-                    $"ha AS (INSERT INTO \"HistoryAnimal\" (\"AnimalId\", \"HistoryId\") SELECT @animal, \"Id\" FROM h RETURNING \"Id\") " +
-                    $"INSERT INTO \"{table}\" (\"HistoryAnimalId\", \"{column}\") SELECT \"Id\", @id FROM ha", ("user", account.UserId), ("animal", animal), ("id", id));
+                var body = JObject.FromObject(new { startDate = "2026-05-01", endDate = "2026-05-01", eventType = new { id = type } });
+                body.Merge(JObject.FromObject(item));
+                body.Merge(JObject.FromObject(input));
+                var day = (long)account.Post("api/Event/" + route, body)["eventDay"][0]["id"];
+                var task = (long)account.Post("api/TaskEvent", new { description = "x", startTime = "08:00:00", endTime = "09:00:00", eventDay = new { id = day }, users = new[] { new { id = account.UserId } } })["id"];
+                Assert.Empty(account.List($"api/{(route == "drug" ? "Drug" : "Supplement")}Report/list/" + animal)["data"]);
+                if (route == "drug")
+                    account.Put("api/TaskEvent/updateTaskDone/" + task, null);
+                else
+                    account.Put("api/TaskEvent", new { id = task, done = true, description = "x", startTime = "08:00:00", endTime = "09:00:00", eventDay = new { id = day }, users = new[] { new { id = account.UserId } } });
             }
 
             Assert.Equal("Ivermectina", (string)account.List("api/DrugReport/list/" + animal)["data"].Single()["drug"]["name"]);
@@ -156,10 +167,10 @@ namespace LorveNo.Tests
             Assert.Equal(360.0, (double)account.Get("api/Animal/" + animal)["weight"]);
             Assert.Equal(new[] { 360.0 }, account.List("api/WeighAnimals/list")["data"].Select(r => (double)r["weight"]));
 
-            account.Post("api/TaskEvent/weighing", new { Weight = 380.0, DateWeighing = "2026-03-05T00:00:00", Animal = new { Id = animal } });
+            account.Post("api/TaskEvent/weighing", new { Weight = 380.0, DateWeighing = "2026-03-05T00:00:00", Animal = new { Code = "A1" } });
             Assert.Equal(380.0, (double)account.Get("api/Animal/" + animal)["weight"]);
             var fromTask = account.List("api/WeighAnimals/list")["data"].Single(r => (double)r["weight"] == 380.0);
-            Assert.Equal(new DateTime(2026, 3, 5), (DateTime)fromTask["dateWeighing"]);
+            Assert.Equal((new DateTime(2026, 3, 5), "(A1)"), ((DateTime)fromTask["dateWeighing"], ((string)fromTask["history"]["animal"]["nickName"])[^4..]));
 
             AssertRefused(account.Client.PostAsync("api/WeighAnimals", Account.Json(new { Weight = 0, DateWeighing = "2026-03-01", Animal = new { Id = animal } })).Result,
                 HttpStatusCode.BadRequest, "O peso deve ser maior que zero.");
@@ -204,6 +215,7 @@ namespace LorveNo.Tests
             Assert.Equal(Status(account, "Quarentena"), AnimalStatusOf(account, first));
             Assert.Null(Row(account.List("api/BuyAnimals/list"), first));
 
+            ((JObject)trade).Remove("animalStatus");
             trade["itens"][0]["forDeletion"] = true;
             ((JArray)trade["itens"]).Add(JObject.FromObject(new { AnimalId = second, Value = 3000 }));
             trade["totalValue"] = 3000;
@@ -265,8 +277,11 @@ namespace LorveNo.Tests
             Assert.Equal(2, (int)Row(account.List("api/Transaction/list"), (long)trade["id"])["typeCode"]);
 
             trade["slaughterSale"] = JObject.FromObject(new { ValueByAtKg = 310, CarcassYield = 53, TotalWeight = 460 });
-            trade["itens"] = new JArray();
+            ((JObject)trade).Remove("animalStatus");
+            var second = Animal(account, "A2");
+            trade["itens"] = new JArray(JObject.FromObject(new { AnimalId = second, Value = 5000 }));
             account.Put("api/SlaughterSale", trade);
+            Assert.Equal(Status(account, "Abatido"), AnimalStatusOf(account, second));
             var slaughter = account.Get("api/Transaction/" + trade["id"])["slaughterSale"];
             Assert.Equal(310m, (decimal)slaughter["valueByAtKg"]);
             Assert.Equal(53, (int)slaughter["carcassYield"]);

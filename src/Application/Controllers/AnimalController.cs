@@ -32,7 +32,7 @@ namespace LorveNo.Application.Controllers
         [HttpPost("mobile")]
         public Animal PostMobile([FromBody] Animal animal)
         {
-            animal.Property.Account = new Account { Id = 1 };
+            animal.Property.Account = GetAccount();
             return _animalService.Create(animal, GetUser());
         }
 
@@ -54,7 +54,7 @@ namespace LorveNo.Application.Controllers
         [HttpPut("mobile")]
         public Animal PutMobile([FromBody] Animal animal)
         {
-            animal.Property.Account = new Account { Id = 1 };
+            animal.Property.Account = GetAccount();
             return _animalService.Update(animal, GetUser());
         }
 

@@ -47,7 +47,7 @@ namespace LorveNo.Application.Controllers
             var propertyId = this.GetPropertyId();
             trans.PropertyId = propertyId;
             trans.UserId = this.GetUser().Id;
-
+            trans.AnimalStatus = AnimalStatusEnum.Quarantine;
             return this._transactionService.Update(trans);
         }
     }

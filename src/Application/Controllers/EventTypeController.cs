@@ -48,19 +48,19 @@ namespace LorveNo.Application.Controllers
         [HttpGet]
         public ICollection<EventType> GetAll()
         {
-            return _eventTypeService.GetAll().Values;
+            return _eventTypeService.GetAll(GetAccount().Id).Values;
         }
         [HttpGet("getallfather")]
         public ICollection<EventType> GetAllFather()
         {
-            return _eventTypeService.GetAllFather();
+            return _eventTypeService.GetAllFather(GetAccount().Id);
         }
 
         [HttpPost("list")]
         public DataTableResponseDTO List()
         {
             DataTableRequestDTO request = DataTableParser.FormPost(Request.Form);
-            return _eventTypeService.ListDataTable(request);
+            return _eventTypeService.ListDataTable(request, GetAccount().Id);
         }
     }
 }

@@ -48,6 +48,7 @@ namespace LorveNo.Application.Controllers
             var propertyId = GetPropertyId();
             trans.PropertyId = propertyId;
             trans.UserId = GetUser().Id;
+            trans.AnimalStatus = AnimalStatusEnum.Slaughtered;
             return _transactionService.Update(trans);
         }
     }

@@ -20,7 +20,7 @@ namespace LorveNo.Application.Controllers
         [HttpGet]
         public ICollection<SupplementType> Get()
         {
-            return _supplementService.GetAllSupplementType();
+            return _supplementService.GetAllSupplementType(GetAccount().Id);
         }
     }
 }

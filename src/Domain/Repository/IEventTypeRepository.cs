@@ -12,12 +12,12 @@ namespace LorveNo.Domain.Repository
         EventType Update(EventType eventType);
         void Delete(long id);
         EventType GetById(long id);
-        EventType GetByName(string name);
-        ICollection<EventType> GetAllFather();
+        EventType GetByName(string name, long accountId);
+        ICollection<EventType> GetAllFather(long accountId);
         /// <summary>
         /// Keyed by id so parent links can be resolved without further queries.
         /// </summary>
-        IDictionary<long, EventType> GetAll();
-        ICollection<EventType> List(string search, int limit, long offset);
+        IDictionary<long, EventType> GetAll(long accountId);
+        ICollection<EventType> List(string search, int limit, long offset, long accountId);
     }
 }

@@ -12,6 +12,6 @@ namespace LorveNo.Domain.Repository
     /// </summary>
     public interface ISupplementTypeRepository
     {
-        ICollection<SupplementType> GetAll();
+        ICollection<SupplementType> GetAll(long accountId);
     }
 }

@@ -21,19 +21,19 @@ namespace LorveNo.Domain.Services
 
         EventType GetById(int id);
 
-        ICollection<EventType> List(string search, int lenght, long start);
+        ICollection<EventType> List(string search, int lenght, long start, long accountId);
 
         /// <summary>
         /// Only top-level types, those acting as parents of other types.
         /// </summary>
-        ICollection<EventType> GetAllFather();
+        ICollection<EventType> GetAllFather(long accountId);
 
         /// <summary>
         /// Every type keyed by its id.
         /// </summary>
-        IDictionary<long, EventType> GetAll();
+        IDictionary<long, EventType> GetAll(long accountId);
 
-        DataTableResponseDTO ListDataTable(DataTableRequestDTO dtRequest);
+        DataTableResponseDTO ListDataTable(DataTableRequestDTO dtRequest, long accountId);
 
     }
 

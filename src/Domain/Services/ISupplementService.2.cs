@@ -23,7 +23,7 @@ namespace LorveNo.Domain.Services
 
         void Delete(int id);
 
-        ICollection<Models.SupplementType> GetAllSupplementType();
+        ICollection<Models.SupplementType> GetAllSupplementType(long accountId);
 
         ICollection<Supplement> GetAll(long id);
     }

@@ -9,8 +9,8 @@ namespace LorveNo.Domain.Services
     public interface ITaskEventService
     {
         TaskEvent Create(TaskEvent taskEvent, long propertyId, string username);
-        TaskEvent Update(TaskEvent taskEvent, long propertyId, string username);
-        void UpdateTaskDone(long id, string username);
+        TaskEvent Update(TaskEvent taskEvent, long propertyId, long accountId, string username);
+        void UpdateTaskDone(long id, long propertyId, long accountId, string username);
         void Delete(long id, string username);
 
         TaskEvent GetById(long id, long propertyId);

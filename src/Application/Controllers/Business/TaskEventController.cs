@@ -35,13 +35,13 @@ namespace LorveNo.Application.Controllers.Business
         [HttpPut]
         public TaskEvent Put([FromBody] TaskEvent taskEvent)
         {
-            return _taskEventService.Update(taskEvent, GetPropertyId(), GetUser().Username);
+            return _taskEventService.Update(taskEvent, GetPropertyId(), GetAccount().Id, GetUser().Username);
         }
 
         [HttpPut("updateTaskDone/{id}")]
         public void UpdateTaskDone(long id)
         {
-            _taskEventService.UpdateTaskDone(id, GetUser().Username);
+            _taskEventService.UpdateTaskDone(id, GetPropertyId(), GetAccount().Id, GetUser().Username);
         }
 
 

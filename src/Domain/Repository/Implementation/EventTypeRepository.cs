@@ -306,7 +306,7 @@ namespace LorveNo.Domain.Repository.Implementation
         /// inside name still acts as a wildcard. When several rows match, the last one read is
         /// returned. Returns null when nothing matches.
         /// </summary>
-        public EventType GetByName(string name)
+        public EventType GetByName(string name, long accountId)
         {
             _logger.LogDebug("enter in: EventType GetByName(string name)");
             _logger.LogDebug("name: [{0}]", name);
@@ -332,9 +332,11 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("FROM public.\"EventType\" et ");
                         sql.AppendLine("WHERE LOWER(et.\"Name\") LIKE LOWER(@name) ");
                         sql.AppendLine("AND  et.\"Active\" = true ");
+                        sql.AppendLine("AND  et.\"AccountId\" = @accountId ");
 
                         cmd.CommandText = sql.ToString();
                         cmd.Parameters.AddWithValue("name", name);
+                        cmd.Parameters.AddWithValue("accountId", accountId);
 
                         var reader = cmd.ExecuteReader(CommandBehavior.Default);
 
@@ -386,7 +388,7 @@ namespace LorveNo.Domain.Repository.Implementation
         /// Lists active top-level types sorted by their stored name. The returned names are always
         /// the localized labels, so the visible order can differ from the sort order.
         /// </summary>
-        public ICollection<EventType> GetAllFather()
+        public ICollection<EventType> GetAllFather(long accountId)
         {
             _logger.LogDebug("enter in: ICollection<EventType> GetAllFather()");
 
@@ -410,9 +412,11 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("FROM public.\"EventType\" et ");
                         sql.AppendLine("WHERE et.\"EventTypeFatherId\" IS NULL ");
                         sql.AppendLine("AND  et.\"Active\" = true ");
+                        sql.AppendLine("AND  et.\"AccountId\" = @accountId ");
                         sql.AppendLine("ORDER BY et.\"Name\" ASC ");
 
                         cmd.CommandText = sql.ToString();
+                        cmd.Parameters.AddWithValue("accountId", accountId);
 
                         var reader = cmd.ExecuteReader(CommandBehavior.Default);
 
@@ -454,7 +458,7 @@ namespace LorveNo.Domain.Repository.Implementation
         /// Builds the tree: top-level active types keyed by Id, each with its active children in
         /// EventTypes. Children are sorted by stored name.
         /// </summary>
-        public IDictionary<long, EventType> GetAll()
+        public IDictionary<long, EventType> GetAll(long accountId)
         {
             _logger.LogDebug("enter in: IDictionary<long,EventType> GetAll()");
 
@@ -478,6 +482,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("		,et.\"HistoryTypeId\" ");
                         sql.AppendLine("FROM public.\"EventType\" et ");
                         sql.AppendLine("WHERE  et.\"Active\" = true ");
+                        sql.AppendLine("AND  et.\"AccountId\" = @accountId ");
                         // In PostgreSQL a descending sort puts NULLs first, so every top-level row
                         // is read before any child. The dictionary entry and its EventTypes list
                         // must exist before a child is added to it below. Changing this order
@@ -486,6 +491,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("   et.\"Name\" ASC ");
 
                         cmd.CommandText = sql.ToString();
+                        cmd.Parameters.AddWithValue("accountId", accountId);
 
                         var reader = cmd.ExecuteReader(CommandBehavior.Default);
 
@@ -550,7 +556,7 @@ namespace LorveNo.Domain.Repository.Implementation
         /// Pages through child types whose name contains the search text. Each row carries the
         /// total match count and a lock flag.
         /// </summary>
-        public ICollection<EventType> List(string search, int limit, long offset)
+        public ICollection<EventType> List(string search, int limit, long offset, long accountId)
         {
             _logger.LogDebug("enter in: ICollection<EventType> List(string search, int limit, long offset)");
             _logger.LogDebug("search: [{0}]", search);
@@ -603,6 +609,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("	AND et.\"EventTypeFatherId\" IS NOT NULL ");
                         sql.AppendLine("	AND et.\"Default\" IS false ");
                         sql.AppendLine("   AND et.\"Active\" = true ");
+                        sql.AppendLine("   AND et.\"AccountId\" = @accountId ");
                         sql.AppendLine("GROUP BY ");
                         sql.AppendLine("    et.\"Id\" ");
                         sql.AppendLine("	, et.\"EventTypeFatherId\" ");
@@ -619,6 +626,7 @@ namespace LorveNo.Domain.Repository.Implementation
 
                         cmd.Parameters.AddWithValue("limit", limit);
                         cmd.Parameters.AddWithValue("offset", offset);
+                        cmd.Parameters.AddWithValue("accountId", accountId);
                         // The search text is wrapped in % on both sides, so it matches anywhere in
                         // the name, and LOWER on both sides makes the match case-insensitive.
                         cmd.Parameters.AddWithValue("search", string.Format("%{0}%", ValidateSearch(search)));

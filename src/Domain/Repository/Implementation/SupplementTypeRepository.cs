@@ -23,7 +23,7 @@ namespace LorveNo.Domain.Repository.Implementation
             _localizer = localizer;
         }
 
-        public ICollection<SupplementType> GetAll()
+        public ICollection<SupplementType> GetAll(long accountId)
         {
             _logger.LogDebug("enter in: ICollection<SupplementType> GetAll()");
             var ret = new List<SupplementType>();
@@ -43,11 +43,13 @@ namespace LorveNo.Domain.Repository.Implementation
                         sbQuery.AppendLine("\t\t\"Id\" ");
                         sbQuery.AppendLine("\t\t,\"Name\" ");
                         sbQuery.AppendLine("FROM public.\"SupplementType\" ");
+                        sbQuery.AppendLine("WHERE \"AccountId\" = @accountId ");
                         // Rows are sorted by the stored name, not the translated one, so the
                         // returned list may not be alphabetical in the user's language.
                         sbQuery.AppendLine("ORDER BY \"Name\" ASC");
 
                         cmd.CommandText = sbQuery.ToString();
+                        cmd.Parameters.AddWithValue("accountId", accountId);
 
                         var reader = cmd.ExecuteReader();
 

@@ -113,14 +113,14 @@ namespace LorveNo.Domain.Services.Implementation
             return eventType;
         }
 
-        public ICollection<EventType> GetAllFather()
+        public ICollection<EventType> GetAllFather(long accountId)
         {
             _logger.LogDebug("enter in: ICollection<EventType> GetAllFather()");
 
             ICollection<EventType> eventTypes;
             try
             {
-                eventTypes = _eventTypeRepository.GetAllFather();
+                eventTypes = _eventTypeRepository.GetAllFather(accountId);
             }
             catch (RepositoryException e)
             {
@@ -131,14 +131,14 @@ namespace LorveNo.Domain.Services.Implementation
             return eventTypes;
         }
 
-        public IDictionary<long, EventType> GetAll()
+        public IDictionary<long, EventType> GetAll(long accountId)
         {
             _logger.LogDebug("enter in: IDictionary<long, EventType> GetAll()");
 
             IDictionary<long, EventType> eventTypes;
             try
             {
-                eventTypes = _eventTypeRepository.GetAll();
+                eventTypes = _eventTypeRepository.GetAll(accountId);
             }
             catch (RepositoryException e)
             {
@@ -149,7 +149,7 @@ namespace LorveNo.Domain.Services.Implementation
             return eventTypes;
         }
 
-        public ICollection<EventType> List(string search, int lenght, long start)
+        public ICollection<EventType> List(string search, int lenght, long start, long accountId)
         {
             _logger.LogDebug("enter in: EventType List(string search, int lenght, long start)");
             _logger.LogDebug("search: [{0}]", search);
@@ -159,7 +159,7 @@ namespace LorveNo.Domain.Services.Implementation
             ICollection<EventType>  eventTypes = new List<EventType>() ;
             try
             {
-                eventTypes = _eventTypeRepository.List(search, lenght, start);
+                eventTypes = _eventTypeRepository.List(search, lenght, start, accountId);
             }
             catch (RepositoryException e)
             {
@@ -171,7 +171,7 @@ namespace LorveNo.Domain.Services.Implementation
             return eventTypes;
         }
 
-        public DataTableResponseDTO ListDataTable(DataTableRequestDTO dtRequest)
+        public DataTableResponseDTO ListDataTable(DataTableRequestDTO dtRequest, long accountId)
         {
             _logger.LogDebug("enter in: DataTableResponseDTO ListDataTable(DataTableRequestDTO dtRequest)");
             _logger.LogDebug("dtRequest: [{0}]", dtRequest);
@@ -187,7 +187,7 @@ namespace LorveNo.Domain.Services.Implementation
 
             try
             {
-                dataTableResponse.Data              = List(dtRequest.Search, dtRequest.Length, dtRequest.Start);
+                dataTableResponse.Data              = List(dtRequest.Search, dtRequest.Length, dtRequest.Start, accountId);
                 // The cast assumes the repository returns a List<EventType>. Any other ICollection
                 // implementation would throw InvalidCastException, which the catch below does not
                 // handle.
@@ -226,9 +226,9 @@ namespace LorveNo.Domain.Services.Implementation
             }
 
             eventType.Name        = eventType.Name.Trim();
-            // The lookup is by name only, so a name held in another account is not a conflict. The
-            // same id is allowed so a type can be updated without renaming it.
-            EventType  _eventType = _eventTypeRepository.GetByName(eventType.Name);
+            // The lookup is within the type's account, so a name held in another account is not a
+            // conflict. The same id is allowed so a type can be updated without renaming it.
+            EventType  _eventType = _eventTypeRepository.GetByName(eventType.Name, eventType.Account.Id);
             if(_eventType != null 
                 && _eventType.Id != eventType.Id
                 && _eventType.Account.Id == eventType.Account.Id)

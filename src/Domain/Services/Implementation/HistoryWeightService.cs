@@ -76,6 +76,7 @@ namespace LorveNo.Domain.Services.Implementation
                 throw new ValidationException(_localizer["AnimalChart.Weighing.AnimalNotFound"]);
             }
 
+            ((HistoryAnimal)historyWeight.History).Animal = animal;
             animal.Weight = historyWeight.Weight;
 
             using (var connection = new UtilsRepository().ReturnTransaction())

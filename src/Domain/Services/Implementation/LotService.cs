@@ -308,7 +308,10 @@ namespace LorveNo.Domain.Services.Implementation
             {
                 try
                 {
+                    var current = _historyAnimalLotRepository.GetHistoryByAnimal(idAnimal, transaction.Connection);
                     _lotRepository.Association(idAnimal, idLot, isNew, transaction.Connection);
+                    if (current != null)
+                        _historyAnimalLotRepository.UpdateHistoryAnimalLotUnlink(current.Id, transaction.Connection);
                     transaction.Commit();
                 }
                 finally
@@ -316,6 +319,9 @@ namespace LorveNo.Domain.Services.Implementation
                     utilsRepo.CloseResources(transaction.Connection);
                 }
             }
+
+            if (isNew)
+                CreateHistoryAnimalLot(idAnimal, idLot, username);
 
             _logger.LogDebug("exit: void Association(long idAnimal, long idLot, bool isNew, string username)");
         }

@@ -271,7 +271,7 @@ namespace LorveNo.Domain.Services.Implementation
             }
         }
 
-        public ICollection<SupplementType> GetAllSupplementType()
+        public ICollection<SupplementType> GetAllSupplementType(long accountId)
         {
             _logger.LogDebug("enter in: ICollection<SupplementType> GetAllSupplementType()");
 
@@ -279,9 +279,9 @@ namespace LorveNo.Domain.Services.Implementation
 
             try
             {
-                // Supplement types are not scoped by account. The repository result is returned as
-                // given.
-                supplementTypes = _supplementTypeRepository.GetAll();
+                // Supplement types are the account's own copies. The repository result is returned
+                // as given.
+                supplementTypes = _supplementTypeRepository.GetAll(accountId);
                 
             }
             catch (RepositoryException exc)

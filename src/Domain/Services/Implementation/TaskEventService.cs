@@ -85,7 +85,7 @@ namespace LorveNo.Domain.Services.Implementation
             return taskEvent;
         }
 
-        public TaskEvent Update(TaskEvent taskEvent, long propertyId, string username)
+        public TaskEvent Update(TaskEvent taskEvent, long propertyId, long accountId, string username)
         {
             _logger.LogDebug("enter in: TaskEvent Update(TaskEvent taskEvent, long propertyId, string username)");
             _logger.LogDebug("taskEvent: [{0}]", taskEvent);
@@ -116,6 +116,8 @@ namespace LorveNo.Domain.Services.Implementation
                 };
                 _historyTaskEventRepository.Create(historyTask);
 
+                if (taskEvent.Done)
+                    CreateHistoryGiven(taskEvent.Id, propertyId, accountId, username);
             }
             catch (RepositoryException re)
             {
@@ -127,7 +129,7 @@ namespace LorveNo.Domain.Services.Implementation
             return taskEvent;
         }
 
-        public void UpdateTaskDone(long id, string username)
+        public void UpdateTaskDone(long id, long propertyId, long accountId, string username)
         {
             _logger.LogDebug("enter in: void UpdateTaskDone(long id, string username)");
             _logger.LogDebug("id: [{0}]", id);
@@ -148,6 +150,7 @@ namespace LorveNo.Domain.Services.Implementation
                 };
                 _historyTaskEventRepository.Create(historyTask);
 
+                CreateHistoryGiven(id, propertyId, accountId, username);
             }
             catch (RepositoryException re)
             {
@@ -322,6 +325,39 @@ namespace LorveNo.Domain.Services.Implementation
             _logger.LogDebug("exit: ICollection<TaskUserDTO> GetAllbyUserId(string username)");
 
             return listTaskEventUser;
+        }
+
+        /// <summary>
+        /// Records the drug or supplement of a done task's event for the event's animal or lot.
+        /// </summary>
+        private void CreateHistoryGiven(long taskId, long propertyId, long accountId, string username)
+        {
+            var given = _taskEventRepository.GetById(taskId, propertyId)?.EventDay.Event;
+            if ((!(given is EventDrug) && !(given is EventSupplement)) || (given.InputType != InputTypeEnum.Animal && given.InputType != InputTypeEnum.Lot))
+                return;
+
+            History history = given.InputType == InputTypeEnum.Lot ? new HistoryLot { Lot = given.Lot } : new HistoryAnimal { Animal = given.Animal };
+            history.InputType = given.InputType;
+            history.User = new User { Username = username };
+
+            if (given is EventDrug eventDrug)
+            {
+                history.HistoryType = HistoryTypeEnum.Drug;
+                var historyDrug = new HistoryDrug { Drug = eventDrug.Drug, History = history };
+                if (history is HistoryLot)
+                    _historyDrugService.CreateLot(historyDrug, accountId, propertyId);
+                else
+                    _historyDrugService.CreateAnimal(historyDrug, accountId, propertyId);
+            }
+            else
+            {
+                history.HistoryType = HistoryTypeEnum.Supplement;
+                var historySupplement = new HistorySupplement { Supplement = ((EventSupplement)given).Supplement, History = history };
+                if (history is HistoryLot)
+                    _historySupplementService.CreateLot(historySupplement, accountId, propertyId);
+                else
+                    _historySupplementService.CreateAnimal(historySupplement, accountId, propertyId);
+            }
         }
 
         private void ValidateSave(TaskEvent taskEvent, long propertyId)
