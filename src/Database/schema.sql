@@ -588,7 +588,7 @@ CREATE TABLE public."TaskEvent" (
     "Active" boolean NOT NULL DEFAULT true
 );
 
--- "Type" is 'D' for a task removed with its day.
+-- "Type" is 'U' for a task created, changed or done, 'D' for one removed.
 CREATE TABLE public."TaskEventHistoric" (
     "Id" bigserial PRIMARY KEY,
     "TaskEventId" bigint,

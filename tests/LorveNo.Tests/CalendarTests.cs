@@ -111,15 +111,21 @@ namespace LorveNo.Tests
             var type = new { id = Father(account, "eventType.exposition") };
             var days = account.Post("api/Event", new { startDate = "2030-07-01", endDate = "2030-07-03", eventType = type })["eventDay"].Select(d => (long)d["id"]).ToList();
             var single = account.Post("api/Event", new { startDate = "2030-07-10", endDate = "2030-07-10", eventType = type });
+            var ingredients = new[] { "Milho", "Soja" }.Select(n => new { id = (long)account.Post("api/Ingredient", new { name = n + Guid.NewGuid().ToString("N") })["id"], percentage = 50 });
+            var supplement = account.Post("api/Supplement", new { name = "Mix", productBrand = "M", supplementType = new { id = account.Get("api/SupplementType")[0]["id"] }, ingredient = ingredients });
+            var feed = account.Get("api/EventType").SelectMany(f => f["eventTypes"]).Single(t => (string)t["label"] == "eventType.supplement")["id"];
+            var fed = account.Post("api/Event/supplement", new { startDate = "2030-07-20", endDate = "2030-07-20", eventType = new { id = feed }, supplement = new { id = supplement["id"] } });
 
             account.Delete("api/EventDay/" + days[1]);
             account.Delete("api/EventDay/" + days[0]);
             account.Delete("api/EventDay/" + single["eventDay"][0]["id"]);
+            account.Delete("api/EventDay/" + fed["eventDay"][0]["id"]);
 
             var left = account.Get("api/Event/2030-07-01/2030-07-31").Single();
             Assert.Equal(new[] { days[2] }, left["eventDay"].Select(d => (long)d["id"]));
             Assert.Equal(new DateTime(2030, 7, 2), (DateTime)account.Get("api/Event/" + left["id"])["startDate"]);
             Assert.Null(account.Get("api/Event/" + single["id"]));
+            Assert.Null(account.Get("api/Event/" + fed["id"]));
         }
 
         [Fact]
@@ -148,20 +154,27 @@ namespace LorveNo.Tests
             account.Put("api/TaskEvent/updateTaskDone/" + id, null);
             Assert.Empty(account.Get("api/TaskEvent/getAllbyUser"));
             Assert.True((bool)account.Get("api/TaskEvent/eventDay/" + day)["taskEvent"].Single()["done"]);
+            Assert.True((bool)account.Get("api/TaskEvent/eventDay/2030-06-01/2030-06-30").Single()["taskEvent"].Single()["done"]);
 
             account.Delete("api/TaskEvent/" + id);
             Assert.Null(account.Get("api/TaskEvent/eventDay/" + day));
+            Assert.Empty(account.Get("api/TaskEvent/eventDay/2030-06-01/2030-06-30"));
         }
 
         [Fact]
-        public void MobileSyncAnswersOnlyTheChangesItsHistoryTableHoldsAndNeedsAProperty()
+        public void MobileSyncAnswersTheTasksChangedOrDeletedSinceTheDateAndNeedsAProperty()
         {
             var account = _api.NewAccount();
-            var day = (long)DrugEvent(account, "2030-06-02")["eventDay"][0]["id"];
-            account.Post("api/TaskEvent", new { description = "Aplicar", startTime = "08:00:00", endTime = "09:00:00", eventDay = new { id = day }, users = new[] { new { id = account.UserId } } });
+            var since = "api/TaskEvent/eventDayApp/" + DateTime.UtcNow.AddMinutes(-1).ToString("yyyy-MM-ddTHH:mm:ss");
+            var events = new[] { DrugEvent(account, "2030-06-02"), account.Post("api/Event", new { startDate = "2030-06-03", endDate = "2030-06-03", eventType = new { id = NewType(account, "eventType.exposition") } }) };
+            var tasks = events.Select(e => (long)account.Post("api/TaskEvent", new { description = "Aplicar", startTime = "08:00:00", endTime = "09:00:00", eventDay = new { id = e["eventDay"][0]["id"] }, users = new[] { new { id = account.UserId } } })["id"]).ToArray();
+            Assert.Empty(account.Get("api/TaskEvent/eventDayApp/" + DateTime.UtcNow.AddMinutes(1).ToString("yyyy-MM-ddTHH:mm:ss")));
 
-            // Tasks come back through TaskEventHistoric, which only the (unused) hard day deletion fills.
-            Assert.Empty(account.Get("api/TaskEvent/eventDayApp/" + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd")));
+            account.Put("api/TaskEvent/updateTaskDone/" + tasks[0], null);
+            Assert.Equal(new[] { (tasks[0], "U"), (tasks[1], "U") }, account.Get(since).Select(t => ((long)t["id"], (string)t["updateType"])).OrderBy(t => t));
+            account.Delete("api/TaskEvent/" + tasks[0]);
+            account.Delete("api/Event/" + events[1]["id"]);
+            Assert.Equal(new[] { tasks[0], tasks[1] }, account.Get(since).Where(t => (string)t["updateType"] == "D").Select(t => (long)t["id"]).Distinct().OrderBy(t => t));
 
             Assert.Equal(HttpStatusCode.Unauthorized, _api.WithoutProperty(account).GetAsync("api/TaskEvent/eventDayApp/2020-01-01").Result.StatusCode);
         }

@@ -678,7 +678,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         // CountEventDay counts only active days, because the join condition
                         // filters on them. An event whose days are all inactive still returns one
                         // row, with a count of 0, because this is a LEFT JOIN.
-                        sql.AppendLine("		,COUNT(ed.\"Id\") CountEventDay ");
+                        sql.AppendLine("		,COUNT(DISTINCT ed.\"Id\") CountEventDay ");
                         sql.AppendLine("FROM public.\"Event\" e ");
                         sql.AppendLine("   INNER JOIN public.\"EventType\" et ");
                         sql.AppendLine("   ON et.\"Id\" = e.\"EventTypeId\" ");

@@ -83,6 +83,23 @@ namespace LorveNo.Domain.Repository.Implementation
                             _historyRepository.CreateCommand(historyTaskEvent, conn);
                             CreateCommand(historyTaskEvent, conn);
 
+                            // The mobile sync reads TaskEventHistoric: each user the task has, or
+                            // had when an event route removed its assignments, gets the change.
+                            using (var command = conn.CreateCommand())
+                            {
+                                var builder = new StringBuilder();
+                                builder.AppendLine("INSERT INTO public.\"TaskEventHistoric\" (\"TaskEventId\", \"UserId\", \"Type\", \"Date\") ");
+                                builder.AppendLine("SELECT @TaskEventId, u.\"UserId\", @Type, @Date FROM ");
+                                builder.AppendLine("   (SELECT \"UserId\" FROM public.\"TaskEventUser\" WHERE \"TaskEventId\" = @TaskEventId ");
+                                builder.AppendLine("    UNION SELECT \"UserId\" FROM public.\"TaskEventHistoric\" WHERE \"TaskEventId\" = @TaskEventId) u ");
+
+                                command.CommandText = builder.ToString();
+                                command.Parameters.AddWithValue("TaskEventId", historyTaskEvent.TaskEvent.Id);
+                                command.Parameters.AddWithValue("Type", historyTaskEvent.TaskEventStatus == Enums.TaskEventStatusEnum.Deleted ? "D" : "U");
+                                command.Parameters.AddWithValue("Date", DateTime.UtcNow);
+                                command.ExecuteScalar();
+                            }
+
                             transaction.Commit();
                         }
                         catch (Exception ex)

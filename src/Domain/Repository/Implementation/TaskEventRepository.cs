@@ -913,6 +913,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("		,t.\"Description\" ");
                         sql.AppendLine("		,t.\"StartTime\" ");
                         sql.AppendLine("		,t.\"EndTime\" ");
+                        sql.AppendLine("		,t.\"Done\" ");
                         sql.AppendLine("		,u.\"Id\" UserId ");
                         sql.AppendLine("		,u.\"Name\" UserName ");
                         sql.AppendLine("		,u.\"Email\" ");
@@ -945,6 +946,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         // Filtering on the joined link row means the selected columns carry only
                         // this user. Other assignees of the same task are not loaded.
                         sql.AppendLine("      AND teu.\"UserId\" = @userId ");
+                        sql.AppendLine("      AND t.\"Active\" = true ");
                         sql.AppendLine("ORDER BY t.\"StartTime\" ");
 
                         cmd.CommandText = sql.ToString();
@@ -1015,6 +1017,7 @@ namespace LorveNo.Domain.Repository.Implementation
                                 {
                                     Id = string.IsNullOrEmpty(reader["Id"].ToString()) ? 0 : Convert.ToInt64(reader["Id"].ToString()),
                                     Description = string.IsNullOrEmpty(reader["Description"].ToString()) ? null : reader["Description"].ToString(),
+                                    Done = !string.IsNullOrEmpty(reader["Done"].ToString()) && Convert.ToBoolean(reader["Done"].ToString()),
                                     Users = new List<User>()
                                 };
 
