@@ -67,9 +67,10 @@ namespace LorveNo.Tests
         }
 
         [Fact]
-        public void TrackerPositionsAreStoredAndOnlyOneOutsideTheBoundaryMailsTheProperty()
+        public void TrackerPositionsAreStoredAndOnlyOneOutsideTheBoundaryMailsAndAlertsTheProperty()
         {
             var (account, device, animal) = Tracked();
+            Notified(account);
 
             Track(account, device, "2025-06-02T10:00:00", 0.005, 0.005);
             Assert.Empty(_api.MailsTo(account.Username + "-a@example.com"));
@@ -83,6 +84,11 @@ namespace LorveNo.Tests
                 Assert.Equal("Alerta: animal fora da propriedade " + account.PropertyName, (string)mail["subject"]);
                 Assert.Contains($"O animal {animal} (Mimosa) saiu da área da propriedade.", (string)mail["body"]);
             }
+            var alert = Assert.Single(account.Get("api/Notify/gettop50geo")["data"]);
+            Assert.Equal((2, 0.02), ((int)alert["notifyDevice"]["type"], (double)alert["notifyDevice"]["coordinate"]["x"]));
+            Assert.Equal((long)alert["id"], (long)Assert.Single(account.Get("api/Notify/search?initialDate=2025-06-01&finalDate=2025-06-03&alertType=2")["data"])["id"]);
+            Assert.Empty(account.Get("api/Notify/search?initialDate=2025-06-03&finalDate=2025-06-04&alertType=2")["data"]);
+            Assert.Equal($"O animal {animal} - Mimosa saiu da propriedade.", account.Client.GetStringAsync("api/Notify").Result);
         }
 
         [Fact]
@@ -165,7 +171,8 @@ namespace LorveNo.Tests
 
             var last = account.Get("api/Geolocation/getlast/2");
 
-            Assert.Equal(new[] { 0.003, 0.001 }, last.Select(p => (double)p["latitude"]));
+            Assert.Equal(new[] { (0.004, 0.003), (0.002, 0.001) }, last.Select(p => ((double)p["latitude"], (double)p["longitude"])));
+            Assert.Empty(Tracked().Item1.Get("api/Geolocation/getlast/2"));
         }
 
         [Fact]
@@ -241,13 +248,7 @@ namespace LorveNo.Tests
         /// <summary>An account whose user views and receives alerts in Portuguese, with a gateway that alerts and a forwarder to the HTTP stand-in.</summary>
         private (Account, string Mac) Gatewayed()
         {
-            var account = _api.NewAccount();
-            var user = (JObject)account.Get("api/User/" + account.UserId);
-            user["defaultLanguage"] = "PT";
-            user["viewNotifies"] = true;
-            user["receiveEmailNotifies"] = true;
-            account.Put("api/User", user);
-            Account.Read(account.Client.PostAsync("api/User/acceptanceTerms", null).Result);
+            var account = Notified(_api.NewAccount());
             var mac = "AA:" + account.Username;
             account.Post("api/Gateway", new { Description = "Sede", MacAddress = mac, StatusAlert = true, GatewayEUI = "EUI", CoordinatesLine = "(0.002,0.003)" });
             var forwarder = Sql("INSERT INTO \"PropertyForwarder\" (\"Url\", \"User\", \"Password\") VALUES (@url, @user, 'pw') RETURNING \"Id\"",
@@ -256,6 +257,18 @@ namespace LorveNo.Tests
             Sql("INSERT INTO \"PropertyForwarderFields\" (\"PropertyForwarderId\", \"LorvenoName\", \"ClientName\", \"OrderJSON\") " +
                 "VALUES (@f, 'Geocode', 'event', 1), (@f, 'Comments', 'note', 2), (@f, 'Longitude', 'lon', 3)", ("f", long.Parse(forwarder)));
             return (account, mac);
+        }
+
+        /// <summary>The account's user views and is mailed the alerts, and has accepted the terms.</summary>
+        private static Account Notified(Account account)
+        {
+            var user = (JObject)account.Get("api/User/" + account.UserId);
+            user["defaultLanguage"] = "PT";
+            user["viewNotifies"] = true;
+            user["receiveEmailNotifies"] = true;
+            account.Put("api/User", user);
+            Account.Read(account.Client.PostAsync("api/User/acceptanceTerms", null).Result);
+            return account;
         }
 
         private void Inform(string kind, string mac, string date) =>
@@ -302,7 +315,6 @@ namespace LorveNo.Tests
             Assert.Empty(Unread());
             Assert.Equal(ids, account.Get("api/Notify/gettop50geo/true/0")["data"].Select(n => (long)n["id"]));
             Assert.Equal("", account.Client.GetStringAsync("api/Notify").Result);
-            account.Get("api/Notify/search?initialDate=2025-06-01&finalDate=2025-06-03&alertType=2");
             Assert.Equal(HttpStatusCode.Unauthorized, _api.Factory.CreateClient().GetAsync("api/Notify").Result.StatusCode);
         }
 

@@ -7,6 +7,7 @@ namespace LorveNo.Domain.Repository
     /// </summary>
     public interface INotifyDeviceRepository
     {
+        NotifyDevice Create(NotifyDevice notify);
         NotifyDevice GetByNotifyId(long NotifyId);
     }
 }

@@ -33,8 +33,8 @@ namespace LorveNo.Application.Controllers.Entries
             var result = _geolocationService.GetLastGeolocations(NumberOfGeolocations, propertyId)
                 .OrderByDescending(x =>  x.DateTimeEvent)
                 .Select(s => new {
-                latitude = s.Coordinate.X,
-                 longitude = s.Coordinate.Y });
+                latitude = s.Coordinate.Y,
+                 longitude = s.Coordinate.X });
             return Json(result);
         }
     }

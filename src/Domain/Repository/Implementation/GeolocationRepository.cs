@@ -438,12 +438,10 @@ namespace LorveNo.Domain.Repository.Implementation
                         query.AppendLine("LEFT JOIN public.\"Trajectory\" t ");
                         query.AppendLine("   ON g.\"TrajectoryId\" = t.\"Id\" ");
                         query.AppendLine("LEFT JOIN public.\"Device\" d ");
-                        // The PropertyId test sits in the join condition, not in a WHERE clause,
-                        // so positions from every property are still returned; only the device
-                        // Code is left null for rows whose device belongs to another property.
-                        query.AppendLine("   ON t.\"DeviceId\" = d.\"Id\" AND d.\"PropertyId\"= @PropertyId ");
-                        // Newest first, and the LIMIT is applied across all positions, so
-                        // NumberOfGeolocations counts rows regardless of property.
+                        query.AppendLine("   ON t.\"DeviceId\" = d.\"Id\" ");
+                        // Only positions whose device belongs to the property are returned.
+                        query.AppendLine("WHERE d.\"PropertyId\"= @PropertyId ");
+                        // Newest first, and the LIMIT counts the property's positions.
                         query.AppendLine("ORDER BY g.\"DateTimeEvent\" DESC ");
                         query.AppendLine("LIMIT @limit ");
                         command.Parameters.AddWithValue("limit", NumberOfGeolocations);

@@ -21,6 +21,56 @@ namespace LorveNo.Domain.Repository.Implementation
             _logger = logger;
         }
 
+        public NotifyDevice Create(NotifyDevice notify)
+        {
+            _logger.LogDebug("enter in: NotifyDevice Create(NotifyDevice notify)");
+            _logger.LogDebug("notify: [{0}]", notify);
+
+            using (var npgsqlConnection = new NpgsqlConnection(base.GetConnectionString("WorkFlow")))
+            {
+                try
+                {
+                    npgsqlConnection.Open();
+
+                    using (var npgsqlCommand = npgsqlConnection.CreateCommand())
+                    {
+                        StringBuilder SQL = new StringBuilder("INSERT INTO public.\"NotifyDevice\" ");
+                        SQL.AppendLine("   (\"NotifyId\" ");
+                        SQL.AppendLine("   ,\"Type\" ");
+                        SQL.AppendLine("   ,\"DeviceId\" ");
+                        SQL.AppendLine("   ,\"GeolocationId\") ");
+                        SQL.AppendLine("VALUES ");
+                        SQL.AppendLine("   (@NotifyId ");
+                        SQL.AppendLine("   ,@Type ");
+                        SQL.AppendLine("   ,@DeviceId ");
+                        SQL.AppendLine("   ,@GeolocationId);  ");
+                        SQL.AppendLine("SELECT lastval(); ");
+
+                        npgsqlCommand.CommandText = SQL.ToString();
+
+                        npgsqlCommand.Parameters.AddWithValue("NotifyId", notify.Notify.Id);
+                        npgsqlCommand.Parameters.AddWithValue("Type", (int)notify.Type);
+                        npgsqlCommand.Parameters.AddWithValue("DeviceId", notify.Device.Id);
+                        npgsqlCommand.Parameters.AddWithValue("GeolocationId", notify.Geolocation.Id);
+
+                        notify.Id = (long)npgsqlCommand.ExecuteScalar();
+                    }
+                }
+                catch (PostgresException exception)
+                {
+                    throw new Exceptions.RepositoryException("Erro ao tentar criar um NotifyDevice", exception);
+                }
+                finally
+                {
+                    this.CloseResources(npgsqlConnection);
+                }
+            }
+
+            _logger.LogDebug("exit: NotifyDevice Create(NotifyDevice notify)");
+            _logger.LogDebug("return: [{0}]", notify);
+            return notify;
+        }
+
         /// <summary>
         /// Returns the device notification for a Notify Id, or null when none exists. If several
         /// rows match, the loop overwrites Notify each time, so the last row read is returned. No

@@ -25,12 +25,14 @@ namespace LorveNo.Domain.Services.Implementation
         private readonly IUserRepository _userRepository;
         private readonly IResourceAreaRepository _resourceRepository;
         private readonly INotifyRepository _notifyRepository;
+        private readonly INotifyDeviceRepository _notifyDeviceRepository;
+        private readonly IUserNotifyRepository _userNotifyRepository;
         private readonly IGatewayRepository _gatewayRepository;
         private readonly IUserAccessControlRepository _userAccessControlRepository;
         private readonly ILogger<GeolocationService> _logger;
         private readonly IStringLocalizer<ServiceResource> _localizer;
 
-        public GeolocationService(ILogger<GeolocationService> logger, IAnimalRepository animalRepository, IAreaRepository areaRepository, IGeolocationRepository geolocationRepository, IPropertyRepository propertyRepository, IUserRepository userRepository, INotifyRepository notifyRepository, IResourceAreaRepository resourceRepository, IGatewayRepository gatewayRepository, IUserAccessControlRepository userAccessControlRepository, IStringLocalizer<ServiceResource> localizer)
+        public GeolocationService(ILogger<GeolocationService> logger, IAnimalRepository animalRepository, IAreaRepository areaRepository, IGeolocationRepository geolocationRepository, IPropertyRepository propertyRepository, IUserRepository userRepository, INotifyRepository notifyRepository, IResourceAreaRepository resourceRepository, IGatewayRepository gatewayRepository, IUserAccessControlRepository userAccessControlRepository, INotifyDeviceRepository notifyDeviceRepository, IUserNotifyRepository userNotifyRepository, IStringLocalizer<ServiceResource> localizer)
         {
             _animalRepository = animalRepository;
             _areaRepository = areaRepository;
@@ -39,6 +41,8 @@ namespace LorveNo.Domain.Services.Implementation
             _propertyRepository = propertyRepository;
             _resourceRepository = resourceRepository;
             _notifyRepository = notifyRepository;
+            _notifyDeviceRepository = notifyDeviceRepository;
+            _userNotifyRepository = userNotifyRepository;
             _gatewayRepository = gatewayRepository;
             _userAccessControlRepository = userAccessControlRepository;
             _logger = logger;
@@ -78,16 +82,19 @@ namespace LorveNo.Domain.Services.Implementation
                 //Exibindo alerta de entrada no gateway
                 if (_geolocationRepository.VerifyOutProperty(geolocation.Animal.Id))
                 {
-                    // One notification is created per active user, with no filter by account or
-                    // property.
-                    foreach (User user in _userRepository.GetAllActive())
-                    {
-                        Notify notify = new Notify() {
-                            Type = AlertEnum.Gateway,
-                            Date = geolocation.DateTimeEvent
-                        };
+                    // One device notification for the property, linked to each user allowed to
+                    // view the property's notifications.
+                    Notify notify = _notifyRepository.Create(new Notify() {
+                        Type = AlertEnum.Device,
+                        PropertyId = property.Id,
+                        Date = geolocation.DateTimeEvent,
+                        CreationDate = DateTime.Now
+                    });
+                    _notifyDeviceRepository.Create(new NotifyDevice { Notify = notify, Type = AlertDeviceEnum.AnimalOutProperty, Device = animal.Device, Geolocation = geolocation });
 
-                        _notifyRepository.Create(notify);
+                    foreach (long userId in _userRepository.GetUsersIdWhoCanViewNotifies(property.Id))
+                    {
+                        _userNotifyRepository.Create(new UserNotify { NotifyId = notify.Id, UserId = userId });
                     }
 
                     //Enviando alerta para emails cadastrados na propriedade

@@ -190,8 +190,7 @@ namespace LorveNo.Domain.Services.Implementation
             return lstNotifiesDTO;
         }
         /// <summary>
-        /// The repository result is only logged. The method always returns the empty list built
-        /// below, whatever the query found.
+        /// Returns what the repository found for the user, dates and alert type.
         /// </summary>
         public ICollection<NotifyDTO> GetTop50GeoByUser(String username, long accountId, long propertyId, DateTime? initialDate, DateTime? finalDate, AlertDeviceEnum alertType)
         {
@@ -201,7 +200,6 @@ namespace LorveNo.Domain.Services.Implementation
             _logger.LogDebug("propertyId: [{0}]", propertyId);
 
             ICollection<NotifyDTO> lstNotifiesDTO;
-            var emptyReturnNotifyDTOList = new List<NotifyDTO>();
             var user = _userRepository.GetByUsername(username);
 
             try
@@ -215,7 +213,7 @@ namespace LorveNo.Domain.Services.Implementation
 
             _logger.LogDebug("exit: ICollection<NotifyDTO> GetTop50GeoByUser(string username, long accountId, long propertyId)");
             _logger.LogDebug("return: [{0}]", lstNotifiesDTO);
-            return emptyReturnNotifyDTOList;
+            return lstNotifiesDTO;
         }
 
         /// <summary>
