@@ -15,11 +15,15 @@ namespace LorveNo.Tests
         public CalendarTests(ApiFixture api) { _api = api; }
 
         /// <summary>The account's own copy of a top-level type.</summary>
-        private static long Father(Account account, string label) =>
+        internal static long Father(Account account, string label) =>
             (long)account.Get("api/EventType/getallfather").Single(f => (string)f["label"] == label)["id"];
 
-        private static long NewType(Account account, string fatherLabel) =>
+        internal static long NewType(Account account, string fatherLabel) =>
             (long)account.Post("api/EventType", new { name = "T" + Guid.NewGuid().ToString("N").Substring(0, 10), eventTypeFather = new { id = Father(account, fatherLabel) } })["id"];
+
+        /// <summary>The account's supplement type of event, the one child that sign-up puts under 'eventType.feed'.</summary>
+        internal static long SupplementEventType(Account account) =>
+            (long)account.Get("api/EventType").SelectMany(f => f["eventTypes"]).Single(t => (string)t["label"] == "eventType.supplement")["id"];
 
         private static string Error(Account account, System.Net.Http.HttpResponseMessage response)
         {
@@ -80,8 +84,7 @@ namespace LorveNo.Tests
             var supplementType = account.Get("api/SupplementType")[0]["id"];
             var ingredient = account.Post("api/Ingredient", new { name = "Sal comum" })["id"];
             var supplement = account.Post("api/Supplement", new { name = "Sal", productBrand = "M", supplementType = new { id = supplementType }, ingredient = new[] { new { id = ingredient, percentage = 100 } } })["id"];
-            var feed = Father(account, "eventType.feed");
-            var supplementEventType = (long)account.Get("api/EventType").Single(f => (long)f["id"] == feed)["eventTypes"].Single(t => (string)t["label"] == "eventType.supplement")["id"];
+            var supplementEventType = SupplementEventType(account);
             var fed = account.Post("api/Event/supplement", new { description = "Dar sal", startDate = "2030-05-05", endDate = "2030-05-06", eventType = new { id = supplementEventType }, supplement = new { id = supplement } });
 
             Assert.Equal("Vacina X", (string)account.Get("api/Event/" + drug["id"])["drug"]["name"]);
@@ -113,8 +116,7 @@ namespace LorveNo.Tests
             var single = account.Post("api/Event", new { startDate = "2030-07-10", endDate = "2030-07-10", eventType = type });
             var ingredients = new[] { "Milho", "Soja" }.Select(n => new { id = (long)account.Post("api/Ingredient", new { name = n + Guid.NewGuid().ToString("N") })["id"], percentage = 50 });
             var supplement = account.Post("api/Supplement", new { name = "Mix", productBrand = "M", supplementType = new { id = account.Get("api/SupplementType")[0]["id"] }, ingredient = ingredients });
-            var feed = account.Get("api/EventType").SelectMany(f => f["eventTypes"]).Single(t => (string)t["label"] == "eventType.supplement")["id"];
-            var fed = account.Post("api/Event/supplement", new { startDate = "2030-07-20", endDate = "2030-07-20", eventType = new { id = feed }, supplement = new { id = supplement["id"] } });
+            var fed = account.Post("api/Event/supplement", new { startDate = "2030-07-20", endDate = "2030-07-20", eventType = new { id = SupplementEventType(account) }, supplement = new { id = supplement["id"] } });
 
             account.Delete("api/EventDay/" + days[1]);
             account.Delete("api/EventDay/" + days[0]);

@@ -197,7 +197,8 @@ namespace LorveNo.Tests
             Assert.Equal(HttpStatusCode.BadRequest, unborn.Item1);
             var animal = account.Get("api/Animal/" + id);
             Assert.Equal(("Mimosa2", 5L, c.Breed), ((string)animal["nickName"], Id(animal["animalStatus"]), Id(animal["subSpecies"])));
-            Assert.Equal(("Mob2", id), ((string)account.Get("api/Animal/" + mobile)["nickName"], Id(account.Get("api/Animal/" + mobile)["father"])));
+            var fromPhone = account.Get("api/Animal/" + mobile);
+            Assert.Equal(("Mob2", id), ((string)fromPhone["nickName"], Id(fromPhone["father"])));
             Assert.Equal(3, (int)group);
             Assert.Equal(3, account.Get("api/Animal").Count(a => ((string)a["nickName"]).StartsWith("B")));
             var statuses = Report(account, "api/HistoryAnimalStatusReport/list", new { Animal = new { Id = id }, PeriodOption = 0 })["data"];

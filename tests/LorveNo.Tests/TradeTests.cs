@@ -122,24 +122,26 @@ namespace LorveNo.Tests
                 Name = name, ProductBrand = "X", SupplementType = new { Id = (long)account.Get("api/SupplementType")[0]["id"] },
                 Ingredient = new[] { new { Id = corn["id"], Percentage = 100.0 } }
             })["id"];
-            var vaccination = (long)account.Post("api/EventType", new { name = "Vermifugar", eventTypeFather = new { id = (long)account.Get("api/EventType/getallfather").Single(f => (string)f["label"] == "eventType.vaccination")["id"] } })["id"];
-            var feed = (long)account.Get("api/EventType").SelectMany(f => f["eventTypes"]).Single(t => (string)t["label"] == "eventType.supplement")["id"];
             var lot = (long)account.Post("api/Lot", new { Name = "Lote 1" })["id"];
             account.Post($"api/Lot/Association/{animal}/{lot}/true", null);
-            foreach (var (route, type, item, input) in new[] { ("drug", vaccination, (object)new { drug = new { id = drug } }, (object)new { inputType = 1, animal = new { id = animal } }),
-                ("supplement", feed, new { supplement = new { id = supplement } }, new { inputType = 2, lot = new { id = lot } }) })
+            object Task(long day, long id = 0, bool done = false) => new { id, done, description = "x", startTime = "08:00:00", endTime = "09:00:00", eventDay = new { id = day }, users = new[] { new { id = account.UserId } } };
+            var drugDay = (long)account.Post("api/Event/drug", new
             {
-                var body = JObject.FromObject(new { startDate = "2026-05-01", endDate = "2026-05-01", eventType = new { id = type } });
-                body.Merge(JObject.FromObject(item));
-                body.Merge(JObject.FromObject(input));
-                var day = (long)account.Post("api/Event/" + route, body)["eventDay"][0]["id"];
-                var task = (long)account.Post("api/TaskEvent", new { description = "x", startTime = "08:00:00", endTime = "09:00:00", eventDay = new { id = day }, users = new[] { new { id = account.UserId } } })["id"];
-                Assert.Empty(account.List($"api/{(route == "drug" ? "Drug" : "Supplement")}Report/list/" + animal)["data"]);
-                if (route == "drug")
-                    account.Put("api/TaskEvent/updateTaskDone/" + task, null);
-                else
-                    account.Put("api/TaskEvent", new { id = task, done = true, description = "x", startTime = "08:00:00", endTime = "09:00:00", eventDay = new { id = day }, users = new[] { new { id = account.UserId } } });
-            }
+                startDate = "2026-05-01", endDate = "2026-05-01", eventType = new { id = CalendarTests.NewType(account, "eventType.vaccination") },
+                drug = new { id = drug }, inputType = 1, animal = new { id = animal }
+            })["eventDay"][0]["id"];
+            var feedDay = (long)account.Post("api/Event/supplement", new
+            {
+                startDate = "2026-05-01", endDate = "2026-05-01", eventType = new { id = CalendarTests.SupplementEventType(account) },
+                supplement = new { id = supplement }, inputType = 2, lot = new { id = lot }
+            })["eventDay"][0]["id"];
+            var drugTask = (long)account.Post("api/TaskEvent", Task(drugDay))["id"];
+            var feedTask = (long)account.Post("api/TaskEvent", Task(feedDay))["id"];
+            Assert.Empty(account.List("api/DrugReport/list/" + animal)["data"]);
+            Assert.Empty(account.List("api/SupplementReport/list/" + animal)["data"]);
+
+            account.Put("api/TaskEvent/updateTaskDone/" + drugTask, null);
+            account.Put("api/TaskEvent", Task(feedDay, feedTask, done: true));
 
             Assert.Equal("Ivermectina", (string)account.List("api/DrugReport/list/" + animal)["data"].Single()["drug"]["name"]);
             var given = account.List("api/SupplementReport/list/" + animal)["data"].Single()["supplement"];
