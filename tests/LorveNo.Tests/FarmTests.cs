@@ -77,14 +77,14 @@ namespace LorveNo.Tests
         {
             var account = _api.NewAccount();
             var noNumber = (long)account.Post("api/Address", new { Street = "Rua Sem Numero", CityId = 1 })["addressId"];
+            Assert.Null((int?)account.Get("api/Address/getall").Single(a => (long)a["addressId"] == noNumber)["number"]);
             var id = (long)account.Post("api/Address", new { Street = "Rua A", Number = 10, CityId = 1, Complement = "km 5" })["addressId"];
 
             var read = account.Get("api/Address/" + id);
             Assert.Equal(account.PropertyId, (long)read["propertyId"]);
             Assert.Equal("km 5", (string)read["complement"]);
-            var all = account.Get("api/Address/getall");
-            Assert.Contains(all, a => (long)a["addressId"] == id);
-            Assert.Null((int?)all.Single(a => (long)a["addressId"] == noNumber)["number"]);
+            Assert.Equal(id, (long)account.Get("api/Address/getall").Single()["addressId"]);
+            Assert.DoesNotContain(_api.NewAccount().Get("api/Address/getall"), a => (long)a["addressId"] == id);
 
             account.Put("api/Address", new { AddressId = id, Street = "Rua B", Number = 11, CityId = 1, Complement = "" });
             Assert.Equal("Rua B", (string)account.Get("api/Address/property/active").Single(a => (long)a["addressId"] == id)["street"]);

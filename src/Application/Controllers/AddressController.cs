@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using LorveNo.Domain.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -37,7 +38,8 @@ namespace LorveNo.Application.Controllers
         [HttpGet("getall")]
         public ICollection<Address> GetAll()
         {
-            return _addressService.GetAll();
+            var propertyId = GetPropertyId();
+            return _addressService.GetAll().Where(a => a.PropertyId == propertyId).ToList();
         }
 
         [HttpGet("property/{active}")]
@@ -69,6 +71,7 @@ namespace LorveNo.Application.Controllers
             var existing = _addressService.GetById(address.AddressId ?? 0);
             if (existing == null || existing.PropertyId != GetPropertyId())
                 return;
+            address.PropertyId = existing.PropertyId;
             _addressService.Update(address);
         }
     }
