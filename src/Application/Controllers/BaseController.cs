@@ -54,7 +54,7 @@ namespace LorveNo.Application.Controllers
             {
                 if (claim.Value == "")
                 {
-                    claimValue = "1";
+                    claimValue = claim.Value;
                 }
                 else
                 {
