@@ -7,6 +7,7 @@ using System.Collections.Generic;
 
 namespace LorveNo.Application.Controllers.Chart
 {
+    [Authorize]
     [Route("api/[controller]")]
     public class AnimalChartController: BaseController
     {
