@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using LorveNo.Domain.DTO;
 using LorveNo.Domain.Models;
 using LorveNo.Domain.Services;
@@ -48,14 +49,15 @@ namespace LorveNo.Application.Controllers.Devices
                     geolocation = geolocation.Replace(",", "|");
 
                     var point = new Point();
-                    point.X = double.Parse(geolocation.Split('|')[0]);
-                    point.Y = double.Parse(geolocation.Split('|')[1]);
+                    point.X = double.Parse(geolocation.Split('|')[0], CultureInfo.InvariantCulture);
+                    point.Y = double.Parse(geolocation.Split('|')[1], CultureInfo.InvariantCulture);
                     geolocationObject.Coordinate = point;
                     _geolocationService.Create(geolocationObject, propertyCode);
                 }
                 catch (Exception e)
                 {
                     var teste = e.Message;
+                    throw;
                 }
             }
         }
