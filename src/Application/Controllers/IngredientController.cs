@@ -66,6 +66,11 @@ namespace LorveNo.Application.Controllers
         [HttpDelete("{id}")]
         public void Delete(int id)
         {
+            long account = GetAccount().Id;
+            if (_ingredientService.GetById(id, account) == null)
+            {
+                return;
+            }
             _ingredientService.Delete(id);
         }
     }
