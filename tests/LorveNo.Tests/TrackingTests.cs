@@ -326,12 +326,13 @@ namespace LorveNo.Tests
             Inform("gateway-online", mac, "2025-06-02T13:00:00");
 
             var all = account.Get("api/NotifyGateway/getall");
-            var one = Account.Read(_api.Factory.CreateClient().GetAsync("api/NotifyGateway/" + all[1]["id"]).Result);
+            var one = account.Get("api/NotifyGateway/" + all[1]["id"]);
 
             Assert.Equal(new[] { 1, 0 }, all.Select(n => (int)n["status"]));
             Assert.Equal((long)all[1]["notifyId"], (long)one["notifyId"]);
             Assert.Equal(0, (int)one["status"]);
             Assert.Equal(HttpStatusCode.Unauthorized, _api.Factory.CreateClient().GetAsync("api/NotifyGateway/getall").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, _api.Factory.CreateClient().GetAsync("api/NotifyGateway/" + all[1]["id"]).Result.StatusCode);
         }
     }
 }

@@ -1,10 +1,12 @@
 using LorveNo.Domain.Models;
 using LorveNo.Domain.Services;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using System.Collections.Generic;
 
 namespace LorveNo.Application.Controllers
 {
+    [Authorize]
     [Route("api/[controller]")]
     public class NotifyGatewayController : BaseController
     {
