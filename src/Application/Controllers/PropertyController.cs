@@ -44,7 +44,13 @@ namespace LorveNo.Application.Controllers
         [HttpGet("{id}")]
         public Property Get(long id)
         {
-            return _propertyService.GetById(id);
+            var account = GetAccount();
+            var property = _propertyService.GetById(id);
+            if (property?.Account == null || property.Account.Id != account.Id)
+            {
+                return null;
+            }
+            return property;
         }
 
         [HttpGet]
