@@ -56,6 +56,8 @@ namespace LorveNo.Application.Controllers
         [HttpDelete("{id}")]
         public void Delete(int id)
         {
+            if (_resourceService.GetById(id, GetAccount().Id) == null)
+                return;
             _resourceService.Delete(id);
         }
     }
