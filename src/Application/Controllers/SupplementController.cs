@@ -58,6 +58,11 @@ namespace LorveNo.Application.Controllers
         [HttpDelete("{id}")]
         public void Delete(int id)
         {
+            var account = GetAccount();
+            if (_supplementService.GetById(id, account.Id) == null)
+            {
+                return;
+            }
             _supplementService.Delete(id);
         }
     }
