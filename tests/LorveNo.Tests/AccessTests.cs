@@ -62,6 +62,12 @@ namespace LorveNo.Tests
             Assert.Equal(account.PropertyId.ToString(), (string)claims["PropertyId"]);
             Assert.Equal(account.AccountId.ToString(), (string)claims["AccountId"]);
             Assert.False(string.IsNullOrEmpty((string)claims["OffSetUTC"]));
+            // Once the access token has expired, the refresh token alone renews it.
+            var first = Body(account.Token(("username", account.Username), ("password", account.Password), ("grant_type", "password")));
+            var renewed = Body(new Account(_api.Factory.CreateClient()).Token(("grant_type", "refresh_token"),
+                ("property_id", account.PropertyId.ToString()), ("refresh_token", (string)first["refresh_token"])));
+            Assert.Equal(account.Username, (string)Payload((string)renewed["access_token"])["sub"]);
+            Assert.Equal(account.UserId.ToString(), (string)renewed["user_id"]);
 
             // changepwd answers the User that BaseController.GetUser() built from the token.
             var me = account.Post("api/User/changepwd", new { CurrentPassword = account.Password, NewPassword = account.Password, ConfirmPassword = account.Password });

@@ -24,6 +24,7 @@ public class MiddlewareTokenProvider
         private readonly IPropertyService _propertyService;
         private readonly IStringLocalizer<ServiceResource> _localizer;
         private readonly IAuditLogRepository _auditLogRepository;
+        private const string RefreshTokenSigningKey = "REFRESH_TOKEN_SIGNING_KEY_PLACEHOLDER";
         public MiddlewareTokenProvider(RequestDelegate next,
             IOptions<OptionsTokenProvider> options,
             IPropertyService propertyService,
@@ -90,8 +91,33 @@ public class MiddlewareTokenProvider
                     return;
                 }
 
-                var userIdClaim = context.User.Claims.ToList()[6];
+                var handler = new JwtSecurityTokenHandler();
+                handler.InboundClaimTypeMap.Clear();
+                ClaimsPrincipal refreshPrincipal;
+                try
+                {
+                    refreshPrincipal = handler.ValidateToken(refresh_token, new TokenValidationParameters
+                    {
+                        ValidateIssuer = false,
+                        ValidateAudience = false,
+                        ValidateLifetime = true,
+                        IssuerSigningKey = EncryptSigningCredentials(RefreshTokenSigningKey).Key
+                    }, out SecurityToken validatedRefreshToken);
+                }
+                catch (Exception)
+                {
+                    refreshPrincipal = null;
+                }
+
+                var userIdClaim = refreshPrincipal?.FindFirst("nameid");
+                var subClaim = refreshPrincipal?.FindFirst("sub");
+                if (userIdClaim == null || subClaim == null)
+                {
+                    context.Response.StatusCode = 401;
+                    return;
+                }
                 user_id = userIdClaim.Value;
+                username = subClaim.Value;
 
                 strrefresh_token = refresh_token;
 
@@ -129,7 +155,7 @@ public class MiddlewareTokenProvider
                 }
 
 
-                strrefresh_token = GenerateJwtRefreshToken(username, TimeSpan.FromDays(1), "REFRESH_TOKEN_SIGNING_KEY_PLACEHOLDER", user_id);
+                strrefresh_token = GenerateJwtRefreshToken(username, TimeSpan.FromDays(1), RefreshTokenSigningKey, user_id);
             }
 
             string accountId = "";
@@ -197,7 +223,7 @@ public class MiddlewareTokenProvider
             var utcOffset = DateTimeOffset.UtcNow;
             var utcNow = DateTime.UtcNow;
             var offSet = "";
-            if (propertyId == null) { propertyId = ""; }
+            if (string.IsNullOrEmpty(propertyId)) { propertyId = ""; }
             else { offSet = _propertyService.GetOffsetUTCById(Convert.ToInt64(propertyId)).ToString(); }
             if (accountId == null) { accountId = ""; }
 
