@@ -31,8 +31,7 @@ public class TransactionReportDTO : ReportBaseModel
                 try
                 {
                     CultureInfo ci = new System.Globalization.CultureInfo(Currency.Locale);
-                    Thread.CurrentThread.CurrentCulture = ci;
-                    var formatedValue = TotalValue.ToString("c", System.Globalization.NumberFormatInfo.CurrentInfo);
+                    var formatedValue = TotalValue.ToString("c", ci.NumberFormat);
 
                     return formatedValue;
                 }
