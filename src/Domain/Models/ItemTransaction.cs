@@ -17,8 +17,8 @@ namespace LorveNo.Domain.Models
         public string AnimalDescription { get; set; }
         public bool ForDeletion { get; set; }
         /// <summary>
-        /// Sets the calling thread's CurrentCulture as a side effect, which later formatting on
-        /// that thread inherits.
+        /// Formats Value as currency in the culture given by LanguageCode, without changing
+        /// the calling thread's CurrentCulture.
         /// </summary>
         public string FormattedValue
         {
@@ -28,8 +28,7 @@ namespace LorveNo.Domain.Models
                 try
                 {
                     var provider = new CultureInfo(this.LanguageCode);
-                    Thread.CurrentThread.CurrentCulture = provider;
-                    return Value.ToString("c");
+                    return Value.ToString("c", provider);
                 }
                 catch
                 {
