@@ -62,12 +62,12 @@ namespace LorveNo.Domain.Models
         #region Methods - Public
 
         /// <summary>
-        /// Writes with the current culture, so a culture using ',' for decimals gives text Parse
-        /// cannot read back.
+        /// Writes with the invariant culture, so '.' is always the decimal mark and Parse
+        /// can read the text back.
         /// </summary>
         public override string ToString()
         {
-            return string.Format("({0},{1})", this.X, this.Y);
+            return string.Format(CultureInfo.InvariantCulture, "({0},{1})", this.X, this.Y);
         }
         #endregion
     }
