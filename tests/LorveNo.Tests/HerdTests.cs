@@ -247,6 +247,8 @@ namespace LorveNo.Tests
             Assert.Equal(new[] { "B1" }, Codes(account.Post($"api/Animal/getbyLot/{lot}", null)["data"]));
             Assert.Equal(new[] { "B1" }, Codes(account.Get($"api/Animal/getByLotId/{lot}")));
             Assert.Equal(new[] { "B1" }, Codes(account.Post($"api/Animal/listbylot/{lot}", null)));
+            account.Post("api/Animal", new { Code = "D1", NickName = "Sem", Gender = 2, SubSpecies = new { Id = c.Breed }, AnimalStatus = new { Id = 4 } });
+            Assert.Contains(" (Sem - D1)", account.Get("api/Animal/getAllWithDescription").Select(a => (string)a["nickName"]));
         }
 
         [Fact]

@@ -72,7 +72,7 @@ namespace LorveNo.Domain.Repository.Implementation
                                 Code = string.IsNullOrEmpty(dr["Code"].ToString()) ? null : dr["Code"].ToString(),
                                 Classification = new Classification()
                                 {
-                                    Label = _localizer[string.IsNullOrEmpty(dr["Label"].ToString()) ? null : dr["Label"].ToString()]
+                                    Label = string.IsNullOrEmpty(dr["Label"].ToString()) ? null : _localizer[dr["Label"].ToString()]
                                 }
                             };
 
@@ -167,7 +167,7 @@ namespace LorveNo.Domain.Repository.Implementation
                                 Code = string.IsNullOrEmpty(dr["Code"].ToString()) ? null : dr["Code"].ToString(),
                                 Classification = new Classification()
                                 {
-                                    Label = _localizer[string.IsNullOrEmpty(dr["Label"].ToString()) ? null : dr["Label"].ToString()]
+                                    Label = string.IsNullOrEmpty(dr["Label"].ToString()) ? null : _localizer[dr["Label"].ToString()]
                                 }
                             };
 
