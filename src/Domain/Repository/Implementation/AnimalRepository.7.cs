@@ -590,8 +590,8 @@ namespace LorveNo.Domain.Repository.Implementation
                             query.AppendLine("AND to_Date(month::varchar ||' '|| year::varchar, 'mm YYYY') ");
                             query.AppendLine(" >= to_Date(@month::varchar ||' '|| @year::varchar, 'mm YYYY') ");
 
-                            command.Parameters.AddWithValue("year", year);
-                            command.Parameters.AddWithValue("month", month);
+                            command.Parameters.AddWithValue("year", year ?? DateTime.Today.Year);
+                            command.Parameters.AddWithValue("month", month ?? 1);
                         }
                         // The sort uses the same date expression, so the order is by year first
                         // and then by month, not by text.
