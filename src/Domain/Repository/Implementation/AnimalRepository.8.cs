@@ -48,9 +48,9 @@ namespace LorveNo.Domain.Repository.Implementation
                         commandText.AppendLine("   a.\"ClassificationId\", ");
                         commandText.AppendLine("   c.\"Label\", ");
                         // Counts the animals in each classification group. Animals with no
-                        // classification form one group with a null ClassificationId, and COUNT of
-                        // that null column gives 0 for the group.
-                        commandText.AppendLine("   COUNT(a.\"ClassificationId\") AS CountClass ");
+                        // classification form one group with a null ClassificationId, and COUNT(*)
+                        // counts every row of that group too.
+                        commandText.AppendLine("   COUNT(*) AS CountClass ");
                         commandText.AppendLine("FROM public.\"Animal\" a ");
                         // Both joins are LEFT JOINs, so an animal with no matching Classification
                         // still produces a row. An animal with no status gets a null ast."Label",
@@ -86,7 +86,7 @@ namespace LorveNo.Domain.Repository.Implementation
                                 Classification = new Classification
                                 {
                                     Id = string.IsNullOrEmpty(reader["ClassificationId"].ToString()) ? 0 : Convert.ToInt32(reader["ClassificationId"].ToString()),
-                                    Label = _localizer[string.IsNullOrEmpty(reader["Label"].ToString()) ? null : reader["Label"].ToString()],
+                                    Label = _localizer[string.IsNullOrEmpty(reader["Label"].ToString()) ? string.Empty : reader["Label"].ToString()],
                                 }
                             };
                             response.Add(obj);
@@ -179,7 +179,7 @@ namespace LorveNo.Domain.Repository.Implementation
                                 Classification = new Classification
                                 {
                                     Id = string.IsNullOrEmpty(reader["ClassificationId"].ToString()) ? 0 : Convert.ToInt32(reader["ClassificationId"].ToString()),
-                                    Label = _localizer[string.IsNullOrEmpty(reader["Label"].ToString()) ? null : reader["Label"].ToString()]
+                                    Label = _localizer[string.IsNullOrEmpty(reader["Label"].ToString()) ? string.Empty : reader["Label"].ToString()]
                                 }
                             };
                             // Example: a group with 3 animals weighing 300, 320 and 340 gives
