@@ -310,7 +310,8 @@ namespace LorveNo.Domain.Repository.Implementation
                 sql.AppendLine("		,g.\"Coordinates\" ");
                 sql.AppendLine("FROM public.\"Area\" a ");
                 sql.AppendLine("INNER JOIN public.\"Property\" p ");
-                sql.AppendLine("   ON a.\"PropertyId\" = @PropertyId ");
+                sql.AppendLine("   ON a.\"PropertyId\" = p.\"Id\" ");
+                sql.AppendLine("   AND a.\"PropertyId\" = @PropertyId ");
                 sql.AppendLine("   AND p.\"AccountId\" = @accountId ");
                 sql.AppendLine("LEFT JOIN public.\"Georeferencing\" g ");
                 sql.AppendLine("   ON a.\"GeoreferencingId\" = g.\"Id\" ");
