@@ -71,6 +71,9 @@ namespace LorveNo.Tests
 
             account.Delete("api/EventType/" + id);
             Assert.Null(account.Get("api/EventType/" + id));
+            NewType(account, "eventType.sanity");
+            account.Delete("api/EventType/" + sanity);
+            Assert.DoesNotContain(account.Get("api/EventType"), f => (long)f["id"] == sanity);
         }
 
         [Fact]

@@ -527,10 +527,10 @@ namespace LorveNo.Domain.Repository.Implementation
                             else
                             {
                                 // Only two levels are supported. A child whose father is not an
-                                // active top-level row is missing from the dictionary, and the
-                                // indexer throws KeyNotFoundException. That exception is not a
-                                // PostgresException, so it passes the catch below unwrapped.
-                                dictionary[Convert.ToInt64(reader["EventTypeFatherId"])].EventTypes.Add(eventType);
+                                // active top-level row is missing from the dictionary, so it is
+                                // left out of the tree.
+                                if (dictionary.TryGetValue(Convert.ToInt64(reader["EventTypeFatherId"]), out var father))
+                                    father.EventTypes.Add(eventType);
                             }
                         }
                     }
