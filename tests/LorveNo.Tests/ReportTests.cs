@@ -281,6 +281,8 @@ namespace LorveNo.Tests
 
             var list = Report(account, "HistoryAnimalStatusReport", new { Animal = new { Id = cow }, PeriodOption = 0 });
             Assert.Equal(new[] { "Normal", "Doente" }, list["data"].Select(s => (string)s["status"]));
+            var today = Report(account, "HistoryAnimalStatusReport", new { Animal = new { Id = cow }, PeriodOption = 2, StartDate = DateTime.Today, EndDate = DateTime.Today });
+            Assert.Equal(2, today["data"].Count());
 
             Files($"api/HistoryAnimalStatusReport/reportoutput/{{0}}/{cow}/0/null/null/{account.PropertyId}/pt-BR",
                 "Histórico de status dos animais", "Normal", "Doente");

@@ -296,10 +296,10 @@ namespace LorveNo.Domain.Repository.Implementation
                         // the clause that uses them is appended.
                         if (filter.PeriodOption == 2)
                         {
-                            // The parameters are typed as Date. A CreatedDateTime later in the day
-                            // than EndDate's midnight can therefore fall outside the range,
-                            // depending on how the column compares with a date.
-                            sql.AppendLine("AND h.\"CreatedDateTime\"  BETWEEN @StartDate AND @EndDate  ");
+                            // The parameters are typed as Date. The range runs from StartDate's
+                            // midnight up to, but not including, the midnight after EndDate, so
+                            // the whole end day is included.
+                            sql.AppendLine("AND h.\"CreatedDateTime\" >= @StartDate AND h.\"CreatedDateTime\" < @EndDate::date + 1  ");
                             cmd.Parameters.AddWithValue("StartDate", NpgsqlDbType.Date).Value = filter.StartDate;
                             cmd.Parameters.AddWithValue("EndDate", NpgsqlDbType.Date).Value = filter.EndDate;
                         }
@@ -377,7 +377,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("AND has.\"IsActive\" = true ");
                         if (filter.PeriodOption == 2)
                         {
-                            sql.AppendLine("AND h.\"CreatedDateTime\"  BETWEEN @StartDate AND @EndDate  ");
+                            sql.AppendLine("AND h.\"CreatedDateTime\" >= @StartDate AND h.\"CreatedDateTime\" < @EndDate::date + 1  ");
                             cmd.Parameters.AddWithValue("StartDate", NpgsqlDbType.Date).Value = filter.StartDate;
                             cmd.Parameters.AddWithValue("EndDate", NpgsqlDbType.Date).Value = filter.EndDate;
                         }
