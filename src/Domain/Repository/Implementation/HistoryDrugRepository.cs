@@ -258,7 +258,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         query.AppendLine("\t,h.\"CreatedDateTime\" ");
                         // The row number follows CreatedDateTime, so the largest number equals the
                         // total count of matching rows.
-                        query.AppendLine("\t,ROW_NUMBER() OVER(ORDER BY h.\"CreatedDateTime\" ASC) AS Number ");
+                        query.AppendLine("\t,ROW_NUMBER() OVER(ORDER BY h.\"CreatedDateTime\" ASC, had.\"Id\" ASC) AS Number ");
                         query.AppendLine("FROM \"History\" h ");
                         query.AppendLine("INNER JOIN \"HistoryAnimal\" ha ");
                         query.AppendLine("\tON h.\"Id\" = ha.\"HistoryId\" ");
@@ -277,8 +277,9 @@ namespace LorveNo.Domain.Repository.Implementation
                         // empty result gives an empty page, not a zero count.
                         query.AppendLine("SELECT * FROM CTE, ");
                         query.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
-                        // No ORDER BY is applied to the outer select, so the page order and the
-                        // page boundaries rely on how the server returns rows.
+                        // The outer select is ordered by the row number, so pages are stable and
+                        // oldest first.
+                        query.AppendLine("ORDER BY Number ASC ");
                         query.AppendLine("LIMIT @limit OFFSET @offset ");
 
                         command.CommandText = query.ToString();
