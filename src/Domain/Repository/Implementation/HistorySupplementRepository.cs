@@ -246,7 +246,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         // Rows are numbered by creation time, so the highest number equals the
                         // total match count; for example, 23 matches give TotalRows = 23 on every
                         // row.
-                        builder.AppendLine("	,ROW_NUMBER() OVER(ORDER BY h.\"CreatedDateTime\" ASC) AS Number ");
+                        builder.AppendLine("	,ROW_NUMBER() OVER(ORDER BY h.\"CreatedDateTime\" ASC, has.\"Id\" ASC) AS Number ");
                         builder.AppendLine("FROM \"History\" h ");
                         builder.AppendLine("INNER JOIN \"HistoryAnimal\" ha ");
                         builder.AppendLine("	ON h.\"Id\" = ha.\"HistoryId\" ");
@@ -269,9 +269,10 @@ namespace LorveNo.Domain.Repository.Implementation
                         // With no matches this subquery is empty, so the cross join removes every
                         // row and the method returns an empty list instead of a Count of 0.
                         builder.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
-                        // The outer query has no ORDER BY, so the page order and which rows fall
-                        // on each page are not guaranteed to follow Number; e.g. limit 10 offset
-                        // 20 is meant to give rows 21 to 30.
+                        // The outer query orders by Number, so the page order and which rows fall
+                        // on each page follow Number; e.g. limit 10 offset
+                        // 20 gives rows 21 to 30.
+                        builder.AppendLine("ORDER BY Number ASC ");
                         builder.AppendLine("LIMIT @limit OFFSET @offset ");
 
                         command.CommandText = builder.ToString();
