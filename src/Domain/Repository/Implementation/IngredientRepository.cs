@@ -381,9 +381,9 @@ namespace LorveNo.Domain.Repository.Implementation
                         // Cross-joining a one-row subquery copies the total onto every row. When
                         // nothing matches, both sides are empty and the page is empty.
                         sql.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
-                        // The outer query has no ORDER BY, so the page order depends on the plan
-                        // and is not guaranteed to follow Number. Example: limit 10, offset 20
-                        // asks for matches 21 to 30.
+                        // The outer query orders by name, then Id, so pages follow a stable
+                        // order. Example: limit 10, offset 20 asks for matches 21 to 30.
+                        sql.AppendLine("ORDER BY \"Name\" ASC, \"Id\" ASC ");
                         sql.AppendLine("LIMIT @limit OFFSET @offset ");
 
                         command.CommandText = sql.ToString();
