@@ -59,7 +59,7 @@ namespace LorveNo.Domain.Repository.Implementation
                             language = new Language
                             {
                                 Key = string.IsNullOrEmpty(reader["Key"].ToString()) ? null : reader["Key"].ToString(),
-                                Description = _localizer[string.IsNullOrEmpty(reader["Description"].ToString()) ? null : reader["Description"].ToString()]
+                                Description = string.IsNullOrEmpty(reader["Description"].ToString()) ? null : _localizer[reader["Description"].ToString()]
                             };
 
                             languages.Add(language);
