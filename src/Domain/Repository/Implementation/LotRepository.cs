@@ -276,7 +276,7 @@ namespace LorveNo.Domain.Repository.Implementation
                                 {
                                     Id = string.IsNullOrEmpty(dataReader["PropertyId"].ToString()) ? new long() : Convert.ToInt64(dataReader["PropertyId"].ToString())
                                 },
-                                AreaCurrent = new Area()
+                                AreaCurrent = dataReader["AreaId"] == DBNull.Value ? null : new Area()
                                 {
                                     Id = string.IsNullOrEmpty(dataReader["AreaId"].ToString()) ? new long() : Convert.ToInt64(dataReader["AreaId"].ToString()),
                                     Name = string.IsNullOrEmpty(dataReader["AreaName"].ToString()) ? null : dataReader["AreaName"].ToString()
