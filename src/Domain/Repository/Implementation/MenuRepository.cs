@@ -299,10 +299,12 @@ namespace LorveNo.Domain.Repository.Implementation
                             else
                             {
                                 // A sub-entry whose father is inactive, missing, or itself a
-                                // sub-entry has no key here. The indexer then throws
-                                // KeyNotFoundException, which is not a PostgresException and so
-                                // escapes unwrapped. Only one level of nesting can be returned.
-                                resultado[Convert.ToInt64(reader["MenuFatherId"])].SubMenu.Add(auxMenu);
+                                // sub-entry has no key here and is left out of the result.
+                                // Only one level of nesting can be returned.
+                                if (resultado.TryGetValue(Convert.ToInt64(reader["MenuFatherId"]), out Menu father))
+                                {
+                                    father.SubMenu.Add(auxMenu);
+                                }
                             }
                         }
                     }
