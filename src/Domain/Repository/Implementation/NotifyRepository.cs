@@ -539,7 +539,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sb.AppendLine("	un.\"Id\", ");
                         sb.AppendLine("   n.\"Type\", ");
                         sb.AppendLine("	un.\"Read\", ");
-                        sb.AppendLine("	nd.\"Type\" NotifyDeviceType, ");
+                        sb.AppendLine("	MAX(nd.\"Type\") NotifyDeviceType, ");
                         // ROW_NUMBER is numbered over the whole grouped set before LIMIT and
                         // OFFSET apply. So the highest Number is the total row count, not the
                         // count of the page.
@@ -550,6 +550,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sb.AppendLine("AND LOWER(a.\"Name\") LIKE LOWER(@Search) ");
                         sb.AppendLine("    OR LOWER(p.\"Name\") LIKE LOWER(@Search) ");
                         sb.AppendLine("    OR LOWER(ar.\"Name\") LIKE LOWER(@Search) ");
+                        sb.AppendLine("WHERE un.\"UserId\" = @UserId AND n.\"PropertyId\" = @PropertyId ");
                         sb.AppendLine("GROUP BY ");
                         sb.AppendLine("	un.\"Id\", ");
                         sb.AppendLine("   n.\"Type\", ");
