@@ -63,8 +63,9 @@ namespace LorveNo.Domain.Repository.Implementation
 
                             // The stored name is used as the localizer key, so the returned Name
                             // is the translated text; a key with no entry comes back unchanged. A
-                            // null Name from the row reaches the indexer as a null key.
-                            resourceType.Name = _localizer[resourceType.Name];
+                            // null Name from the row is left null and not looked up.
+                            if (resourceType.Name != null)
+                                resourceType.Name = _localizer[resourceType.Name];
 
                             // Only the account Id is filled in; the other Account fields are left
                             // at their defaults.
@@ -142,7 +143,8 @@ namespace LorveNo.Domain.Repository.Implementation
 
                             // Same lookup as in GetById: the stored name is the key and the
                             // translated text replaces it.
-                            resourceType.Name = _localizer[resourceType.Name];
+                            if (resourceType.Name != null)
+                                resourceType.Name = _localizer[resourceType.Name];
 
                             Account account = new Account()
                             {
