@@ -121,6 +121,7 @@ namespace LorveNo.Domain.Repository.Implementation
                             // The rollback happens before the exception is wrapped, so no partial
                             // subspecies is left without its links.
                             transaction.Rollback();
+                            if (ex is PostgresException) throw;
                             throw new RepositoryException("Erro ao tentar criar Evento", ex);
                         }
                     }
@@ -235,6 +236,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         catch (Exception ex)
                         {
                             transaction.Rollback();
+                            if (ex is PostgresException) throw;
                             throw new RepositoryException("Erro ao tentar criar Evento", ex);
                         }
                     }
@@ -405,7 +407,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         // PelagesConcat.
                         StrSQL.AppendLine("\t                where subs.\"Id\" = sp.\"SubSpeciesId\" Order By p.\"Name\" ), ', ')  as PelagesConcat  ");
                         // Rows are numbered in ascending subspecies name order. This numbering is
-                        // used only to compute TotalRows below.
+                        // used to order the page and to compute TotalRows below.
                         StrSQL.AppendLine("\t\t,ROW_NUMBER() OVER(ORDER BY subs.\"Name\" ASC) AS Number         ");
                         // Counts the animals that reference this subspecies. Any count above zero
                         // marks the entry as Locked further down.
@@ -428,6 +430,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         // and each has TotalRows 23. When nothing matches, the subquery is empty
                         // and no rows are returned.
                         StrSQL.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
+                        StrSQL.AppendLine("ORDER BY Number                ");
                         StrSQL.AppendLine("LIMIT @limit OFFSET @offset    ");
 
                         command.CommandText = StrSQL.ToString();
