@@ -313,8 +313,8 @@ namespace LorveNo.Domain.Repository.Implementation
                         NpgsqlDataReader dReader = cm.ExecuteReader();
                         while (dReader.Read())
                         {
-                            // Supplement fields are filled only from the first row; every row,
-                            // including the first, adds one ingredient.
+                            // Supplement fields are filled only from the first row; every row
+                            // that carries an ingredient, including the first, adds it.
                             if (supplement is null)
                             {
                                 supplement = new Supplement();
@@ -331,12 +331,13 @@ namespace LorveNo.Domain.Repository.Implementation
                                 supplement.Ingredient = new List<Ingredient>();
                             }
                             Ingredient ingredient = new Ingredient();
-                            // A supplement without ingredients ends up with one ingredient of id
-                            // 0, null name and percentage 0.
+                            // A supplement without ingredients ends up with an empty ingredient
+                            // list.
                             ingredient.Id = string.IsNullOrEmpty(dReader["IngredientId"].ToString()) ? 0 : Convert.ToInt64(dReader["IngredientId"].ToString());
                             ingredient.Percentage = string.IsNullOrEmpty(dReader["Percentage"].ToString()) ? (double)0 : Convert.ToDouble(dReader["Percentage"].ToString());
                             ingredient.Name = string.IsNullOrEmpty(dReader["IngredientName"].ToString()) ? (string)null : dReader["IngredientName"].ToString();
-                            supplement.Ingredient.Add(ingredient);
+                            if (!string.IsNullOrEmpty(dReader["IngredientId"].ToString()))
+                                supplement.Ingredient.Add(ingredient);
                         }
                     }
                 }
