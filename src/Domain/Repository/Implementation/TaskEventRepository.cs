@@ -8,6 +8,7 @@ using Microsoft.Extensions.Logging;
 using Npgsql;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace LorveNo.Domain.Repository.Implementation
@@ -524,10 +525,9 @@ namespace LorveNo.Domain.Repository.Implementation
                             }
 
                             // Supplement events rebuild nothing after the first row. Each row only
-                            // adds its ingredient. Example: 2 users × 3 ingredients gives 6 rows,
-                            // so 6 ingredients are added (each one twice) and 6 users (each one
-                            // three times). The Ingredient and Users lists are not deduplicated
-                            // here.
+                            // adds its ingredient when not already present. Example: 2 users × 3
+                            // ingredients gives 6 rows, but only 3 ingredients and 2 users are
+                            // kept, because both lists skip Ids that were already added.
                             if (historyTypeId == SpecificEventEnum.Supplement)
                             {
                                 if (supplement == null)
@@ -557,7 +557,10 @@ namespace LorveNo.Domain.Repository.Implementation
                                     Name = string.IsNullOrEmpty(reader["IngredientName"].ToString()) ? null : reader["IngredientName"].ToString(),
                                     Percentage = string.IsNullOrEmpty(reader["Percentage"].ToString()) ? 0 : Convert.ToDouble(reader["Percentage"])
                                 };
-                                supplement.Ingredient.Add(ingredient);
+                                if (!supplement.Ingredient.Any(x => x.Id == ingredient.Id))
+                                {
+                                    supplement.Ingredient.Add(ingredient);
+                                }
                                 // Called after every Add, so the concatenated text always reflects
                                 // the list as it stands after the last row.
                                 supplement.ConcatIngredient();
@@ -634,7 +637,10 @@ namespace LorveNo.Domain.Repository.Implementation
                                 Active = !string.IsNullOrEmpty(reader["Active"].ToString()) && Convert.ToBoolean(reader["Active"].ToString())
                             };
 
-                            taskEvent.Users.Add(user);
+                            if (!taskEvent.Users.Any(x => x.Id == user.Id))
+                            {
+                                taskEvent.Users.Add(user);
+                            }
                         }
 
                         // The supplement is attached after the loop, once all ingredient rows have
