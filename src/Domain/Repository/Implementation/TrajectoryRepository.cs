@@ -318,7 +318,7 @@ namespace LorveNo.Domain.Repository.Implementation
 
             // A null filter string, or JSON that deserializes to null, leaves objFilter null, and
             // then no date condition is added.
-            var objFilter = JsonConvert.DeserializeObject<TrajectoryFilterDTO>(filter);
+            var objFilter = filter == null ? null : JsonConvert.DeserializeObject<TrajectoryFilterDTO>(filter);
 
             using (var conn = new NpgsqlConnection(GetConnectionString("WorkFlow")))
             {
