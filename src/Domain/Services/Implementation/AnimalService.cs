@@ -206,8 +206,11 @@ namespace LorveNo.Domain.Services.Implementation
                 // Loaded before deletion because the audit entry needs the animal's property id
                 // afterwards.
                 Animal animal = _animalRepository.GetById(id,accountId);
-                _animalRepository.Delete(id);
-                _auditLogRepository.Create(new AuditLog(user, animal.Property.Id, "Animal", user.Id, "ANIMAL_DELETED"));
+                if (animal != null)
+                {
+                    _animalRepository.Delete(id);
+                    _auditLogRepository.Create(new AuditLog(user, animal.Property.Id, "Animal", user.Id, "ANIMAL_DELETED"));
+                }
 
             }
             catch (RepositoryException ex)
