@@ -73,8 +73,7 @@ namespace LorveNo.Application.Controllers
         [HttpDelete("{id}")]
         public void Delete(long id)
         {
-            var account = GetAccount();
-            _areaService.Delete(id, account.Id);
+            _areaService.Delete(id, GetPropertyId());
         }
     }
 }

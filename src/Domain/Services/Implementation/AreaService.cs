@@ -94,7 +94,8 @@ namespace LorveNo.Domain.Services.Implementation
 
             try
             {
-                _areaRepository.Delete(id);
+                if (_areaRepository.GetById(id, propertyId) != null)
+                    _areaRepository.Delete(id);
             }
             catch (RepositoryException e)
             {
