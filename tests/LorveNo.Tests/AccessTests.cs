@@ -177,9 +177,11 @@ namespace LorveNo.Tests
 
             body["Id"] = id;
             body["Name"] = "Employee Two";
+            body["Email"] = name + "@example.info";
             body["Active"] = true;
             owner.Put("api/User", body);
             Assert.Equal("Employee Two", (string)owner.Get("api/User/" + id)["name"]);
+            Assert.Equal(name + "@example.info", (string)owner.Get("api/User/" + id)["email"]);
             Assert.Contains(owner.Get("api/User"), u => (long)u["id"] == id);
             var list = owner.List("api/User/list", 10, name);
             Assert.Equal(1L, (long)list["recordsFiltered"]);
@@ -188,7 +190,7 @@ namespace LorveNo.Tests
             Assert.True((bool)owner.List("api/User/list", 10, owner.Username)["data"][0]["locked"]);
 
             Assert.Equal("Este nome de usuário já está em uso.", Refused(owner.Client.PostAsync("api/User", Account.Json(new { Name = "X", Username = name, ProfileId = 3 })).Result));
-            Assert.Equal("Este e-mail já está em uso.", Refused(owner.Client.PostAsync("api/User", Account.Json(new { Name = "X", Username = name + "x", Email = name + "@example.com", ProfileId = 3, DefaultLanguage = "PT" })).Result));
+            Assert.Equal("Este e-mail já está em uso.", Refused(owner.Client.PostAsync("api/User", Account.Json(new { Name = "X", Username = name + "x", Email = name + "@example.info", ProfileId = 3, DefaultLanguage = "PT" })).Result));
             Assert.Equal("A quantidade de registros por página deve ser maior que zero.", Refused(owner.Client.PostAsync("api/User/list", Form("0")).Result));
             Assert.Equal("Você não pode excluir o seu próprio usuário.", Refused(owner.Client.DeleteAsync("api/User/" + owner.UserId).Result));
 

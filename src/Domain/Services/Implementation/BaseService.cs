@@ -10,7 +10,7 @@ namespace LorveNo.Domain.Services.Implementation
         {
             if (email == null) return false;
 
-            const string standardEmailRegEx = @"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)$";
+            const string standardEmailRegEx = @"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,})+)$";
             var regex = new Regex(standardEmailRegEx);
 
             return regex.Match(email).Success;
