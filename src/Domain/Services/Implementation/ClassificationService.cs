@@ -192,9 +192,10 @@ namespace LorveNo.Domain.Services.Implementation
 
                 if (dtResponse.Data != null)
                 {
-                    // RecordsFiltered is the size of the returned page, not a total match count. A
-                    // page of 10 rows gives 10, so PagesTotal stays at 1 however many rows match.
-                    dtResponse.RecordsFiltered = ((List<Classification>)dtResponse.Data).Count;
+                    // RecordsFiltered is the total number of rows matching the search, counted
+                    // across all pages rather than only the returned one.
+                    ICollection<Classification> listMatched = List(dtRequest.Search, int.MaxValue, 0);
+                    dtResponse.RecordsFiltered = listMatched != null ? listMatched.Count : 0;
                 }
                 else
                 {
