@@ -76,9 +76,10 @@ namespace LorveNo.Domain.Services.Implementation
             }
             catch (RepositoryException e)
             {
-                // After the rollback the connection is not closed here, because the
-                // CloseConnection call comes only after a successful commit.
+                // After the rollback the connection is closed here, because the
+                // CloseConnection call below runs only after a successful commit.
                 trans.Rollback();
+                _deviceRepository.CloseConnection(ref trans);
                 throw new ServiceException("Erro ao tentar criar o dispositivo", e);
             }
 
