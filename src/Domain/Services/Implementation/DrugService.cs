@@ -217,8 +217,8 @@ namespace LorveNo.Domain.Services.Implementation
 
             try
             {
-                // The requested length and start are passed to the repository, but the page count
-                // below uses a fixed 10.
+                // The requested length and start are passed to the repository, and the page count
+                // below uses the same length, or 10 when Length is not positive.
                 dataTable.Data = _historyDrugRepository.DrugReport(dtRequest.Length, dtRequest.Start, animalId, propertyId);
 
                 if (dataTable.Data != null && ((List<HistoryDrug>)dataTable.Data).Count > 0)
@@ -232,10 +232,8 @@ namespace LorveNo.Domain.Services.Implementation
                     dataTable.RecordsFiltered = 0;
                 }
 
-                // Worked example: 25 rows gives ceiling(2.5) = 3 pages no matter what Length was
-                // requested, so a length other than 10 gives a page count that does not match the
-                // page size.
-                dataTable.PagesTotal  = Convert.ToInt32(Math.Ceiling((double)dataTable.RecordsFiltered/(double)10));
+                // Worked example: 25 rows at a length of 10 gives ceiling(2.5) = 3 pages.
+                dataTable.PagesTotal  = Convert.ToInt32(Math.Ceiling((double)dataTable.RecordsFiltered/(dtRequest.Length > 0 ? dtRequest.Length : 10)));
 
             }
             catch (RepositoryException repEx)
