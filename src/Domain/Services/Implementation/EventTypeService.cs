@@ -239,6 +239,10 @@ namespace LorveNo.Domain.Services.Implementation
             if(eventType.EventTypeFather != null)
             {
                 EventType father   = _eventTypeRepository.GetById(eventType.EventTypeFather.Id);
+                if(father == null)
+                {
+                    throw new ValidationException(_localizer["EventType.FatherNotFound"]);
+                }
                 // This catches only a direct two-step cycle, where the parent's parent is this
                 // type. Longer cycles are not checked.
                 if(father.EventTypeFather != null && father.EventTypeFather.Id == eventType.Id)
@@ -251,8 +255,7 @@ namespace LorveNo.Domain.Services.Implementation
                 {
                     throw new ValidationException(_localizer["EventType.FatherAnotherAccount"]);
                 } 
-                // father is dereferenced in the checks above, so a missing parent fails there
-                // before this check is reached.
+                // A missing parent is rejected above, so this check always holds here.
                 if(father != null)
                 {
                     // Children of a Vaccination parent are treated as Drug events, which makes
