@@ -244,9 +244,8 @@ namespace LorveNo.Domain.Services.Implementation
             {
                 throw new ValidationException(_localizer["Gateway.CoordinateEmpty"]);
             }
-            // Description must be non-null here, otherwise Trim throws a NullReferenceException
-            // rather than a ValidationException.
-            gateway.Description = gateway.Description.Trim();
+            // Description is trimmed when present; a null description is left as null.
+            gateway.Description = gateway.Description?.Trim();
         }
     }
 }
