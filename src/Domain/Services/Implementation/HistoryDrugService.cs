@@ -100,7 +100,7 @@ namespace LorveNo.Domain.Services.Implementation
 
             if (LotId == 0)
             {
-                var name = ((HistoryAnimal)historyDrug.History).Animal.Code;
+                var name = ((HistoryLot)historyDrug.History).Lot.Name;
                 lot = _lotRepository.GetByName(name, propertyId);
             }
             else
