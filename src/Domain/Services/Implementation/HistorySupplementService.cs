@@ -100,7 +100,7 @@ namespace LorveNo.Domain.Services.Implementation
 
             if (LotId == 0)
             {
-                var name = ((HistoryAnimal)HistorySupplement.History).Animal.Code;
+                var name = ((HistoryLot)HistorySupplement.History).Lot.Name;
                 lot = _lotRepository.GetByName(name, propertyId);
             }
             else
