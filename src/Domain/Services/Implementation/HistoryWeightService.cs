@@ -567,13 +567,14 @@ namespace LorveNo.Domain.Services.Implementation
             byte[] byteInfo = null;
             MemoryStream mem = null;
             ReportFile reportFile = null;
+            this.ValidateReport(filter);
             try
             {
                 if (filter.TypeOption == 1)
                 {
                     filter.Animal.NickName = _animalRepository.GetDescriptionById(filter.Animal.Id);
                 }
-                else
+                else if (filter.Lot != null)
                 {
                     filter.Lot.Name = _lotRepository.GetNameById(filter.Lot.Id);
                 }
