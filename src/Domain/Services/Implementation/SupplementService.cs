@@ -324,9 +324,9 @@ namespace LorveNo.Domain.Services.Implementation
                     dataTableResponse.RecordsFiltered = 0;
                 }
 
-                // The page count here uses a fixed 10 rows per page, whatever dtRequest.Length is.
-                // For example, 25 records gives 3 pages, and 0 records gives 0.
-                dataTableResponse.PagesTotal = Convert.ToInt32(Math.Ceiling(dataTableResponse.RecordsFiltered / 10d));
+                // The page count uses dtRequest.Length rows per page, or 10 when Length is not positive.
+                // For example, 25 records with Length 10 gives 3 pages, and 0 records gives 0.
+                dataTableResponse.PagesTotal = Convert.ToInt32(Math.Ceiling((double)dataTableResponse.RecordsFiltered / (dtRequest.Length > 0 ? dtRequest.Length : 10)));
             }
             catch (RepositoryException exc)
             {
