@@ -374,6 +374,10 @@ namespace LorveNo.Domain.Services.Implementation
                 if (taskEvent.EventDay.Event.Property.Id != propertyId)
                     throw new ValidationException(_localizer["TaskEvent.PropertyEventDayDifferent"]);            
             }
+            else if (_taskEventRepository.GetById(taskEvent.Id, propertyId) == null)
+            {
+                throw new ValidationException(_localizer["TaskEvent.InvalidTask"]);
+            }
 
             if (taskEvent.EndTime == TimeSpan.Zero)
                 throw new ValidationException(_localizer["TaskEvent.IntervalIsZero"]);            
