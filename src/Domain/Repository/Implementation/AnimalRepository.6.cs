@@ -314,6 +314,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         // returned.
                         query.AppendLine("SELECT * FROM CTE, ");
                         query.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
+                        query.AppendLine("ORDER BY Number ASC ");
                         query.AppendLine("LIMIT @limit OFFSET @offset ");
 
                         cmd.CommandText = query.ToString();

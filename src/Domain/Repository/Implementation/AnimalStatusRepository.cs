@@ -422,6 +422,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         commandText.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
                         // Example: limit 10 with offset 20 returns matches 21 to 30, and each of
                         // those rows carries the full match count.
+                        commandText.AppendLine("ORDER BY Number ASC ");
                         commandText.AppendLine("LIMIT @limit OFFSET @offset ");
 
                         command.CommandText = commandText.ToString();

@@ -590,6 +590,7 @@ namespace LorveNo.Domain.Repository.Implementation
                 // all.
                 sql.AppendLine("SELECT * FROM CTE, ");
                 sql.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
+                sql.AppendLine("ORDER BY Number ASC ");
                 sql.AppendLine("LIMIT @limit OFFSET @offset ");
                 command.CommandText = sql.ToString();
                 command.Parameters.AddWithValue("limit", limit);

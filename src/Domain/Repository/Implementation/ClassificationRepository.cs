@@ -467,6 +467,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         // TotalRows 23. When nothing matches, no rows come back, so no total is
                         // available either.
                         cmdText.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
+                        cmdText.AppendLine("ORDER BY Number ASC ");
                         cmdText.AppendLine("LIMIT @limit OFFSET @offset ");
 
                         cmd.CommandText = cmdText.ToString();

@@ -707,6 +707,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         // rows, each carrying 23. A page past the end returns no rows, so no total
                         // either.
                         sql.AppendLine(@"(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
+                        sql.AppendLine(@"ORDER BY Number ASC ");
                         sql.AppendLine(@"LIMIT @limit OFFSET @offset ");
 
                         cmd.CommandText = sql.ToString();

@@ -482,6 +482,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sqlCommand.AppendLine($"(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
                         // offset is a row count, not a page number; for example, limit 25 and
                         // offset 50 return the third page.
+                        sqlCommand.AppendLine($"ORDER BY Number ASC ");
                         sqlCommand.AppendLine($"LIMIT @limit OFFSET @offset ");
 
                         cmd.CommandText = sqlCommand.ToString();
@@ -807,6 +808,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sqlCommand.AppendLine($"(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
                         // limit is the page size and offset is the number of rows skipped; for
                         // example, lenght 10 and start 20 return rows 21 to 30.
+                        sqlCommand.AppendLine($"ORDER BY Number ASC ");
                         sqlCommand.AppendLine($"LIMIT @limit OFFSET @offset ");
 
                         cmd.CommandText = sqlCommand.ToString();

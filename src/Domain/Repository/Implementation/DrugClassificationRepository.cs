@@ -208,8 +208,8 @@ namespace LorveNo.Domain.Repository.Implementation
                 // sets Locked from it, so any link to a drug marks the entry as in use.
                 query.AppendLine("	,(select count(\"DrugClassificationId\") from public.\"DrugClassificationDrug\" dcd where dcd.\"DrugClassificationId\" = dc.\"Id\" ) as countUsed ");
                 // Number is assigned over the whole filtered set ordered by name, so it reflects
-                // the full match count regardless of LIMIT and OFFSET. The outer SELECT has no
-                // ORDER BY of its own, so page order relies on the CTE output.
+                // the full match count regardless of LIMIT and OFFSET. The outer SELECT is
+                // ordered by it, so pages follow name order.
                 query.AppendLine("		,ROW_NUMBER() OVER(ORDER BY dc.\"Name\" ASC) AS Number ");
                 query.AppendLine("FROM public.\"DrugClassification\"  dc ");
                 query.AppendLine("WHERE LOWER(dc.\"Name\") LIKE LOWER(@search) ");
@@ -219,6 +219,7 @@ namespace LorveNo.Domain.Repository.Implementation
                 // count before paging; the cross join repeats it on every returned row. When
                 // nothing matches, the cross join yields no rows and the list comes back empty.
                 query.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
+                query.AppendLine("ORDER BY Number ASC ");
                 query.AppendLine("LIMIT @limit OFFSET @offset ");
 
 

@@ -405,8 +405,9 @@ namespace LorveNo.Domain.Repository.Implementation
                         // row. With no matches this subquery is empty, so the whole result is
                         // empty and no total is returned.
                         strSql.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
-                        // The outer SELECT has no ORDER BY of its own, so the order of a page
-                        // rests on the plan reading the CTE in Number order.
+                        // The outer SELECT is ordered by Number, so a page follows name order
+                        // and page boundaries are stable.
+                        strSql.AppendLine("ORDER BY Number ASC ");
                         strSql.AppendLine("LIMIT @limit OFFSET @offset ");
 
 

@@ -620,6 +620,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("	, evt.\"Name\") ");
                         sql.AppendLine("SELECT * FROM CTE, ");
                         sql.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
+                        sql.AppendLine("ORDER BY Number ASC ");
                         sql.AppendLine("LIMIT @limit OFFSET @offset ");
 
                         cmd.CommandText = sql.ToString();

@@ -313,6 +313,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
                         // OFFSET counts rows, not pages. For example, lenght 10 with start 20
                         // returns rows 21 to 30 of the ordered set.
+                        sql.AppendLine("ORDER BY Number ASC ");
                         sql.AppendLine("LIMIT @limit OFFSET @offset ");
                         cmd.CommandText = sql.ToString();
                         cmd.Parameters.AddWithValue("AnimalId", filter.Animal.Id);

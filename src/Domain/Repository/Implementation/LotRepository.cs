@@ -668,9 +668,9 @@ namespace LorveNo.Domain.Repository.Implementation
                         // number of matching lots, and it is joined onto every page row so the
                         // caller reads the total from any row.
                         sqlScript.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
-                        // LIMIT and OFFSET apply after the cross join; the page order is not fixed
-                        // by an ORDER BY on the outer query, only by the window numbering inside
-                        // the CTE.
+                        // LIMIT and OFFSET apply after the cross join; the outer query orders by
+                        // the window numbering inside the CTE, so the page order is fixed.
+                        sqlScript.AppendLine("ORDER BY Number ASC ");
                         sqlScript.AppendLine("LIMIT @limit OFFSET @offset ");
 
                         command.CommandText = sqlScript.ToString();
@@ -1088,6 +1088,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         // filter matches nothing the cross join yields no rows and the caller gets
                         // an empty list rather than a zero count.
                         sqlScript.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
+                        sqlScript.AppendLine("ORDER BY Number ASC ");
                         sqlScript.AppendLine("LIMIT @limit OFFSET @offset ");
 
                         command.CommandText = sqlScript.ToString();

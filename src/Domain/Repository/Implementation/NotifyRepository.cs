@@ -562,6 +562,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         // each carrying TotalRows = 120. If nothing matches, this subquery is
                         // empty and the cross join returns no rows at all.
                         sb.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
+                        sb.AppendLine("ORDER BY Number ASC ");
                         sb.AppendLine("LIMIT @Limit OFFSET @Offset ");
 
                         command.CommandText = sb.ToString();

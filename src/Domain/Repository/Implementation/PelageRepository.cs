@@ -298,6 +298,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         // result says nothing about the total. Example: 23 matches with limit 10
                         // and offset 20 returns 3 rows, each with Count 23.
                         strSqlCmd.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
+                        strSqlCmd.AppendLine("ORDER BY Number ASC ");
                         strSqlCmd.AppendLine("LIMIT @limit OFFSET @offset ");
 
                         sqlCmd.CommandText = strSqlCmd.ToString();

@@ -355,6 +355,7 @@ namespace LorveNo.Domain.Repository.Implementation
                 cSql.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
                 // LIMIT and OFFSET apply to the joined result after counting, so the total is
                 // unaffected by paging.
+                cSql.AppendLine("ORDER BY Number ASC ");
                 cSql.AppendLine("LIMIT @limit OFFSET @offset ");
                 cmd.CommandText = cSql.ToString();
 

@@ -439,6 +439,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
                         // Paging is applied after the total is computed, so the total ignores
                         // limit and offset.
+                        sql.AppendLine("ORDER BY Number ASC ");
                         sql.AppendLine("LIMIT @limit OFFSET @offset ");
                         cmd.CommandText = sql.ToString();
                         cmd.Parameters.AddWithValue("limit", limit);

@@ -246,6 +246,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         // matches, limit 10 and offset 20, the rows numbered 21 to 30 come back
                         // and each has TotalRows 45.
                         sb.AppendLine("(SELECT Number AS TotalRows FROM CTE ORDER BY Number DESC LIMIT 1) AS TotalRows ");
+                        sb.AppendLine("ORDER BY Number ASC ");
                         sb.AppendLine("LIMIT @limit OFFSET @offset    ");
 
                         cmd.CommandText = sb.ToString();
