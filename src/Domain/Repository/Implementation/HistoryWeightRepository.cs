@@ -709,7 +709,7 @@ namespace LorveNo.Domain.Repository.Implementation
 
                         if (filter.PeriodOption == 2 /*Periodo*/)
                         {
-                            sql.AppendLine("AND h.\"DateWeighing\"  BETWEEN @StartDate AND @EndDate  ");
+                            sql.AppendLine("AND h.\"DateWeighing\" >= @StartDate AND h.\"DateWeighing\" < @EndDate::date + 1  ");
 
                             command.Parameters.AddWithValue("StartDate", NpgsqlDbType.Date).Value = filter.StartDate;
                             command.Parameters.AddWithValue("EndDate", NpgsqlDbType.Date).Value = filter.EndDate;
@@ -796,7 +796,7 @@ namespace LorveNo.Domain.Repository.Implementation
 
                         if (filter.PeriodOption == 2 /*Periodo*/)
                         {
-                            sql.AppendLine("AND h.\"DateWeighing\"  BETWEEN @StartDate AND @EndDate  ");
+                            sql.AppendLine("AND h.\"DateWeighing\" >= @StartDate AND h.\"DateWeighing\" < @EndDate::date + 1  ");
 
                             command.Parameters.AddWithValue("StartDate", NpgsqlDbType.Date).Value = filter.StartDate;
                             command.Parameters.AddWithValue("EndDate", NpgsqlDbType.Date).Value = filter.EndDate;

@@ -1067,12 +1067,12 @@ namespace LorveNo.Domain.Repository.Implementation
                             sqlScript.AppendLine("((@StartDate BETWEEN h.\"CreatedDateTime\" AND hal.\"DateTimeUnlink\"  ");
                             sqlScript.AppendLine("AND @EndDate BETWEEN h.\"CreatedDateTime\" AND hal.\"DateTimeUnlink\")  ");
                             sqlScript.AppendLine("OR ");
-                            sqlScript.AppendLine("(h.\"CreatedDateTime\" BETWEEN @StartDate AND @EndDate  ");
-                            sqlScript.AppendLine("AND hal.\"DateTimeUnlink\" BETWEEN @StartDate AND @EndDate)  ");
+                            sqlScript.AppendLine("(h.\"CreatedDateTime\" >= @StartDate AND h.\"CreatedDateTime\" < @EndDate::date + 1  ");
+                            sqlScript.AppendLine("AND hal.\"DateTimeUnlink\" >= @StartDate AND hal.\"DateTimeUnlink\" < @EndDate::date + 1)  ");
                             sqlScript.AppendLine("OR ");
-                            sqlScript.AppendLine("(h.\"CreatedDateTime\" BETWEEN @StartDate AND @EndDate)  ");
+                            sqlScript.AppendLine("(h.\"CreatedDateTime\" >= @StartDate AND h.\"CreatedDateTime\" < @EndDate::date + 1)  ");
                             sqlScript.AppendLine("OR ");
-                            sqlScript.AppendLine("(hal.\"DateTimeUnlink\" BETWEEN @StartDate AND @EndDate)  ");
+                            sqlScript.AppendLine("(hal.\"DateTimeUnlink\" >= @StartDate AND hal.\"DateTimeUnlink\" < @EndDate::date + 1)  ");
                             sqlScript.AppendLine("OR ");
                             // An open link that began after the start date is still caught by the
                             // third clause if it began on or before the end date; one that began
@@ -1198,12 +1198,12 @@ namespace LorveNo.Domain.Repository.Implementation
                             sqlScript.AppendLine("((@StartDate BETWEEN h.\"CreatedDateTime\" AND hal.\"DateTimeUnlink\"  ");
                             sqlScript.AppendLine("AND @EndDate BETWEEN h.\"CreatedDateTime\" AND hal.\"DateTimeUnlink\")  ");
                             sqlScript.AppendLine("OR ");
-                            sqlScript.AppendLine("(h.\"CreatedDateTime\" BETWEEN @StartDate AND @EndDate  ");
-                            sqlScript.AppendLine("AND hal.\"DateTimeUnlink\" BETWEEN @StartDate AND @EndDate)  ");
+                            sqlScript.AppendLine("(h.\"CreatedDateTime\" >= @StartDate AND h.\"CreatedDateTime\" < @EndDate::date + 1  ");
+                            sqlScript.AppendLine("AND hal.\"DateTimeUnlink\" >= @StartDate AND hal.\"DateTimeUnlink\" < @EndDate::date + 1)  ");
                             sqlScript.AppendLine("OR ");
-                            sqlScript.AppendLine("(h.\"CreatedDateTime\" BETWEEN @StartDate AND @EndDate)  ");
+                            sqlScript.AppendLine("(h.\"CreatedDateTime\" >= @StartDate AND h.\"CreatedDateTime\" < @EndDate::date + 1)  ");
                             sqlScript.AppendLine("OR ");
-                            sqlScript.AppendLine("(hal.\"DateTimeUnlink\" BETWEEN @StartDate AND @EndDate)  ");
+                            sqlScript.AppendLine("(hal.\"DateTimeUnlink\" >= @StartDate AND hal.\"DateTimeUnlink\" < @EndDate::date + 1)  ");
                             sqlScript.AppendLine("OR ");
                             sqlScript.AppendLine("(hal.\"DateTimeUnlink\" IS NULL  AND  h.\"CreatedDateTime\" <= @StartDate))  ");
                         }

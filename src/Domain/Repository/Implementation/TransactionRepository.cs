@@ -1007,7 +1007,7 @@ namespace LorveNo.Domain.Repository.Implementation
                             cmd.Parameters.AddWithValue("CustomerSupplierId", filter.CustomerSupplier.Id);
                         }
                         if (filter.PeriodOption == 2) {
-                            sql.AppendLine("AND t.\"DateTransaction\"  BETWEEN @StartDate AND @EndDate  ");
+                            sql.AppendLine("AND t.\"DateTransaction\" >= @StartDate AND t.\"DateTransaction\" < @EndDate::date + 1  ");
                             cmd.Parameters.AddWithValue("StartDate", NpgsqlDbType.Date).Value = filter.StartDate;
                             cmd.Parameters.AddWithValue("EndDate", NpgsqlDbType.Date).Value = filter.EndDate;
                         }
@@ -1116,7 +1116,7 @@ namespace LorveNo.Domain.Repository.Implementation
                             cmd.Parameters.AddWithValue("CustomerSupplierId", filter.CustomerSupplier.Id);
                         }
                         if (filter.PeriodOption == 2) {
-                            sql.AppendLine("AND t.\"DateTransaction\"  BETWEEN @StartDate AND @EndDate  ");
+                            sql.AppendLine("AND t.\"DateTransaction\" >= @StartDate AND t.\"DateTransaction\" < @EndDate::date + 1  ");
                             cmd.Parameters.AddWithValue("StartDate", NpgsqlDbType.Date).Value = filter.StartDate;
                             cmd.Parameters.AddWithValue("EndDate", NpgsqlDbType.Date).Value = filter.EndDate;
                         }
