@@ -342,7 +342,7 @@ namespace LorveNo.Domain.Repository.Implementation
                                 Gender = (GenderEnum)(string.IsNullOrEmpty(queryResult["Gender"].ToString()) ? 0 : Convert.ToInt32(queryResult["Gender"].ToString())),
                                 Classification = new Classification()
                                 {
-                                    Label = _localizer[string.IsNullOrEmpty(queryResult["ClassificationLabel"].ToString()) ? null : queryResult["ClassificationLabel"].ToString()]
+                                    Label = string.IsNullOrEmpty(queryResult["ClassificationLabel"].ToString()) ? null : _localizer[queryResult["ClassificationLabel"].ToString()]
                                 },
                                 SubSpecies = new SubSpecies()
                                 {

@@ -351,7 +351,7 @@ namespace LorveNo.Domain.Repository.Implementation
                                 NickName = string.IsNullOrEmpty(reader["NickName"].ToString()) ? null : reader["NickName"].ToString(),
                                 Classification = new Classification
                                 {
-                                    Label = _localizer[string.IsNullOrEmpty(reader["Label"].ToString()) ? null : reader["Label"].ToString()]
+                                    Label = string.IsNullOrEmpty(reader["Label"].ToString()) ? null : _localizer[reader["Label"].ToString()]
                                 }
 
                             };
@@ -519,7 +519,7 @@ namespace LorveNo.Domain.Repository.Implementation
                                     Code = string.IsNullOrEmpty(reader["Code"].ToString()) ? null : reader["Code"].ToString(),
                                     Classification = new Classification
                                     {
-                                        Label = _localizer[string.IsNullOrEmpty(reader["Label"].ToString()) ? null : reader["Label"].ToString()]
+                                        Label = string.IsNullOrEmpty(reader["Label"].ToString()) ? null : _localizer[reader["Label"].ToString()]
                                     }
                                 };
                                 if (!string.IsNullOrEmpty(animal.NickName))
