@@ -610,13 +610,13 @@ namespace LorveNo.Domain.Repository.Implementation
                             }
                             supplement = dictSupplements[supplementId];
                             Ingredient ingredient = new Ingredient();
-                            // For a supplement without ingredients the null columns turn into an
-                            // ingredient with id 0, null name and percentage 0, so the list is
-                            // never empty for a returned supplement.
+                            // For a supplement without ingredients the null columns add no
+                            // ingredient, so its list stays empty.
                             ingredient.Id = string.IsNullOrEmpty(dReader["IngredientId"].ToString()) ? 0 : Convert.ToInt64(dReader["IngredientId"].ToString());
                             ingredient.Name = string.IsNullOrEmpty(dReader["IngredientName"].ToString()) ? (string)null : dReader["IngredientName"].ToString();
                             ingredient.Percentage = string.IsNullOrEmpty(dReader["Percentage"].ToString()) ? (double)0 : Convert.ToDouble(dReader["Percentage"]);
-                            dictSupplements[supplement.Id].Ingredient.Add(ingredient);
+                            if (!string.IsNullOrEmpty(dReader["IngredientId"].ToString()))
+                                dictSupplements[supplement.Id].Ingredient.Add(ingredient);
 
                             //IngredientConcat
                             dictSupplements[supplement.Id].ConcatIngredient();

@@ -557,7 +557,7 @@ namespace LorveNo.Domain.Repository.Implementation
                                     Name = string.IsNullOrEmpty(reader["IngredientName"].ToString()) ? null : reader["IngredientName"].ToString(),
                                     Percentage = string.IsNullOrEmpty(reader["Percentage"].ToString()) ? 0 : Convert.ToDouble(reader["Percentage"])
                                 };
-                                if (!supplement.Ingredient.Any(x => x.Id == ingredient.Id))
+                                if (!string.IsNullOrEmpty(reader["IngredientId"].ToString()) && !supplement.Ingredient.Any(x => x.Id == ingredient.Id))
                                 {
                                     supplement.Ingredient.Add(ingredient);
                                 }
