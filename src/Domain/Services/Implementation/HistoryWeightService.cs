@@ -308,7 +308,7 @@ namespace LorveNo.Domain.Services.Implementation
 
                 if (dataTableResponseDTO.Data != null && ((List<HistoryWeight>)dataTableResponseDTO.Data).Count > 0)
                 {
-                    dataTableResponseDTO.RecordsFiltered = ((List<HistoryWeight>)dataTableResponseDTO.Data).Count;
+                    dataTableResponseDTO.RecordsFiltered = this.List(dtRequest.Search, int.MaxValue, 0, propertyId, inputType).Count;
                 }
                 else
                 {
