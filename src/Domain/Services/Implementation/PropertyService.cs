@@ -89,7 +89,8 @@ namespace LorveNo.Domain.Services.Implementation
 
             try
             {
-                _propertyRepository.Delete(id);
+                if (_propertyRepository.GetById(id)?.Account?.Id == accountId)
+                    _propertyRepository.Delete(id);
             }
             catch (RepositoryException ex)
             {
