@@ -1,4 +1,4 @@
--- Reference rows the jobs need. Names marked "key" go through the localizer.
+-- Reference rows the program needs. Names marked "key" go through the localizer.
 
 -- Account 1: its ResourceType, SupplementType and EventType rows are the templates sign-up copies.
 INSERT INTO public."Account" ("Id") VALUES (1);

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LorveNo.Tests
 {
-    /// <summary>Jobs 53-57: event types, calendar events, cancelled days, tasks and the mobile task sync.</summary>
+    /// <summary>Event types, calendar events, cancelled days, tasks and the mobile task sync.</summary>
     [Collection("api")]
     public class CalendarTests
     {

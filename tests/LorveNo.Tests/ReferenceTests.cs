@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LorveNo.Tests
 {
-    /// <summary>Reference data: menu, profiles, languages, places, currencies, time zones and the type lists (jobs 9-20).</summary>
+    /// <summary>Reference data: menu, profiles, languages, places, currencies, time zones and the type lists.</summary>
     [Collection("api")]
     public class ReferenceTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace LorveNo.Tests
 {
-    /// <summary>Health and feeding, weighing and trading (jobs 41-52).</summary>
+    /// <summary>Health and feeding, weighing and trading.</summary>
     [Collection("api")]
     public class TradeTests
     {
