@@ -71,10 +71,10 @@ namespace LorveNo.Application.Controllers
         public DataTableResponseDTO List()
         {
             // get draw, start, length, search value and column sort index from form post
-            var draw = Request.Form;
+            var form = Request.Form;
 
             // parse the received content
-            DataTableRequestDTO dataDTO = LorveNo.Parsers.DataTableParser.FormPost(draw);
+            DataTableRequestDTO dataDTO = LorveNo.Parsers.DataTableParser.FormPost(form);
 
             // delegate the listing to the application
             // return the data

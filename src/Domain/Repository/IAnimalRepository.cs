@@ -25,12 +25,12 @@ public interface IAnimalRepository
         String GetDescriptionById(long Id);
         AnimalStatus GetStatusById(long id);
 
-        ICollection<Animal> List(string search, int limit, long offset, long accountId, bool? InLot);
+        ICollection<Animal> List(string search, int limit, long offset, long propertyId, bool? InLot);
 
         /// <summary>
         /// Listagem de todos os animais de uma propriedade
         /// </summary>
-        ICollection<Animal> List(long accountId, long LotId);
+        ICollection<Animal> List(long propertyId, long LotId);
 
         /// <summary>
         /// Listagem de animais de uma propriedade com filtro

@@ -8,7 +8,7 @@ namespace LorveNo.Domain.Repository
     /// </summary>
     public interface ICityRepository
     {
-        City Update(City state);
+        City Update(City city);
         City GetById(long Id);
         ICollection<City> GetAll();
         ICollection<City> GetAllByState(long stateId);

@@ -8,8 +8,8 @@ namespace LorveNo.Domain.Repository
     /// </summary>
     public interface ICountryRepository
     {
-        Country Create(Country device);
-        Country Update(Country device);
+        Country Create(Country country);
+        Country Update(Country country);
         Country GetById(long Id);
         ICollection<Country> GetAll();
     }

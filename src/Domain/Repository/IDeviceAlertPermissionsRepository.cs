@@ -10,7 +10,7 @@ namespace LorveNo.Domain.Repository
     public interface IDeviceAlertPermissionsRepository
     {
         void Create(DeviceAlertPermissions deviceAlertPermissions, NpgsqlConnection conn);
-        void Delete(long devicedeviceIdlertPermissions, NpgsqlConnection conn);
+        void Delete(long deviceId, NpgsqlConnection conn);
         DeviceAlertPermissions GetByDeviceId(long deviceId);
     }
 }

@@ -18,6 +18,6 @@ namespace LorveNo.Domain.Repository
         /// <summary>
         /// Call before create or update to detect a matching classification.
         /// </summary>
-        bool VerifyExist(DrugClassification drug);
+        bool VerifyExist(DrugClassification drugClassification);
     }
 }

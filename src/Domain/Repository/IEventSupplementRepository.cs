@@ -8,8 +8,8 @@ namespace LorveNo.Domain.Repository
     /// </summary>
     public interface IEventSupplementRepository
     {
-        void CreateCommand(EventSupplement eventDrug, NpgsqlConnection conn);
-        void UpdateCommand(EventSupplement eventDrug, NpgsqlConnection conn);
+        void CreateCommand(EventSupplement eventSupplement, NpgsqlConnection conn);
+        void UpdateCommand(EventSupplement eventSupplement, NpgsqlConnection conn);
         /// <summary>
         /// Removes all supplement links of an event so they can be replaced as a set.
         /// </summary>

@@ -7,6 +7,6 @@ namespace LorveNo.Domain.Repository
     /// </summary>
     public interface IPropertyForwarderRepository
     {
-        PropertyForwarder GetByPropertyId(long id);
+        PropertyForwarder GetByPropertyId(long propertyId);
     }
 }

@@ -8,8 +8,8 @@ namespace LorveNo.Domain.Repository
     /// </summary>
     public interface IResourceAreaRepository
     {
-        ResourceArea Create(ResourceArea resource);
-        ResourceArea Update(ResourceArea resource);
+        ResourceArea Create(ResourceArea resourceArea);
+        ResourceArea Update(ResourceArea resourceArea);
         ResourceArea GetById(int id);
         ICollection<ResourceArea> List(string search, int limit, long offset, long propertyId);
         void Delete(int id);

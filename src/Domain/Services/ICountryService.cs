@@ -4,14 +4,11 @@ using LorveNo.Domain.DTO;
 
 namespace LorveNo.Domain.Services
 {
-    /// <summary>
-    /// Country records; parameters are named device but take Country instances.
-    /// </summary>
     public interface ICountryService
     {
-        Country Create(Country device);
+        Country Create(Country country);
 
-        Country Update(Country device);
+        Country Update(Country country);
 
         /// <summary>
         /// Lookup by the long id; there is no delete here.

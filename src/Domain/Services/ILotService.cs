@@ -50,7 +50,7 @@ namespace LorveNo.Domain.Services
         /// <summary>
         /// downloadType selects the file format of the export.
         /// </summary>
-        ReportFile DownloadReport(LotFilterReport filter, int downloadType, long property);
+        ReportFile DownloadReport(LotFilterReport filter, int downloadType, long propertyId);
     }
 
 }

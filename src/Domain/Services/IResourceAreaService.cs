@@ -8,9 +8,9 @@ namespace LorveNo.Domain.Services
     public interface IResourceAreaService
     {
 
-        ResourceArea Create(ResourceArea resource);
+        ResourceArea Create(ResourceArea resourceArea);
 
-        ResourceArea Update(ResourceArea resource);
+        ResourceArea Update(ResourceArea resourceArea);
 
         ResourceArea GetById(int id);
 

@@ -25,6 +25,6 @@ namespace LorveNo.Domain.Services
 
         ICollection<Models.SupplementType> GetAllSupplementType(long accountId);
 
-        ICollection<Supplement> GetAll(long id);
+        ICollection<Supplement> GetAll(long accountId);
     }
 }

@@ -32,10 +32,10 @@ namespace LorveNo.Application.Controllers.Reports
             long propertyId = GetPropertyId();
 
             // get draw, start, length, search value and column sort index from form post
-            var draw = Request.Form;
+            var form = Request.Form;
 
             // parse the received content
-            DataTableRequestDTO dataDTO = DataTableParser.FormPost(draw);
+            DataTableRequestDTO dataDTO = DataTableParser.FormPost(form);
 
             var jsonString = dataDTO.Filter;
             AnimalStatusFilterReport filterReport = 

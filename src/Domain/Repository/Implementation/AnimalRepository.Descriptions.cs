@@ -30,33 +30,33 @@ namespace LorveNo.Domain.Repository.Implementation
 
                     using (NpgsqlCommand cmd = connection.CreateCommand())
                     {
-                        var command = new StringBuilder();
-                        command.AppendLine(@"SELECT ");
-                        command.AppendLine(@"		a.""Id"" ");
-                        command.AppendLine(@"		,a.""NickName"" ");
-                        command.AppendLine(@"		,a.""Code"" ");
-                        command.AppendLine(@"		,c.""Label"" ");
-                        command.AppendLine(@"FROM public.""Animal"" a ");
+                        var sql = new StringBuilder();
+                        sql.AppendLine(@"SELECT ");
+                        sql.AppendLine(@"		a.""Id"" ");
+                        sql.AppendLine(@"		,a.""NickName"" ");
+                        sql.AppendLine(@"		,a.""Code"" ");
+                        sql.AppendLine(@"		,c.""Label"" ");
+                        sql.AppendLine(@"FROM public.""Animal"" a ");
                         // The INNER JOIN also requires the property row to exist. Animals pointing
                         // at a missing property are not returned.
-                        command.AppendLine(@"INNER JOIN public.""Property"" p ");
-                        command.AppendLine(@"   ON a.""PropertyId"" = p.""Id"" ");
+                        sql.AppendLine(@"INNER JOIN public.""Property"" p ");
+                        sql.AppendLine(@"   ON a.""PropertyId"" = p.""Id"" ");
                         // The property filter is bound as a parameter, not concatenated into the
                         // SQL text.
-                        command.AppendLine(@"   AND a.""PropertyId"" = @propertyId ");
+                        sql.AppendLine(@"   AND a.""PropertyId"" = @propertyId ");
                         // LEFT JOIN keeps animals that have no classification. Their label column
                         // then reads as DBNull.
-                        command.AppendLine(@"LEFT JOIN public.""Classification"" c ");
-                        command.AppendLine(@"   ON a.""ClassificationId"" = c.""Id"" ");
+                        sql.AppendLine(@"LEFT JOIN public.""Classification"" c ");
+                        sql.AppendLine(@"   ON a.""ClassificationId"" = c.""Id"" ");
                         // Rows where both code and nickname are empty or null are dropped, so the
                         // parentheses in the label always receive at least one of them.
-                        command.AppendLine(@"WHERE (coalesce(a.""Code"", '') <> '' OR  coalesce(a.""NickName"", '') <> '') ");
-                        command.AppendLine(@"   AND a.""Active"" = true ");
-                        command.AppendLine(@"ORDER BY a.""Code"" ASC ");
+                        sql.AppendLine(@"WHERE (coalesce(a.""Code"", '') <> '' OR  coalesce(a.""NickName"", '') <> '') ");
+                        sql.AppendLine(@"   AND a.""Active"" = true ");
+                        sql.AppendLine(@"ORDER BY a.""Code"" ASC ");
 
                         cmd.Parameters.AddWithValue("propertyId", propertyId);
 
-                        cmd.CommandText = command.ToString();
+                        cmd.CommandText = sql.ToString();
 
                         NpgsqlDataReader dr = cmd.ExecuteReader(CommandBehavior.Default);
                         Animal obj = null;
@@ -132,28 +132,28 @@ namespace LorveNo.Domain.Repository.Implementation
 
                     using (NpgsqlCommand cmd = connection.CreateCommand())
                     {
-                        var command = new StringBuilder();
-                        command.AppendLine(@"SELECT ");
-                        command.AppendLine(@"		a.""Id"" ");
-                        command.AppendLine(@"		,a.""NickName"" ");
-                        command.AppendLine(@"		,a.""Code"" ");
-                        command.AppendLine(@"		,c.""Label"" ");
-                        command.AppendLine(@"FROM public.""Animal"" a ");
-                        command.AppendLine(@"INNER JOIN public.""Property"" p ");
-                        command.AppendLine(@"   ON a.""PropertyId"" = p.""Id"" ");
-                        command.AppendLine(@"   AND a.""PropertyId"" = @propertyId ");
-                        command.AppendLine(@"LEFT JOIN public.""Classification"" c ");
-                        command.AppendLine(@"   ON a.""ClassificationId"" = c.""Id"" ");
-                        command.AppendLine(@"WHERE (coalesce(a.""Code"", '') <> '' OR  coalesce(a.""NickName"", '') <> '') ");
-                        command.AppendLine(@"   AND a.""Active"" = true ");
+                        var sql = new StringBuilder();
+                        sql.AppendLine(@"SELECT ");
+                        sql.AppendLine(@"		a.""Id"" ");
+                        sql.AppendLine(@"		,a.""NickName"" ");
+                        sql.AppendLine(@"		,a.""Code"" ");
+                        sql.AppendLine(@"		,c.""Label"" ");
+                        sql.AppendLine(@"FROM public.""Animal"" a ");
+                        sql.AppendLine(@"INNER JOIN public.""Property"" p ");
+                        sql.AppendLine(@"   ON a.""PropertyId"" = p.""Id"" ");
+                        sql.AppendLine(@"   AND a.""PropertyId"" = @propertyId ");
+                        sql.AppendLine(@"LEFT JOIN public.""Classification"" c ");
+                        sql.AppendLine(@"   ON a.""ClassificationId"" = c.""Id"" ");
+                        sql.AppendLine(@"WHERE (coalesce(a.""Code"", '') <> '' OR  coalesce(a.""NickName"", '') <> '') ");
+                        sql.AppendLine(@"   AND a.""Active"" = true ");
                         // This is the only difference from GetAllWithDescription. Animals with no
                         // recorded weight are excluded.
-                        command.AppendLine(@"   AND a.""Weight"" IS NOT NULL ");
-                        command.AppendLine(@"ORDER BY a.""Code"" ASC ");
+                        sql.AppendLine(@"   AND a.""Weight"" IS NOT NULL ");
+                        sql.AppendLine(@"ORDER BY a.""Code"" ASC ");
 
                         cmd.Parameters.AddWithValue("propertyId", propertyId);
 
-                        cmd.CommandText = command.ToString();
+                        cmd.CommandText = sql.ToString();
 
                         NpgsqlDataReader dr = cmd.ExecuteReader(CommandBehavior.Default);
                         Animal obj = null;
@@ -219,11 +219,11 @@ namespace LorveNo.Domain.Repository.Implementation
 
                     using (NpgsqlCommand cmd = connection.CreateCommand())
                     {
-                        var command = new StringBuilder();
-                        command.Append(@"SELECT * from vw_geolocations_property ");
-                        command.Append(@"WHERE ""PropertyId"" = @propertyId ");
+                        var sql = new StringBuilder();
+                        sql.Append(@"SELECT * from vw_geolocations_property ");
+                        sql.Append(@"WHERE ""PropertyId"" = @propertyId ");
                         // Drops rows whose coordinate equals POINT(0 0).
-                        command.Append(@"AND ST_Equals(""Coordinate"", ST_GeomFromText('POINT(0 0)')) = false ");
+                        sql.Append(@"AND ST_Equals(""Coordinate"", ST_GeomFromText('POINT(0 0)')) = false ");
 
                         if (dateLimit.HasValue)
                         {
@@ -231,13 +231,13 @@ namespace LorveNo.Domain.Repository.Implementation
                             // than". The dateLimit day itself is excluded, so a limit of the 10th
                             // returns events from the 11th onward. The leading space keeps the
                             // clause separate from the preceding text.
-                            command.AppendLine(@" AND ""datetimeevent""::date > @dateLimit ");
+                            sql.AppendLine(@" AND ""datetimeevent""::date > @dateLimit ");
                             // This parameter is added only when its clause is present, so the SQL
                             // and its parameter list stay in step.
                             cmd.Parameters.AddWithValue("dateLimit", dateLimit);
                         }
 
-                        cmd.CommandText = command.ToString();
+                        cmd.CommandText = sql.ToString();
 
                         // Parameters are bound at execution, so adding this one after CommandText
                         // is set still works.

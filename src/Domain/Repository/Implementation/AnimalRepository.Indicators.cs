@@ -149,9 +149,9 @@ namespace LorveNo.Domain.Repository.Implementation
                         // number of rows in the group. The Weight filter below already limits
                         // those rows to animals with a weight.
                         commandText.AppendLine("   COUNT(CASE WHEN a.\"ClassificationId\" > 0 AND a.\"Weight\" is not null THEN 1 ELSE 0 END) AS CountClass, ");
-                        // This is the sum of the weights, despite its alias. The average is
+                        // This is the sum of the weights. The average is
                         // computed in code by dividing it by the row count.
-                        commandText.AppendLine("   COALESCE(SUM(a.\"Weight\"),0) AS WeightAvg ");
+                        commandText.AppendLine("   COALESCE(SUM(a.\"Weight\"),0) AS WeightSum ");
                         commandText.AppendLine("FROM public.\"Animal\" a ");
                         commandText.AppendLine("LEFT JOIN \"AnimalStatus\" ast ON a.\"AnimalStatusId\" = ast.\"Id\" ");
                         commandText.AppendLine("LEFT JOIN public.\"Classification\" c  ");
@@ -170,7 +170,7 @@ namespace LorveNo.Domain.Repository.Implementation
 
                         NpgsqlDataReader reader = command.ExecuteReader(CommandBehavior.Default);
                         AnimalIndicator obj = null;
-                        double avg = 0;
+                        double weightSum = 0;
                         while (reader.Read())
                         {
                             obj = new AnimalIndicator()
@@ -183,11 +183,11 @@ namespace LorveNo.Domain.Repository.Implementation
                                 }
                             };
                             // Example: a group with 3 animals weighing 300, 320 and 340 gives
-                            // WeightAvg 960 and Qtd 3. The stored WeightAvg is then 960 / 3 = 320.
-                            avg = string.IsNullOrEmpty(reader["WeightAvg"].ToString()) ? 0 : Convert.ToDouble(reader["WeightAvg"].ToString());
+                            // WeightSum 960 and Qtd 3. The stored WeightAvg is then 960 / 3 = 320.
+                            weightSum = string.IsNullOrEmpty(reader["WeightSum"].ToString()) ? 0 : Convert.ToDouble(reader["WeightSum"].ToString());
                             // Every group returned holds at least one row, so Qtd is at least 1
-                            // here. The division is done in double, because avg is a double.
-                            obj.WeightAvg = avg / obj.Qtd;
+                            // here. The division is done in double, because weightSum is a double.
+                            obj.WeightAvg = weightSum / obj.Qtd;
                             response.Add(obj);
                         }
                     }

@@ -413,17 +413,17 @@ namespace LorveNo.Domain.Repository.Implementation
                         cmd.Parameters.AddWithValue("codePattern", code.ToUpper() + "%");
 
                         NpgsqlDataReader dr = cmd.ExecuteReader();
-                        Device pelage = null;
+                        Device device = null;
                         while (dr.Read())
                         {
-                            pelage = new Device()
+                            device = new Device()
                             {
                                 Code = dr["Code"].ToString(),
                                 Id = !string.IsNullOrEmpty(dr["Id"].ToString()) ? Convert.ToInt64(dr["Id"].ToString()) : 0,
                                 CreatedDate = DateTime.Parse(dr["CreationDate"].ToString())
                             };
-                            if (!string.IsNullOrEmpty(dr["Updated"].ToString())) { pelage.UpdateDate = DateTime.Parse(dr["Updated"].ToString()); }
-                            devices.Add(pelage);
+                            if (!string.IsNullOrEmpty(dr["Updated"].ToString())) { device.UpdateDate = DateTime.Parse(dr["Updated"].ToString()); }
+                            devices.Add(device);
                         }
                     }
                 }
@@ -493,17 +493,17 @@ namespace LorveNo.Domain.Repository.Implementation
                         cmd.Parameters.AddWithValue("PropertyId", propertyId);
 
                         NpgsqlDataReader dr = cmd.ExecuteReader();
-                        Device pelage = null;
+                        Device device = null;
                         while (dr.Read())
                         {
-                            pelage = new Device()
+                            device = new Device()
                             {
                                 Id = !string.IsNullOrEmpty(dr["Id"].ToString()) ? Convert.ToInt64(dr["Id"].ToString()) : 0,
                                 Code = dr["Code"].ToString(),
                                 Count = Convert.ToInt64(dr["TotalRows"].ToString()),
                                 DeviceModel = new DeviceModel() {  Name = dr["Name"].ToString()}
                             };
-                            devices.Add(pelage);
+                            devices.Add(device);
                         }
                     }
                 }

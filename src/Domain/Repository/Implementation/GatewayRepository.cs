@@ -611,9 +611,9 @@ namespace LorveNo.Domain.Repository.Implementation
                         // ExecuteScalar returns null when no row matches, and then the method
                         // returns 0. With several matches it takes the first row's Id in
                         // unspecified order.
-                        var dataReader = command.ExecuteScalar();
-                        if(dataReader != null)
-                            Id = (long)dataReader;
+                        var scalar = command.ExecuteScalar();
+                        if(scalar != null)
+                            Id = (long)scalar;
                     }
                 }
                 catch (PostgresException ex)

@@ -194,7 +194,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         {
                             // Parsed the same way as GetById: a NULL column throws
                             // FormatException, which is not wrapped.
-                            NotifyGateway notifyDevice = new NotifyGateway
+                            NotifyGateway notifyGateway = new NotifyGateway
                             {
                                 Id = Convert.ToInt64(reader["Id"].ToString()),
                                 NotifyId = Convert.ToInt64(reader["NotifyId"].ToString()),
@@ -202,7 +202,7 @@ namespace LorveNo.Domain.Repository.Implementation
                                 Status = (Enums.GatewayStatusEnum)int.Parse(reader["Status"].ToString())
                             };
 
-                            resultado.Add(notifyDevice);
+                            resultado.Add(notifyGateway);
                         }
                     }
                 }

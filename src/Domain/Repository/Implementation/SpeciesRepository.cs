@@ -413,7 +413,7 @@ namespace LorveNo.Domain.Repository.Implementation
         /// so renaming a species to its own current name does not count as a duplicate. With Id 0
         /// (a new species) every row is compared.
         /// </summary>
-        public bool VerifyExist(Species subs)
+        public bool VerifyExist(Species species)
         {
             _logger.LogDebug("enter in: bool VerifyExist(Species subs)");
             var connectionString = GetConnectionString("WorkFlow");
@@ -435,7 +435,7 @@ namespace LorveNo.Domain.Repository.Implementation
 
                         // Ids of zero or below are treated as unsaved, so no self-exclusion is
                         // added.
-                        if (subs.Id > 0)
+                        if (species.Id > 0)
                         {
                             sb.AppendLine("AND s.\"Id\" != @Id ");
                         }
@@ -443,8 +443,8 @@ namespace LorveNo.Domain.Repository.Implementation
                         cmd.CommandText = sb.ToString();
                         // Id is always bound, but the query only refers to it when the exclusion
                         // clause above was appended.
-                        cmd.Parameters.AddWithValue("Id", subs.Id);
-                        cmd.Parameters.AddWithValue("name", subs.Name.Trim());
+                        cmd.Parameters.AddWithValue("Id", species.Id);
+                        cmd.Parameters.AddWithValue("name", species.Name.Trim());
 
                         NpgsqlDataReader dr = cmd.ExecuteReader(CommandBehavior.Default);
 

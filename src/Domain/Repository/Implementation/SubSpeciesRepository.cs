@@ -381,7 +381,7 @@ namespace LorveNo.Domain.Repository.Implementation
             _logger.LogDebug($"{nameof(limit)}: [{{0}}]", limit);
             _logger.LogDebug($"{nameof(offset)}: [{{0}}]", offset);
 
-            ICollection<SubSpecies> animals = new List<SubSpecies>();
+            ICollection<SubSpecies> subSpecies = new List<SubSpecies>();
 
             using (var conn = new NpgsqlConnection(GetConnectionString("WorkFlow")))
             {
@@ -464,7 +464,7 @@ namespace LorveNo.Domain.Repository.Implementation
                             species.Name = string.IsNullOrEmpty(reader["SpeciesName"].ToString()) ? null : reader["SpeciesName"].ToString();
                             subSpecie.Species = species;
 
-                            animals.Add(subSpecie);
+                            subSpecies.Add(subSpecie);
                         }
                     }
                 }
@@ -479,8 +479,8 @@ namespace LorveNo.Domain.Repository.Implementation
             }
 
             _logger.LogDebug($"exit: ICollection<{nameof(SubSpecies)}> List(string {nameof(search)}, int {nameof(limit)}, long {nameof(offset)})");
-            _logger.LogDebug("return: [{0}]", animals);
-            return animals;
+            _logger.LogDebug("return: [{0}]", subSpecies);
+            return subSpecies;
         }
 
         /// <summary>
@@ -491,7 +491,7 @@ namespace LorveNo.Domain.Repository.Implementation
             _logger.LogDebug($"enter in: ICollection<{nameof(SubSpecies)}> GetAll(bool {nameof(OnlyActives)})");
             _logger.LogDebug($"{nameof(OnlyActives)}: [{{0}}]", OnlyActives);
 
-            ICollection<SubSpecies> animals = new List<SubSpecies>();
+            ICollection<SubSpecies> subSpecies = new List<SubSpecies>();
 
             using (var conn = new NpgsqlConnection(GetConnectionString("WorkFlow")))
             {
@@ -540,7 +540,7 @@ namespace LorveNo.Domain.Repository.Implementation
                             subSpecie.Species.Id = string.IsNullOrEmpty(reader["SpeciesId"].ToString()) ? 0 : Convert.ToInt64(reader["SpeciesId"].ToString());
                             subSpecie.Species.Name = string.IsNullOrEmpty(reader["SpeciesName"].ToString()) ? null : reader["SpeciesName"].ToString();
 
-                            animals.Add(subSpecie);
+                            subSpecies.Add(subSpecie);
                         }
                     }
                 }
@@ -555,9 +555,9 @@ namespace LorveNo.Domain.Repository.Implementation
             }
 
             _logger.LogDebug($"exit: ICollection<{nameof(SubSpecies)}>  GetAll(bool {nameof(OnlyActives)})");
-            _logger.LogDebug("return: [{0}]", animals);
+            _logger.LogDebug("return: [{0}]", subSpecies);
 
-            return animals;
+            return subSpecies;
         }
 
         /// <summary>
@@ -620,7 +620,7 @@ namespace LorveNo.Domain.Repository.Implementation
             _logger.LogDebug($"enter in: ICollection<{nameof(SubSpecies)}> GetAll(long {nameof(speciesId)}, bool {nameof(onlyActives)})");
             _logger.LogDebug($"{nameof(speciesId)}: [{{0}}]", speciesId);
             _logger.LogDebug($"{nameof(onlyActives)}: [{{0}}]", onlyActives);
-            ICollection<SubSpecies> animals = new List<SubSpecies>();
+            ICollection<SubSpecies> subSpecies = new List<SubSpecies>();
 
             using (var conn = new NpgsqlConnection(GetConnectionString("WorkFlow")))
             {
@@ -670,7 +670,7 @@ namespace LorveNo.Domain.Repository.Implementation
                             subSpecie.Species.Id = string.IsNullOrEmpty(reader["SpeciesId"].ToString()) ? 0 : Convert.ToInt64(reader["SpeciesId"].ToString());
                             subSpecie.Species.Name = string.IsNullOrEmpty(reader["SpeciesName"].ToString()) ? null : reader["SpeciesName"].ToString();
 
-                            animals.Add(subSpecie);
+                            subSpecies.Add(subSpecie);
                         }
                     }
                 }
@@ -685,9 +685,9 @@ namespace LorveNo.Domain.Repository.Implementation
             }
 
             _logger.LogDebug($"exit: ICollection<{nameof(SubSpecies)}> GetAll(long {nameof(speciesId)}, bool {nameof(onlyActives)})");
-            _logger.LogDebug("return: [{0}]", animals);
+            _logger.LogDebug("return: [{0}]", subSpecies);
 
-            return animals;
+            return subSpecies;
         }
 
         /// <summary>

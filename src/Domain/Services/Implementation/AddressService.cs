@@ -192,7 +192,7 @@ namespace LorveNo.Domain.Services.Implementation
             _logger.LogDebug("return: [{0}]", id);
         }
 
-        private void ValidateSave(Address area)
+        private void ValidateSave(Address address)
         {
 
         }

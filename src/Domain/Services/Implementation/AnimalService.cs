@@ -320,18 +320,18 @@ namespace LorveNo.Domain.Services.Implementation
         {
             _logger.LogDebug("enter in: {0}", "ICollection<Animal> GetAllWithDescriptionAndWeight(long propertyId)");
             _logger.LogDebug("propertyId: [{0}]", propertyId);
-            ICollection<Animal> haws = new List<Animal>();
+            ICollection<Animal> animals = new List<Animal>();
             try
             {
-                haws = _animalRepository.GetAllWithDescriptionAndWeight(propertyId);
+                animals = _animalRepository.GetAllWithDescriptionAndWeight(propertyId);
             }
             catch (RepositoryException ex)
             {
                 throw new ServiceException("Erro ao tentar listar Animal", ex);
             }
             _logger.LogDebug("exit: {0}", "ICollection<Animal> GetAllWithDescriptionAndWeight(long propertyId)");
-            _logger.LogDebug("return: [{0}]", haws);
-            return haws;
+            _logger.LogDebug("return: [{0}]", animals);
+            return animals;
         }
 
         public ICollection<Animal> GetAnimalsWithTwoOrMoreWeights(long propertyId, DateTime beginDateTime)
@@ -339,19 +339,19 @@ namespace LorveNo.Domain.Services.Implementation
             _logger.LogDebug("enter in: {0}", "ICollection<Animal> GetAnimalsWithTwoOrMoreWeights(long propertyId, DateTime beginDateTime)");
             _logger.LogDebug("propertyId: [{0}]", propertyId);
             _logger.LogDebug("beginDateTime: [{0}]", beginDateTime);
-            ICollection<Animal> haws = new List<Animal>();
+            ICollection<Animal> animals = new List<Animal>();
             try
             {
-                haws = _historyWeightRepository.GetAnimalWithTwoOrMoreWeights(propertyId, beginDateTime);
+                animals = _historyWeightRepository.GetAnimalWithTwoOrMoreWeights(propertyId, beginDateTime);
             }
             catch (RepositoryException ex)
             {
                 throw new ServiceException("Erro ao tentar listar Animal", ex);
             }
             _logger.LogDebug("exit: {0}", "ICollection<Animal> GetAnimalsWithTwoOrMoreWeights(long propertyId, DateTime beginDateTime)");
-            _logger.LogDebug("return: [{0}]", haws);
+            _logger.LogDebug("return: [{0}]", animals);
 
-            return haws;
+            return animals;
         }
 
         public ICollection<Animal> GetByLot(long lotId, long propertyId)

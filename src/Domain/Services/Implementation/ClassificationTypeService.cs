@@ -101,11 +101,11 @@ namespace LorveNo.Domain.Services.Implementation
             _logger.LogDebug("lenght: [{0}]", lenght);
             _logger.LogDebug("start: [{0}]", start);
 
-            ICollection<ClassificationType> listPropertyTypes = new List<ClassificationType>();
+            ICollection<ClassificationType> classificationTypes = new List<ClassificationType>();
 
             try
             {
-                listPropertyTypes = _classificationTypeRepository.List(search, lenght, start, AccountId);
+                classificationTypes = _classificationTypeRepository.List(search, lenght, start, AccountId);
 
             }
             catch (RepositoryException e)
@@ -114,9 +114,9 @@ namespace LorveNo.Domain.Services.Implementation
             }
 
             _logger.LogDebug("exit: ICollection<ClassificationType> List(string search, int lenght, long start)");
-            _logger.LogDebug("return: [{0}]", listPropertyTypes);
+            _logger.LogDebug("return: [{0}]", classificationTypes);
 
-            return listPropertyTypes;
+            return classificationTypes;
         }
 
         public DataTableResponseDTO ListDataTable(DataTableRequestDTO dtRequest, long AccountId)
@@ -194,19 +194,19 @@ namespace LorveNo.Domain.Services.Implementation
         public ICollection<ClassificationType> GetAll(bool OnlyActives)
         {
             _logger.LogDebug("enter in: ClassificationType GetAll(bool OnlyActives)");
-            ICollection<ClassificationType> AllListPropertyTypes = new List<ClassificationType>();
+            ICollection<ClassificationType> classificationTypes = new List<ClassificationType>();
             try
             {
                 // Failures here surface as a ServiceException like every other method.
-                AllListPropertyTypes = _classificationTypeRepository.GetAll(OnlyActives);
+                classificationTypes = _classificationTypeRepository.GetAll(OnlyActives);
             }
             catch (RepositoryException e)
             {
                 throw new ServiceException("Erro ao tentar listar Esp&eacute;cies", e);
             }
             _logger.LogDebug("exit: ICollection<listClassificationType> GetAll(bool OnlyActives)");
-            _logger.LogDebug("return: [{0}]", AllListPropertyTypes);
-            return AllListPropertyTypes;
+            _logger.LogDebug("return: [{0}]", classificationTypes);
+            return classificationTypes;
         }
         #region Validate
 

@@ -417,19 +417,19 @@ namespace LorveNo.Domain.Services.Implementation
             return response;
         }
 
-        public ICollection<DeviceReportDTO> Report(DeviceFilterReport filter, int lenght, long start, long property, int offSetUTC)
+        public ICollection<DeviceReportDTO> Report(DeviceFilterReport filter, int lenght, long start, long propertyId, int offSetUTC)
         {
             _logger.LogDebug("enter in:  ICollection<DeviceReportDTO> Report(DeviceFilterReport filter, int lenght, long start, long property, int offSetUTC)");
             _logger.LogDebug("filter: [{0}]", filter);
             _logger.LogDebug("lenght: [{0}]", lenght);
             _logger.LogDebug("start: [{0}]", start);
-            _logger.LogDebug("property: [{0}]", property);
+            _logger.LogDebug("property: [{0}]", propertyId);
             _logger.LogDebug("offSetUTC: [{0}]", offSetUTC);
 
             ICollection<DeviceReportDTO> devices;
             try
             {
-                devices = _deviceRepository.Report(filter, lenght, start, property, offSetUTC);
+                devices = _deviceRepository.Report(filter, lenght, start, propertyId, offSetUTC);
             }
             catch (RepositoryException e)
             {
@@ -450,7 +450,7 @@ namespace LorveNo.Domain.Services.Implementation
             _logger.LogDebug("propertyId: [{0}]", propertyId);
 
             byte[] response;
-            MemoryStream income;
+            MemoryStream reportStream;
             short offsetUTC = 0;
             ReportFile reportFile;
             try
@@ -467,20 +467,20 @@ namespace LorveNo.Domain.Services.Implementation
                 if (downloadType == 0)
                 {
                     var report = new DeviceReportExcel(localizer);
-                    income = report.CreateExcelDoc(this._deviceRepository.SimplifiedReport(filter, propertyId, offsetUTC));
+                    reportStream = report.CreateExcelDoc(this._deviceRepository.SimplifiedReport(filter, propertyId, offsetUTC));
                 }
                 else
                 {
                     var report = new DeviceReportPdf(localizer);
-                    income = report.CreateReport(this._deviceRepository.SimplifiedReport(filter, propertyId, offsetUTC),
+                    reportStream = report.CreateReport(this._deviceRepository.SimplifiedReport(filter, propertyId, offsetUTC),
                              this._propertyRepository.GetNameById(propertyId));
                 }
 
                 // The stream is rewound before its bytes are read. ToArray copies the whole buffer
                 // whatever the position is, so this matters only to code that reads the stream
                 // itself.
-                income.Seek(0, SeekOrigin.Begin);
-                response = income.ToArray();
+                reportStream.Seek(0, SeekOrigin.Begin);
+                response = reportStream.ToArray();
 
                 reportFile = new ReportFile
                 {

@@ -105,14 +105,14 @@ namespace LorveNo.Domain.Services.Implementation
         /// </summary>
         private List<ClusterPoints> cbSmotAlgorithm(int idTrajectory, List<Geolocation> Geolocations, int minimumTime, double avgSpeed, double speedLimit)
         {
-            List<Geolocation> Garray = GeoUtil.SortBySpeed(Geolocations);
+            List<Geolocation> sortedBySpeed = GeoUtil.SortBySpeed(Geolocations);
 
             Geolocation p = null;
-            int numCluster = 1, i, countPointsSort = Garray.Count;
+            int numCluster = 1, i, countPointsSort = sortedBySpeed.Count;
 
             for (i = 0; i < countPointsSort; i++)
             {
-                p = Garray[i];
+                p = sortedBySpeed[i];
                 // -1 marks a point not yet in any cluster; points already absorbed by an earlier
                 // neighbourhood are skipped.
                 if (p.CBSmot.ClusterId == -1)

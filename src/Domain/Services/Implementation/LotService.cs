@@ -440,13 +440,13 @@ namespace LorveNo.Domain.Services.Implementation
             _logger.LogDebug("exit: void CreateHistoryAnimalLot(long idAnimal, long idLot, string username)");
         }
 
-        public ICollection<LotReportDTO> Report(LotFilterReport filter, int lenght, long start, long property)
+        public ICollection<LotReportDTO> Report(LotFilterReport filter, int lenght, long start, long propertyId)
         {
             _logger.LogDebug("enter in:  ICollection<LotReportDTO> Report(LotFilterReport filter, int lenght, long start, long property)");
             _logger.LogDebug("filter: [{0}]", filter);
             _logger.LogDebug("lenght: [{0}]", lenght);
             _logger.LogDebug("start: [{0}]", start);
-            _logger.LogDebug("property: [{0}]", property);
+            _logger.LogDebug("property: [{0}]", propertyId);
 
             ICollection<LotReportDTO> report = new List<LotReportDTO>();
 
@@ -456,7 +456,7 @@ namespace LorveNo.Domain.Services.Implementation
 
             try
             {
-                report = _lotRepository.Report(filter, lenght, start, property);
+                report = _lotRepository.Report(filter, lenght, start, propertyId);
             }
             catch (RepositoryException exception)
             {

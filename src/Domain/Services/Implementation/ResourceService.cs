@@ -111,20 +111,20 @@ namespace LorveNo.Domain.Services.Implementation
         /// Get resource by id
         /// </summary>
         /// <param name="id"></param>
-        /// <param name="account"></param>
+        /// <param name="accountId"></param>
         /// <returns></returns>
-        public Models.Resource GetById(long id, long account)
+        public Models.Resource GetById(long id, long accountId)
         {
             // enter in
             _logger.LogDebug("enter in: resource GetById(long id, long account)");
             // add param in logger
             _logger.LogDebug("id: [{0}]", id);
-            _logger.LogDebug("account: [{0}]", account);
+            _logger.LogDebug("account: [{0}]", accountId);
 
             Models.Resource resourceResult;
             try
             {
-                resourceResult = _resourceRepository.GetById(id, account);
+                resourceResult = _resourceRepository.GetById(id, accountId);
 
             }
             catch (RepositoryException e)

@@ -283,7 +283,7 @@ namespace LorveNo.Domain.Services.Implementation
                     {
                         /* Caso a chave (hora do dia) ainda não exista, então apenas armazenamos o novo ponto
                          */
-                        var aai = new AnimalActivityIndicator
+                        var activity = new AnimalActivityIndicator
                         {
                             Point = geoLocation.Coordinate,
                             DistanceInMeters = 0,
@@ -291,7 +291,7 @@ namespace LorveNo.Domain.Services.Implementation
 
                         // The first position seen in an hour becomes the reference point for that
                         // hour and contributes zero distance.
-                        dicAnimalActivities.Add(geoLocation.DateTimeEvent.Hour, aai);
+                        dicAnimalActivities.Add(geoLocation.DateTimeEvent.Hour, activity);
                     }
                 }
 
