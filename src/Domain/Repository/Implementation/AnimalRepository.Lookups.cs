@@ -442,7 +442,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         // GenderEnum value 0 means no gender filter. The parameter is added inside
                         // the same branch so that @gender exists only when the query references
                         // it.
-                        if ((int)gender != 0)
+                        if (gender != GenderEnum.Default)
                         {
                             stringBuilder.AppendLine("   AND a.\"Gender\" = @gender ");
                             command.Parameters.AddWithValue("gender", (int)gender);

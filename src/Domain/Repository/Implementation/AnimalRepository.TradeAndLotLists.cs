@@ -116,7 +116,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         // returns is placed between the two %.
                         command.Parameters.AddWithValue("search", string.Format("%{0}%", ValidateSearch(search)));
                         command.Parameters.AddWithValue("propertyId", propertyId);
-                        command.Parameters.AddWithValue("origin", 1);
+                        command.Parameters.AddWithValue("origin", (int)AnimalOriginEnum.AcquiredFromAnotherProperty);
 
                         NpgsqlDataReader reader = command.ExecuteReader(CommandBehavior.Default);
 

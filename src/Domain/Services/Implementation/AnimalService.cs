@@ -537,7 +537,7 @@ namespace LorveNo.Domain.Services.Implementation
                 // here.
                 var localizer = _localizer.WithCulture(new CultureInfo(filter.Language));
                 // downloadType 0 produces Excel; every other value produces PDF.
-                if (downloadType == 0)
+                if (downloadType == (int)DownloadTypeEnum.Excel)
                 {
                     var report = new AnimalReportExcel(localizer);
                     stream = report.CreateExcelDoc(_animalRepository.SimplifiedReport(filter));

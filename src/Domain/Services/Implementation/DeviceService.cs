@@ -464,7 +464,7 @@ namespace LorveNo.Domain.Services.Implementation
                 // not wrapped.
                 var localizer = _localizer.WithCulture(new System.Globalization.CultureInfo(filter.Language));
                 // A downloadType of 0 produces Excel, and any other value produces PDF.
-                if (downloadType == 0)
+                if (downloadType == (int)DownloadTypeEnum.Excel)
                 {
                     var report = new DeviceReportExcel(localizer);
                     reportStream = report.CreateExcelDoc(this._deviceRepository.SimplifiedReport(filter, propertyId, offsetUTC));

@@ -107,7 +107,7 @@ namespace LorveNo.Domain.Services.Implementation
                 // CultureNotFoundException, which is not wrapped.
                 IStringLocalizer localizer = _localizer.WithCulture(new CultureInfo(filter.Language));
 
-                if (downloadType == 0)
+                if (downloadType == (int)DownloadTypeEnum.Excel)
                 {
                     var report = new HistoryAnimalStatusReportExcel(localizer);
                     memory = report.CreateExcelDoc(_historyAnimalStatusRepository.SimplifiedReport(filter));

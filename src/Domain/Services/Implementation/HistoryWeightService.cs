@@ -582,7 +582,7 @@ namespace LorveNo.Domain.Services.Implementation
                 var localizer = _localizer.WithCulture(new CultureInfo(filter.Language)); ;
 
                 //report excel
-                if (downloadType == 0)
+                if (downloadType == (int)DownloadTypeEnum.Excel)
                 {
                     var excelCreation = new HistoryWeightReportExcel(localizer);
                     mem = excelCreation.CreateExcelDoc(_historyWeightRepository.SimplifiedReport(filter));

@@ -488,7 +488,7 @@ namespace LorveNo.Domain.Services.Implementation
 
                 // A downloadType of 0 produces Excel. Every other value, including unexpected
                 // ones, produces a PDF.
-                if (downloadType == 0)  //caso o tipo seja excel
+                if (downloadType == (int)DownloadTypeEnum.Excel)  //caso o tipo seja excel
                 {
                     var reportExcel = new LotReportExcel(_localizerCulture);
                     report = reportExcel.CreateExcelDoc(_lotRepository.SimplifiedReport(filter, propertyId));

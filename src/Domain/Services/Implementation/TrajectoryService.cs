@@ -176,7 +176,7 @@ namespace LorveNo.Domain.Services.Implementation
             {
                 // Only downloadType 0 selects the spreadsheet; any other value, including negative
                 // or unexpected ones, produces the PDF.
-                if (downloadType == 0)
+                if (downloadType == (int)DownloadTypeEnum.Excel)
                 {
                     // The requested culture is applied to the localizer used for the report body.
                     // An unknown culture name makes the CultureInfo constructor throw
