@@ -44,7 +44,6 @@ namespace LorveNo.Domain.Report
             pdfDoc.Open();
 
             Font fontTableHeader = FontFactory.GetFont("Arial", 8, Font.BOLD);
-            Font fontBold = FontFactory.GetFont("Arial", 8, Font.NORMAL);
             Font font = FontFactory.GetFont("Arial", 7, Font.NORMAL);
             Font fontSubtitleBold = FontFactory.GetFont("Arial", 9, Font.BOLD);
             Font fontSubtitle = FontFactory.GetFont("Arial", 9, Font.NORMAL);

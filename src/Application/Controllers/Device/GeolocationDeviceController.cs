@@ -54,9 +54,8 @@ namespace LorveNo.Application.Controllers.Devices
                     geolocationObject.Coordinate = point;
                     _geolocationService.Create(geolocationObject, propertyCode);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    var teste = e.Message;
                     throw;
                 }
             }

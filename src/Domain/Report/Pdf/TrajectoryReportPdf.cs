@@ -49,10 +49,6 @@ namespace LorveNo.Domain.Report.Pdf
 
             document.Open();
 
-            // cria um tipo de font com o nome Arial, tamanho 7 e negrito
-            Font headerFont = FontFactory.GetFont("Arial", 7, Font.BOLD);
-            Font valueFont = FontFactory.GetFont("Arial", 7, Font.NORMAL);
-
             Font headerFontBig = FontFactory.GetFont("Arial", 8, Font.BOLD);
             Font valueFontBig = FontFactory.GetFont("Arial", 8, Font.NORMAL);
 
@@ -156,10 +152,6 @@ namespace LorveNo.Domain.Report.Pdf
             // without a null check.
             Trajectory trajectory = _trajectoryRepository.GetById(trajectoryId);
             document.Open();
-
-            // cria um tipo de font com o nome Arial, tamanho 7 e negrito
-            Font headerFont = FontFactory.GetFont("Arial", 7, Font.BOLD);
-            Font valueFont = FontFactory.GetFont("Arial", 7, Font.NORMAL);
 
             Font headerFontBig = FontFactory.GetFont("Arial", 8, Font.BOLD);
             Font valueFontBig = FontFactory.GetFont("Arial", 8, Font.NORMAL);

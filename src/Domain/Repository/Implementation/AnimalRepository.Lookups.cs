@@ -70,7 +70,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         {
                             result = new Animal
                             {
-                                Id = string.IsNullOrEmpty(dataReader["Id"].ToString()) ? (long)0 : Convert.ToInt64(dataReader["Id"].ToString()),
+                                Id = string.IsNullOrEmpty(dataReader["Id"].ToString()) ? 0 : Convert.ToInt64(dataReader["Id"].ToString()),
                                 NickName = string.IsNullOrEmpty(dataReader["NickName"].ToString()) ? null : dataReader["NickName"].ToString(),
                                 Code = string.IsNullOrEmpty(dataReader["Code"].ToString()) ? null : dataReader["Code"].ToString()
                             };
@@ -203,7 +203,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         {
                             result = new Animal
                             {
-                                Id = string.IsNullOrEmpty(dataReader["Id"].ToString()) ? (long)0 : Convert.ToInt64(dataReader["Id"].ToString()),
+                                Id = string.IsNullOrEmpty(dataReader["Id"].ToString()) ? 0 : Convert.ToInt64(dataReader["Id"].ToString()),
                                 NickName = string.IsNullOrEmpty(dataReader["NickName"].ToString()) ? null : dataReader["NickName"].ToString(),
                                 Code = string.IsNullOrEmpty(dataReader["Code"].ToString()) ? null : dataReader["Code"].ToString()
                             };
@@ -472,7 +472,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         {
                             animal = new Animal
                             {
-                                Id = string.IsNullOrEmpty(dataReader["Id"].ToString()) ? (long)0 : Convert.ToInt64(dataReader["Id"].ToString()),
+                                Id = string.IsNullOrEmpty(dataReader["Id"].ToString()) ? 0 : Convert.ToInt64(dataReader["Id"].ToString()),
                                 NickName = string.IsNullOrEmpty(dataReader["NickName"].ToString()) ? null : dataReader["NickName"].ToString(),
                                 Code = string.IsNullOrEmpty(dataReader["Code"].ToString()) ? null : dataReader["Code"].ToString()
                             };

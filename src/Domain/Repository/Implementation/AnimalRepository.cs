@@ -308,8 +308,6 @@ namespace LorveNo.Domain.Repository.Implementation
 			this._logger.LogDebug("enter in: Animal UpdateWeight(Animal animal, NpgsqlConnection conn)");
 			this._logger.LogDebug("animal: [{0}]", animal);
 
-			var connectionString = GetConnectionString("WorkFlow");
-
 			try
 			{
 				using (var command = conn.CreateCommand())

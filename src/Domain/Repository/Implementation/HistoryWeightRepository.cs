@@ -82,7 +82,6 @@ namespace LorveNo.Domain.Repository.Implementation
         {
             _logger.LogDebug("enter in: HistoryWeight CreateAnimal(HistoryWeight historyWeight, NpgsqlConnection conn)");
             _logger.LogDebug("historyWeight: [{0}]", historyWeight);
-            var connectionString = GetConnectionString("WorkFlow");
             {
                 try
                 {
@@ -110,7 +109,6 @@ namespace LorveNo.Domain.Repository.Implementation
         {
             _logger.LogDebug("enter in: HistoryWeight CreateLot(HistoryWeight historyWeight, NpgsqlConnection conn)");
             _logger.LogDebug("historyWeight: [{0}]", historyWeight);
-            var connectionString = GetConnectionString("WorkFlow");
             {
                 try
                 {

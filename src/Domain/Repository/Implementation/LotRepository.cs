@@ -156,8 +156,6 @@ namespace LorveNo.Domain.Repository.Implementation
             _logger.LogDebug("enter in: Lot UpdateWeight(Lot lot)");
             _logger.LogDebug("lot: [{0}]", lot);
 
-            var connStr = GetConnectionString("WorkFlow");
-
             try
             {
                 using (NpgsqlCommand command = conn.CreateCommand())
@@ -880,8 +878,6 @@ namespace LorveNo.Domain.Repository.Implementation
             _logger.LogDebug("idLot: [{0}]", idLot);
             _logger.LogDebug("isNew: [{0}]", isNew);
 
-            var connStr = GetConnectionString("WorkFlow");
-
             using (NpgsqlCommand command = conn.CreateCommand())
             {
                 var sqlScript = new StringBuilder();
@@ -1098,8 +1094,8 @@ namespace LorveNo.Domain.Repository.Implementation
                             // The date parameters are bound only for option 2 because only that
                             // branch's SQL names them; binding them for other options would add
                             // unused parameters, and adding the date SQL without them would fail.
-                            command.Parameters.AddWithValue("StartDate", NpgsqlDbType.Date).Value = (Object)filter.StartDate;
-                            command.Parameters.AddWithValue("EndDate", NpgsqlDbType.Date).Value = (Object)filter.EndDate;
+                            command.Parameters.AddWithValue("StartDate", NpgsqlDbType.Date).Value = filter.StartDate;
+                            command.Parameters.AddWithValue("EndDate", NpgsqlDbType.Date).Value = filter.EndDate;
                         }
 
                         // filter.Lot must be set; its Id is read without a null check.
@@ -1214,8 +1210,8 @@ namespace LorveNo.Domain.Repository.Implementation
 
                         if (filter.PeriodOption == 2)
                         {
-                            command.Parameters.AddWithValue("StartDate", NpgsqlDbType.Date).Value = (Object)filter.StartDate;
-                            command.Parameters.AddWithValue("EndDate", NpgsqlDbType.Date).Value = (Object)filter.EndDate;
+                            command.Parameters.AddWithValue("StartDate", NpgsqlDbType.Date).Value = filter.StartDate;
+                            command.Parameters.AddWithValue("EndDate", NpgsqlDbType.Date).Value = filter.EndDate;
                         }
 
                         command.Parameters.AddWithValue("LotId", filter.Lot.Id);

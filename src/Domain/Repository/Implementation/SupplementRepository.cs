@@ -319,12 +319,12 @@ namespace LorveNo.Domain.Repository.Implementation
                             {
                                 supplement = new Supplement();
                                 supplement.Id = string.IsNullOrEmpty(dReader["SupplementId"].ToString()) ? 0 : Convert.ToInt32(dReader["SupplementId"].ToString());
-                                supplement.Name = string.IsNullOrEmpty(dReader["SupplementName"].ToString()) ? (string)null : dReader["SupplementName"].ToString();
-                                supplement.ProductBrand = string.IsNullOrEmpty(dReader["ProductBrand"].ToString()) ? (string)null : dReader["ProductBrand"].ToString();
-                                supplement.ExpectedConsumption = string.IsNullOrEmpty(dReader["ExpectedConsumption"].ToString()) ? (double)0 : Convert.ToDouble(dReader["ExpectedConsumption"].ToString());
-                                supplement.ExpectedWeightGain = string.IsNullOrEmpty(dReader["ExpectedWeightGain"].ToString()) ? (double)0 : Convert.ToDouble(dReader["ExpectedWeightGain"].ToString());
-                                supplement.Weight = string.IsNullOrEmpty(dReader["Weight"].ToString()) ? (double)0 : Convert.ToDouble(dReader["Weight"].ToString());
-                                supplement.AverageCost = string.IsNullOrEmpty(dReader["AverageCost"].ToString()) ? (decimal)0 : Convert.ToDecimal(dReader["AverageCost"].ToString());
+                                supplement.Name = string.IsNullOrEmpty(dReader["SupplementName"].ToString()) ? null : dReader["SupplementName"].ToString();
+                                supplement.ProductBrand = string.IsNullOrEmpty(dReader["ProductBrand"].ToString()) ? null : dReader["ProductBrand"].ToString();
+                                supplement.ExpectedConsumption = string.IsNullOrEmpty(dReader["ExpectedConsumption"].ToString()) ? 0 : Convert.ToDouble(dReader["ExpectedConsumption"].ToString());
+                                supplement.ExpectedWeightGain = string.IsNullOrEmpty(dReader["ExpectedWeightGain"].ToString()) ? 0 : Convert.ToDouble(dReader["ExpectedWeightGain"].ToString());
+                                supplement.Weight = string.IsNullOrEmpty(dReader["Weight"].ToString()) ? 0 : Convert.ToDouble(dReader["Weight"].ToString());
+                                supplement.AverageCost = string.IsNullOrEmpty(dReader["AverageCost"].ToString()) ? 0 : Convert.ToDecimal(dReader["AverageCost"].ToString());
                                 SupplementType supplementType = new SupplementType();
                                 supplementType.Id = string.IsNullOrEmpty(dReader["SupplementTypeId"].ToString()) ? 0 : Convert.ToInt32(dReader["SupplementTypeId"].ToString());
                                 supplement.SupplementType = supplementType;
@@ -334,8 +334,8 @@ namespace LorveNo.Domain.Repository.Implementation
                             // A supplement without ingredients ends up with an empty ingredient
                             // list.
                             ingredient.Id = string.IsNullOrEmpty(dReader["IngredientId"].ToString()) ? 0 : Convert.ToInt64(dReader["IngredientId"].ToString());
-                            ingredient.Percentage = string.IsNullOrEmpty(dReader["Percentage"].ToString()) ? (double)0 : Convert.ToDouble(dReader["Percentage"].ToString());
-                            ingredient.Name = string.IsNullOrEmpty(dReader["IngredientName"].ToString()) ? (string)null : dReader["IngredientName"].ToString();
+                            ingredient.Percentage = string.IsNullOrEmpty(dReader["Percentage"].ToString()) ? 0 : Convert.ToDouble(dReader["Percentage"].ToString());
+                            ingredient.Name = string.IsNullOrEmpty(dReader["IngredientName"].ToString()) ? null : dReader["IngredientName"].ToString();
                             if (!string.IsNullOrEmpty(dReader["IngredientId"].ToString()))
                                 supplement.Ingredient.Add(ingredient);
                         }
@@ -395,7 +395,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         {
                             Supplement supplement = new Supplement();
                             supplement.Id = string.IsNullOrEmpty(dReader["SupplementId"].ToString()) ? 0 : Convert.ToInt32(dReader["SupplementId"].ToString());
-                            supplement.Name = string.IsNullOrEmpty(dReader["SupplementName"].ToString()) ? (string)null : dReader["SupplementName"].ToString();
+                            supplement.Name = string.IsNullOrEmpty(dReader["SupplementName"].ToString()) ? null : dReader["SupplementName"].ToString();
 
                             supplements.Add(supplement);
                         }
@@ -461,7 +461,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         {
                             supplement = new Supplement();
                             supplement.Id = string.IsNullOrEmpty(dReader["Id"].ToString()) ? 0 : Convert.ToInt64(dReader["Id"].ToString());
-                            supplement.Name = string.IsNullOrEmpty(dReader["Name"].ToString()) ? (string)null : dReader["Name"].ToString();
+                            supplement.Name = string.IsNullOrEmpty(dReader["Name"].ToString()) ? null : dReader["Name"].ToString();
                             Account account = new Account();
                             account.Id = string.IsNullOrEmpty(dReader["AccountId"].ToString()) ? 0 : Convert.ToInt32(dReader["AccountId"].ToString());
                             // Only id, name and account id are filled; the type is an empty object
@@ -592,18 +592,18 @@ namespace LorveNo.Domain.Repository.Implementation
                             {
                                 supplement = new Supplement();
                                 supplement.Id = supplementId;
-                                supplement.Name = string.IsNullOrEmpty(dReader["SupplementName"].ToString()) ? (string)null : dReader["SupplementName"].ToString();
-                                supplement.ProductBrand = string.IsNullOrEmpty(dReader["ProductBrand"].ToString()) ? (string)null : dReader["ProductBrand"].ToString();
-                                supplement.ExpectedConsumption = string.IsNullOrEmpty(dReader["ExpectedConsumption"].ToString()) ? (double)0 : Convert.ToDouble(dReader["ExpectedConsumption"].ToString());
-                                supplement.ExpectedWeightGain = string.IsNullOrEmpty(dReader["ExpectedWeightGain"].ToString()) ? (double)0 : Convert.ToDouble(dReader["ExpectedWeightGain"].ToString());
-                                supplement.Weight = string.IsNullOrEmpty(dReader["Weight"].ToString()) ? (double)0 : Convert.ToDouble(dReader["Weight"].ToString());
-                                supplement.AverageCost = string.IsNullOrEmpty(dReader["AverageCost"].ToString()) ? (decimal)0 : Convert.ToDecimal(dReader["AverageCost"].ToString());
+                                supplement.Name = string.IsNullOrEmpty(dReader["SupplementName"].ToString()) ? null : dReader["SupplementName"].ToString();
+                                supplement.ProductBrand = string.IsNullOrEmpty(dReader["ProductBrand"].ToString()) ? null : dReader["ProductBrand"].ToString();
+                                supplement.ExpectedConsumption = string.IsNullOrEmpty(dReader["ExpectedConsumption"].ToString()) ? 0 : Convert.ToDouble(dReader["ExpectedConsumption"].ToString());
+                                supplement.ExpectedWeightGain = string.IsNullOrEmpty(dReader["ExpectedWeightGain"].ToString()) ? 0 : Convert.ToDouble(dReader["ExpectedWeightGain"].ToString());
+                                supplement.Weight = string.IsNullOrEmpty(dReader["Weight"].ToString()) ? 0 : Convert.ToDouble(dReader["Weight"].ToString());
+                                supplement.AverageCost = string.IsNullOrEmpty(dReader["AverageCost"].ToString()) ? 0 : Convert.ToDecimal(dReader["AverageCost"].ToString());
                                 SupplementType supplementType = new SupplementType();
                                 supplementType.Id = string.IsNullOrEmpty(dReader["SupplementTypeId"].ToString()) ? 0 : Convert.ToInt32(dReader["SupplementTypeId"].ToString());
                                 // The type name stored in the database is used as the localization
                                 // key; when the resource has no entry for it, the localizer gives
                                 // back the key itself.
-                                supplementType.Name = _localizer[string.IsNullOrEmpty(dReader["SupplementTypeName"].ToString()) ? (string)null : dReader["SupplementTypeName"].ToString()];
+                                supplementType.Name = _localizer[string.IsNullOrEmpty(dReader["SupplementTypeName"].ToString()) ? null : dReader["SupplementTypeName"].ToString()];
                                 supplement.SupplementType = supplementType;
                                 supplement.Ingredient = new List<Ingredient>();
                                 dictSupplements.Add(supplement.Id, supplement);
@@ -613,8 +613,8 @@ namespace LorveNo.Domain.Repository.Implementation
                             // For a supplement without ingredients the null columns add no
                             // ingredient, so its list stays empty.
                             ingredient.Id = string.IsNullOrEmpty(dReader["IngredientId"].ToString()) ? 0 : Convert.ToInt64(dReader["IngredientId"].ToString());
-                            ingredient.Name = string.IsNullOrEmpty(dReader["IngredientName"].ToString()) ? (string)null : dReader["IngredientName"].ToString();
-                            ingredient.Percentage = string.IsNullOrEmpty(dReader["Percentage"].ToString()) ? (double)0 : Convert.ToDouble(dReader["Percentage"]);
+                            ingredient.Name = string.IsNullOrEmpty(dReader["IngredientName"].ToString()) ? null : dReader["IngredientName"].ToString();
+                            ingredient.Percentage = string.IsNullOrEmpty(dReader["Percentage"].ToString()) ? 0 : Convert.ToDouble(dReader["Percentage"]);
                             if (!string.IsNullOrEmpty(dReader["IngredientId"].ToString()))
                                 dictSupplements[supplement.Id].Ingredient.Add(ingredient);
 

@@ -67,7 +67,7 @@ namespace LorveNo.Domain.Services.Implementation
                     foreach (LotAnimalsItensDTO item in animals.Itens)
                     {
                         // Items flagged for deletion unlink; all others link.
-                        bool isAssociation = item.ForDeletion ? false : true;
+                        bool isAssociation = !item.ForDeletion;
 
                         long historyAnimalLotId = 0;
 
