@@ -52,15 +52,7 @@ namespace LorveNo.Application.Controllers
             string claimValue = null;
             if (claim != null)
             {
-                if (claim.Value == "")
-                {
-                    claimValue = claim.Value;
-                }
-                else
-                {
-                    claimValue = claim.Value;
-                }
-                
+                claimValue = claim.Value;
             }
 
             if (string.IsNullOrEmpty(claimValue))
