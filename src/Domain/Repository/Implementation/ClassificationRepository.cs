@@ -494,6 +494,7 @@ namespace LorveNo.Domain.Repository.Implementation
                                     {
                                         Id = (string.IsNullOrEmpty(reader["ClassificationTypeId"].ToString())) ? 0 : System.Convert.ToInt32(reader["ClassificationTypeId"].ToString()),
                                     },
+                                    Count = (string.IsNullOrEmpty(reader["TotalRows"].ToString())) ? 0 : System.Convert.ToInt64(reader["TotalRows"].ToString()),
                                 };
                                 classification.Add(classifications);
                             }

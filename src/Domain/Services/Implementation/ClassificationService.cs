@@ -190,12 +190,11 @@ namespace LorveNo.Domain.Services.Implementation
                 // RepositoryException.
                 dtResponse.Data = List(dtRequest.Search, dtRequest.Length, dtRequest.Start);
 
-                if (dtResponse.Data != null)
+                if (dtResponse.Data != null && ((List<Classification>)dtResponse.Data).Count > 0)
                 {
-                    // RecordsFiltered is the total number of rows matching the search, counted
-                    // across all pages rather than only the returned one.
-                    ICollection<Classification> listMatched = List(dtRequest.Search, int.MaxValue, 0);
-                    dtResponse.RecordsFiltered = listMatched != null ? listMatched.Count : 0;
+                    // RecordsFiltered is the total number of rows matching the search, which each
+                    // row of the page carries, rather than the size of the page.
+                    dtResponse.RecordsFiltered = ((List<Classification>)dtResponse.Data)[0].Count;
                 }
                 else
                 {
