@@ -130,6 +130,8 @@ namespace LorveNo.Tests
             Assert.Contains(account.Get("api/Classification/getallbygender/2"), x => Id(x) == c.Classification);
             Assert.DoesNotContain(account.Get("api/Classification/getallbygender/1"), x => Id(x) == c.Classification);
             Assert.Equal(c.Classification, Id(account.List("api/Classification/list", 10, "Class2 " + account.Username)["data"].Single()));
+            account.Post("api/Classification", new { Name = "Class3 " + account.Username, Label = label, Gender = 1, ClassificationType = new { Id = c.Type } });
+            Assert.Equal(2L, (long)account.List("api/Classification/list", 1, account.Username)["recordsFiltered"]);
             account.Delete("api/Classification/" + c.Classification);
             Assert.DoesNotContain(account.Get("api/Classification/getall/"), x => Id(x) == c.Classification);
         }
