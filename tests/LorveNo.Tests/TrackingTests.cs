@@ -215,11 +215,13 @@ namespace LorveNo.Tests
 
             var stops = Account.Read(Form(account, "api/Concentration/apply", ("trajectory[id]", id), ("MinTime", "120"), ("AvgSpeed", "0.5"), ("MaxSpeed", "0.5")));
             var none = Account.Read(Form(account, "api/Concentration/apply", ("trajectory[id]", id), ("MinTime", "300"), ("AvgSpeed", "0.5"), ("MaxSpeed", "0.5")));
+            var anonymous = _api.Factory.CreateClient().PostAsync("api/Concentration/apply", new FormUrlEncodedContent(new Dictionary<string, string> { ["trajectory[id]"] = id, ["MinTime"] = "120", ["AvgSpeed"] = "0.5", ["MaxSpeed"] = "0.5" })).Result;
 
             var stop = Assert.Single(stops);
             Assert.Equal(new[] { 4, 5, 6, 7 }, stop["geolocations"].Select(g => ((DateTime)g["dateTimeEvent"]).Minute));
             Assert.All(stop["geolocations"], g => Assert.Equal(0.005, (double)g["coordinate"]["x"]));
             Assert.Empty(none);
+            Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
         }
 
         /// <summary>10:00 y=0.001, 10:30 y=0.002, 11:00 y=0.004, 11:30 y=0.005: steps of 1, 2 and 1 times Step.</summary>

@@ -2,11 +2,12 @@ using System;
 using System.Collections.Generic;
 using LorveNo.Domain.Knowlodge;
 using LorveNo.Domain.Services;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
 namespace LorveNo.Application.Controllers
 {
-    [Route("api/[controller]")]
+    [Route("api/[controller]"), Authorize]
     public class ConcentrationController : BaseController
     {
         private readonly IKnowlodgeService _knowlodgeService;
