@@ -26,7 +26,7 @@ namespace LorveNo.Domain.Repository
         /// <summary>
         /// Paged by lenght and start; SimplifiedReport returns the whole filtered set.
         /// </summary>
-        ICollection<AnimalStatusReportDTO> Report(AnimalStatusFilterReport filter, int lenght, long start);
+        ICollection<AnimalStatusReportDTO> Report(AnimalStatusFilterReport filter, int lenght, long start, long propertyId);
         ICollection<AnimalStatusReportDTO> SimplifiedReport(AnimalStatusFilterReport filter);
     }
 }

@@ -38,7 +38,7 @@ namespace LorveNo.Domain.Repository
         /// <summary>
         /// Paged by lenght and start; SimplifiedReport returns the whole filtered set.
         /// </summary>
-        ICollection<WeighingReportDTO> Report(WeighingFilterReport filter, int lenght, long start);
+        ICollection<WeighingReportDTO> Report(WeighingFilterReport filter, int lenght, long start, long propertyId);
         ICollection<WeighingReportDTO> SimplifiedReport(WeighingFilterReport filter);
     }
 }

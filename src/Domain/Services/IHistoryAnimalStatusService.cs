@@ -13,7 +13,7 @@ namespace LorveNo.Domain.Services
     {
         HistoryAnimalStatus Create(HistoryAnimalStatus historyAnimalStatus);
 
-        ICollection<AnimalStatusReportDTO> Report(AnimalStatusFilterReport filter, int lenght, long start);
+        ICollection<AnimalStatusReportDTO> Report(AnimalStatusFilterReport filter, int lenght, long start, long propertyId);
 
         /// <summary>
         /// downloadType selects the file format; the property id scopes the export.

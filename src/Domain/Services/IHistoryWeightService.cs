@@ -52,7 +52,7 @@ namespace LorveNo.Domain.Services
         /// </summary>
         ICollection<WeighingIndicator> GetAnimalLossGainWeightByTime(long animalId, DateTime beginDateTime);
 
-        ICollection<WeighingReportDTO> Report(WeighingFilterReport filter, int lenght, long start);
+        ICollection<WeighingReportDTO> Report(WeighingFilterReport filter, int lenght, long start, long propertyId);
 
         /// <summary>
         /// downloadType selects the file format of the export.

@@ -41,7 +41,7 @@ namespace LorveNo.Application.Controllers.Reports
             AnimalStatusFilterReport filterReport = 
                 JsonConvert.DeserializeObject<AnimalStatusFilterReport>(jsonString);
 
-            var report = _historyAnimalStatusService.Report(filterReport, dataDTO.Length, dataDTO.Start);
+            var report = _historyAnimalStatusService.Report(filterReport, dataDTO.Length, dataDTO.Start, propertyId);
             var response = new DataTableResponseDTO()
             {
                 Data = report,

@@ -41,7 +41,7 @@ namespace LorveNo.Application.Controllers.Reports
             WeighingFilterReport filterReport = 
                 JsonConvert.DeserializeObject<WeighingFilterReport>(jsonString);
 
-            var report = _historyWeightService.Report(filterReport, dataDTO.Length, dataDTO.Start);
+            var report = _historyWeightService.Report(filterReport, dataDTO.Length, dataDTO.Start, propertyId);
             var response = new DataTableResponseDTO()
             {
                 Data = report,

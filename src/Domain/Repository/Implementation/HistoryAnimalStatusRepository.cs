@@ -259,7 +259,7 @@ namespace LorveNo.Domain.Repository.Implementation
         /// Returns one page of the animal's active status history, oldest entry first. Each row
         /// carries the translated label and the total number of matching rows.
         /// </summary>
-        public ICollection<AnimalStatusReportDTO> Report(AnimalStatusFilterReport filter, int lenght, long start)
+        public ICollection<AnimalStatusReportDTO> Report(AnimalStatusFilterReport filter, int lenght, long start, long propertyId)
         {
             _logger.LogDebug("enter in: ICollection<AnimalStatusReportDTO> Report(AnimalStatusFilterReport filter, int lenght, long start)");
             _logger.LogDebug("filter: [{0}]", filter);
@@ -290,6 +290,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("JOIN public.\"History\" h ");
                         sql.AppendLine("   ON h.\"Id\" = ha.\"HistoryId\" ");
                         sql.AppendLine("WHERE ha.\"AnimalId\" = @AnimalId ");
+                        sql.AppendLine("AND ha.\"AnimalId\" IN (SELECT \"Id\" FROM public.\"Animal\" WHERE \"PropertyId\" = @PropertyId) ");
                         sql.AppendLine("AND has.\"IsActive\" = true ");
                         // Only PeriodOption 2 narrows by date. Any other value returns the whole
                         // active history for the animal. The date parameters are added only when
@@ -317,6 +318,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("LIMIT @limit OFFSET @offset ");
                         cmd.CommandText = sql.ToString();
                         cmd.Parameters.AddWithValue("AnimalId", filter.Animal.Id);
+                        cmd.Parameters.AddWithValue("PropertyId", propertyId);
                         cmd.Parameters.AddWithValue("limit", lenght);
                         cmd.Parameters.AddWithValue("offset", start);
 

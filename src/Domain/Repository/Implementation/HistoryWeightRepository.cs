@@ -665,7 +665,7 @@ namespace LorveNo.Domain.Repository.Implementation
             return weighingIndicators;
         }
 
-        public ICollection<WeighingReportDTO> Report(WeighingFilterReport filter, int lenght, long start)
+        public ICollection<WeighingReportDTO> Report(WeighingFilterReport filter, int lenght, long start, long propertyId)
         {
             _logger.LogDebug("enter in: ICollection<WeighingReportDTO> Report(WeighingFilterReport filter, int lenght, long start)");
             _logger.LogDebug("filter: [{0}]", filter);
@@ -692,6 +692,7 @@ namespace LorveNo.Domain.Repository.Implementation
                             sql.AppendLine("JOIN public.\"HistoryAnimal\" ha ");
                             sql.AppendLine("   ON ha.\"Id\" = h.\"HistoryAnimalId\"  ");
                             sql.AppendLine("WHERE ha.\"AnimalId\" = @AnimalId ");
+                            sql.AppendLine("AND ha.\"AnimalId\" IN (SELECT \"Id\" FROM public.\"Animal\" WHERE \"PropertyId\" = @propertyId) ");
 
                             command.Parameters.AddWithValue("AnimalId", filter.Animal.Id);
                         }
@@ -701,6 +702,7 @@ namespace LorveNo.Domain.Repository.Implementation
                             sql.AppendLine("JOIN public.\"HistoryLot\" hl ");
                             sql.AppendLine("   ON hl.\"Id\" = h.\"HistoryLotId\"  ");
                             sql.AppendLine("WHERE hl.\"LotId\" = @LotId ");
+                            sql.AppendLine("AND hl.\"LotId\" IN (SELECT \"Id\" FROM public.\"Lot\" WHERE \"PropertyId\" = @propertyId) ");
 
                             command.Parameters.AddWithValue("LotId", filter.Lot.Id);
                         }
@@ -722,6 +724,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         
                         command.CommandText = sql.ToString();
 
+                        command.Parameters.AddWithValue("propertyId", propertyId);
                         command.Parameters.AddWithValue("limit", lenght);
                         command.Parameters.AddWithValue("offset", start);
 

@@ -58,7 +58,7 @@ namespace LorveNo.Domain.Services.Implementation
             return historyAnimalStatus;
         }
 
-        public ICollection<AnimalStatusReportDTO> Report(AnimalStatusFilterReport filter, int lenght, long start)
+        public ICollection<AnimalStatusReportDTO> Report(AnimalStatusFilterReport filter, int lenght, long start, long propertyId)
         {
             _logger.LogDebug("enter in:  ICollection<AnimalStatusReportDTO> Report(AnimalStatusFilterReport filter, int lenght, long start, long property)");
             _logger.LogDebug("filter: [{0}]", filter);
@@ -69,7 +69,7 @@ namespace LorveNo.Domain.Services.Implementation
 
             try
             {
-                report = _historyAnimalStatusRepository.Report(filter, lenght, start);
+                report = _historyAnimalStatusRepository.Report(filter, lenght, start, propertyId);
             }
             catch (RepositoryException ex)
             {

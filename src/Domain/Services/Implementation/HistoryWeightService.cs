@@ -536,7 +536,7 @@ namespace LorveNo.Domain.Services.Implementation
             _logger.LogDebug("return: [{0}]", resultado);
             return resultado;
         }
-        public ICollection<WeighingReportDTO> Report(WeighingFilterReport filter, int lenght, long start)
+        public ICollection<WeighingReportDTO> Report(WeighingFilterReport filter, int lenght, long start, long propertyId)
         {
             _logger.LogDebug("enter in:  ICollection<WeighingReportDTO> Report(WeighingFilterReport filter, int lenght, long start, long property)");
             _logger.LogDebug("filter: [{0}]", filter);
@@ -547,7 +547,7 @@ namespace LorveNo.Domain.Services.Implementation
             this.ValidateReport(filter);
             try
             {
-                list = _historyWeightRepository.Report(filter, lenght, start);
+                list = _historyWeightRepository.Report(filter, lenght, start, propertyId);
             }
             catch (RepositoryException e)
             {
