@@ -251,6 +251,11 @@ namespace LorveNo.Tests
             var stored = account.Get("api/Transaction/" + trade["id"]);
             Assert.Equal(animal, (long)stored["itens"].Single()["animalId"]);
             Assert.Equal(DateTime.Parse("2026-04-01"), (DateTime)stored["dateTransaction"]);
+            Assert.True((bool)account.List("api/CustomerSupplier/list", search: "clien")["data"].Single()["locked"]);
+            var other = _api.NewAccount();
+            Assert.Null(other.Get("api/Transaction/" + trade["id"]));
+            other.Delete("api/Transaction/" + trade["id"]);
+            Assert.NotNull(account.Get("api/Transaction/" + trade["id"]));
 
             account.Delete("api/Transaction/" + trade["id"]);
             Assert.Empty(account.List("api/Transaction/list")["data"]);

@@ -22,7 +22,7 @@ namespace LorveNo.Domain.Repository
         void Delete(long id);
 
         /// <summary>
-        /// Lookup checks both the property and the user.
+        /// Lookup keeps to the given property.
         /// </summary>
         Transaction GetById(long id, long propertyId, long userId);
 

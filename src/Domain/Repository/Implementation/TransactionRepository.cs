@@ -503,11 +503,12 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("INNER JOIN \"Currency\" cu ON tr.\"CurrencyId\" = cu.\"Id\" ");
                         sql.AppendLine("INNER JOIN \"CustomerSupplier\" cs ON tr.\"CustomerSupplierId\" = cs.\"Id\" ");
                         sql.AppendLine("LEFT JOIN \"SlaughterSale\" s ON s.\"TransactionId\" = tr.\"Id\" ");
-                        sql.AppendLine("WHERE\ttr.\"Active\" = true AND tr.\"Id\" = @Id");
+                        sql.AppendLine("WHERE\ttr.\"Active\" = true AND tr.\"Id\" = @Id AND tr.\"PropertyId\" = @PropertyId");
 
                         cmd.CommandText = sql.ToString();
 
                         cmd.Parameters.AddWithValue("Id", id);
+                        cmd.Parameters.AddWithValue("PropertyId", propertyId);
 
                         NpgsqlDataReader rs = cmd.ExecuteReader(System.Data.CommandBehavior.Default);
 
@@ -755,7 +756,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("FROM public.\"Transactions\" t ");
                         sql.AppendLine("INNER JOIN public.\"CustomerSupplier\" c ");
                         sql.AppendLine("   ON c.\"Id\" = t.\"CustomerSupplierId\"  ");
-                        sql.AppendLine("WHERE t.\"PropertyId\" = @propertyId ");
+                        sql.AppendLine("WHERE t.\"PropertyId\" = @propertyId AND t.\"Active\" = true ");
                         sql.AppendLine("AND t.\"Type\" = @type ");
                         sql.AppendLine("GROUP BY c.\"Id\"  ");
                         sql.AppendLine("        ,c.\"Name\"  ");
@@ -823,11 +824,11 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("\tt.\"DateTransaction\" ");
                         sql.AppendLine("\t,t.\"Type\" ");
                         sql.AppendLine("   ,s.\"Id\" AS \"SlaughterSaleId\" ");
-                        sql.AppendLine("   ,(SELECT COUNT(it.\"Id\") FROM public.\"ItemTransaction\" it WHERE it.\"TransactionsId\" = t.\"Id\" ) as CountAnimals ");
+                        sql.AppendLine("   ,(SELECT COUNT(it.\"Id\") FROM public.\"ItemTransaction\" it WHERE it.\"TransactionsId\" = t.\"Id\" AND it.\"Active\" = true ) as CountAnimals ");
                         sql.AppendLine("FROM public.\"Transactions\" t ");
                         sql.AppendLine("LEFT JOIN \"SlaughterSale\" s ");
                         sql.AppendLine("   ON t.\"Id\" = s.\"TransactionId\" ");
-                        sql.AppendLine("WHERE t.\"PropertyId\" = @propertyId ");
+                        sql.AppendLine("WHERE t.\"PropertyId\" = @propertyId AND t.\"Active\" = true ");
                         sql.AppendLine("AND  t.\"DateTransaction\" BETWEEN @beginDate AND current_timestamp ");
                         sql.AppendLine("ORDER BY t.\"DateTransaction\" ASC");
 
@@ -902,7 +903,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("FROM public.\"Transactions\" t ");
                         sql.AppendLine("LEFT JOIN \"SlaughterSale\" s ");
                         sql.AppendLine("   ON t.\"Id\" = s.\"TransactionId\" ");
-                        sql.AppendLine("WHERE t.\"PropertyId\" = @propertyId AND t.\"CurrencyId\" = @currencyId ");
+                        sql.AppendLine("WHERE t.\"PropertyId\" = @propertyId AND t.\"CurrencyId\" = @currencyId AND t.\"Active\" = true ");
                         sql.AppendLine("AND  t.\"DateTransaction\" BETWEEN @beginDate AND current_timestamp ");
                         sql.AppendLine("ORDER BY t.\"DateTransaction\" ASC");
 
@@ -982,7 +983,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         if (filter.TradingType > 0)  {
                             sql.AppendLine("      ,s.\"Id\" AS \"SlaughterSaleId\" ");
                         }
-                        sql.AppendLine("\t\t,(SELECT COUNT(it.\"Id\") FROM public.\"ItemTransaction\" it WHERE it.\"TransactionsId\" = t.\"Id\" ) as CountAnimals ");
+                        sql.AppendLine("\t\t,(SELECT COUNT(it.\"Id\") FROM public.\"ItemTransaction\" it WHERE it.\"TransactionsId\" = t.\"Id\" AND it.\"Active\" = true ) as CountAnimals ");
                         sql.AppendLine("      ,ROW_NUMBER() OVER(ORDER BY t.\"Id\" ASC) AS Number ");
                         sql.AppendLine("FROM public.\"Transactions\" t ");
                         sql.AppendLine("INNER JOIN \"Currency\" cur ");
@@ -1002,7 +1003,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         } else {
                             sql.AppendLine("AND t.\"Type\" = 1 AND s.\"Id\" is not null ");
                         }
-                        if (filter.CustomerSupplier != null) {
+                        if (filter.CustomerSupplier != null && filter.CustomerSupplier.Id > 0) {
                             sql.AppendLine("AND t.\"CustomerSupplierId\" = @CustomerSupplierId ");
                             cmd.Parameters.AddWithValue("CustomerSupplierId", filter.CustomerSupplier.Id);
                         }
@@ -1092,7 +1093,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         if (filter.TradingType > 0) {
                             sql.AppendLine("      ,s.\"Id\" AS \"SlaughterSaleId\" ");
                         }
-                        sql.AppendLine("\t,(SELECT COUNT(it.\"Id\") FROM public.\"ItemTransaction\" it WHERE it.\"TransactionsId\" = t.\"Id\" ) as CountAnimals ");
+                        sql.AppendLine("\t,(SELECT COUNT(it.\"Id\") FROM public.\"ItemTransaction\" it WHERE it.\"TransactionsId\" = t.\"Id\" AND it.\"Active\" = true ) as CountAnimals ");
                         sql.AppendLine("FROM public.\"Transactions\" t ");
                         sql.AppendLine("INNER JOIN \"Currency\" cur ");
                         sql.AppendLine("   ON t.\"CurrencyId\" = cur.\"Id\" ");
