@@ -68,6 +68,9 @@ namespace LorveNo.Tests
                 ("property_id", account.PropertyId.ToString()), ("refresh_token", (string)first["refresh_token"])));
             Assert.Equal(account.Username, (string)Payload((string)renewed["access_token"])["sub"]);
             Assert.Equal(account.UserId.ToString(), (string)renewed["user_id"]);
+            var elsewhere = new Account(_api.Factory.CreateClient()).Token(("grant_type", "refresh_token"),
+                ("property_id", _api.NewAccount().PropertyId.ToString()), ("refresh_token", (string)first["refresh_token"]));
+            Assert.Equal(HttpStatusCode.Unauthorized, elsewhere.StatusCode);
 
             // changepwd answers the User that BaseController.GetUser() built from the token.
             var me = account.Post("api/User/changepwd", new { CurrentPassword = account.Password, NewPassword = account.Password, ConfirmPassword = account.Password });

@@ -163,6 +163,17 @@ public class MiddlewareTokenProvider
             if (!string.IsNullOrEmpty(property_id))
             {
                 PropertyRepository repository = new PropertyRepository(GetLogger<PropertyRepository>());
+                if (!repository.GetAll(Convert.ToInt64(user_id)).ToList().Exists(p => p.Id == Convert.ToInt64(property_id)))
+                {
+                    var error = new ErrorTokenProvider()
+                    {
+                        Error = GrantTypeTokenErrorProviderEnum.invalid_property
+                    };
+
+                    context.Response.StatusCode = 401;
+                    await context.Response.WriteAsync(SerializeUtil.Serialize(error));
+                    return;
+                }
                 Property prop = repository.GetById(Convert.ToInt64(property_id));
                 if (prop != null && prop.Account != null)
                 {

@@ -619,9 +619,11 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("FROM public.\"Property\" ");
                         // LOWER on both sides makes the comparison case-insensitive.
                         sql.AppendLine("WHERE LOWER(\"CNPJ\") = LOWER(@CNPJ) ");
+                        sql.AppendLine("AND \"AccountId\" = @accountId ");
 
                         query.CommandText = sql.ToString();
                         query.Parameters.AddWithValue("CNPJ", cnpj);
+                        query.Parameters.AddWithValue("accountId", accountId);
 
                         NpgsqlDataReader reader = query.ExecuteReader();
 

@@ -1297,10 +1297,12 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("FROM public.\"User\" u ");
                         sql.AppendLine("INNER JOIN public.\"Account\" a ON u.\"Id\" = a.\"OwnerId\" ");
                         sql.AppendLine("WHERE u.\"Username\" like @Username ");
+                        sql.AppendLine("AND a.\"Id\" = @AccountId ");
 
                         cmd.CommandText = sql.ToString();
 
                         cmd.Parameters.AddWithValue("Username", username);
+                        cmd.Parameters.AddWithValue("AccountId", accountId);
 
                         NpgsqlDataReader rows = cmd.ExecuteReader(CommandBehavior.Default);
 
