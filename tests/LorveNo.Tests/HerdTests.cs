@@ -134,6 +134,7 @@ namespace LorveNo.Tests
             Assert.Equal(2L, (long)account.List("api/Classification/list", 1, account.Username)["recordsFiltered"]);
             account.Delete("api/Classification/" + c.Classification);
             Assert.DoesNotContain(account.Get("api/Classification/getall/"), x => Id(x) == c.Classification);
+            Assert.DoesNotContain(account.Get("api/Classification/getallbygender"), x => Id(x) == c.Classification);
         }
 
         [Fact]
@@ -271,6 +272,7 @@ namespace LorveNo.Tests
             Assert.Equal(new[] { 0.003, 0.001 }, day.Select(g => (double)g["coordinate"]["x"]));
             Assert.Equal(new[] { 0.006, 0.004, 0.002 }, all.Select(g => (double)g["coordinate"]["y"]));
             Assert.Empty(account.Get($"api/Animal/geolocations/2025-06-03/2025-06-03/{animal}"));
+            Assert.Empty(_api.NewAccount().Get($"api/Animal/geolocations/2025-06-01/2025-06-05/{animal}"));
         }
 
         [Fact]

@@ -162,8 +162,8 @@ namespace LorveNo.Application.Controllers
         [HttpGet("geolocations/{start}/{end}/{animalId}")]
         public JsonResult GetGeoLocations(DateTime start, DateTime end, long animalId)
         {
-            int frequency = 4;
-            var geolocations = _animalService.GetGeoLocations(start, end, animalId, frequency).Select(s => new { s.Coordinate });
+            var propertyId = GetPropertyId();
+            var geolocations = _animalService.GetGeoLocations(start, end, animalId, propertyId).Select(s => new { s.Coordinate });
             return Json(geolocations);
         }
     }

@@ -88,10 +88,13 @@ namespace LorveNo.Domain.Repository.Implementation
                         query.AppendLine("WHERE 1 = 1 ");
                         query.AppendLine("   AND a.\"Active\" = true ");
 
-                        // A property with Id 0 or less counts as unset, like the other lookup
-                        // filters below.
+                        // @propertyId is always bound. A property with Id 0 or less binds 0,
+                        // which matches no property, so the export is empty rather than listing
+                        // other accounts' animals.
                         if (filter.Property != null && filter.Property.Id > 0)
                             command.Parameters.AddWithValue("propertyId", filter.Property.Id);
+                        else
+                            command.Parameters.AddWithValue("propertyId", 0L);
 
                         if (filter.Classification != null && filter.Classification.Id > 0)
                         {

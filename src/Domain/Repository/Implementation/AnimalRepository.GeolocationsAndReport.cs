@@ -35,6 +35,7 @@ namespace LorveNo.Domain.Repository.Implementation
                     {
                         StringBuilder query = new StringBuilder();
                         query.AppendLine("SELECT g.* FROM  public.\"vw_geolocations_animal\" g");
+                        query.AppendLine("INNER JOIN public.\"Animal\" a ON a.\"Id\" = g.\"animalid\" AND a.\"PropertyId\" = @propertyId");
                         query.AppendLine("WHERE g.\"animalid\" = @animalId");
                         // Parameters are bound by name, so the order of AddWithValue calls does
                         // not need to match their position in the query text.
@@ -48,6 +49,7 @@ namespace LorveNo.Domain.Repository.Implementation
                         cmd.CommandText = query.ToString();
 
                         cmd.Parameters.AddWithValue("animalId", animalId);
+                        cmd.Parameters.AddWithValue("propertyId", propertyId);
 
                         NpgsqlDataReader queryResult = cmd.ExecuteReader(CommandBehavior.Default);
                         Geolocation model = null;
@@ -207,12 +209,18 @@ namespace LorveNo.Domain.Repository.Implementation
                         query.AppendLine("WHERE 1 = 1 ");
                         query.AppendLine("   AND a.\"Active\" = true ");
 
-                        // Each filter applies only when its object is present and has a positive
-                        // Id. A null object or an Id of zero or less leaves that criterion out of
-                        // the query.
+                        // Each filter below applies only when its object is present and has a
+                        // positive Id. A null object or an Id of zero or less leaves that criterion
+                        // out of the query. The property is the exception: @propertyId is always
+                        // bound, and with no property it is 0, which matches no property, so the
+                        // report is empty rather than listing other accounts' animals.
                         if (filter.Property != null && filter.Property.Id > 0)
                         {
                             cmd.Parameters.AddWithValue("propertyId", filter.Property.Id);
+                        }
+                        else
+                        {
+                            cmd.Parameters.AddWithValue("propertyId", 0L);
                         }
 						if (filter.Classification != null && filter.Classification.Id > 0)
                         {
