@@ -262,7 +262,9 @@ namespace LorveNo.Tests
             Assert.Equal(slaughterId, (long)account.Get("api/CustomerSupplier/getallforslaughter").Single()["id"]);
             Assert.Equal(buyerId, (long)account.Get("api/CustomerSupplier/getallforselling").Single()["id"]);
             Assert.Empty(account.Get("api/CustomerSupplier/getallforbuying"));
-            Assert.Equal(slaughterId, (long)account.List("api/CustomerSupplier/list", search: "frigo")["data"].Single()["id"]);
+            var listed = account.List("api/CustomerSupplier/list", search: "frigo")["data"].Single();
+            Assert.Equal(slaughterId, (long)listed["id"]);
+            Assert.False((bool)listed["locked"]);
 
             account.Put("api/CustomerSupplier", Partner("Fornecedor Norte", 1, 0, supplierId));
             Assert.Equal(supplierId, (long)account.Get("api/CustomerSupplier/getallforbuying").Single()["id"]);

@@ -689,11 +689,12 @@ namespace LorveNo.Domain.Repository.Implementation
                         sql.AppendLine("		,cs.\"Name\" ");
                         sql.AppendLine("		,cs.\"Classification\" ");
                         sql.AppendLine("		,cs.\"BusinessType\" ");
-                        sql.AppendLine("	    ,COUNT(cs.\"Id\") AS Count ");
+                        sql.AppendLine("	    ,COUNT(t.\"Id\") AS Count ");
                         // The row numbers follow Name ascending. The LIMIT/OFFSET page and the
                         // TotalRows value both depend on this numbering.
                         sql.AppendLine("	    ,ROW_NUMBER() OVER(ORDER BY cs.\"Name\" ASC) AS Number ");
                         sql.AppendLine(@"FROM public.""CustomerSupplier"" cs ");
+                        sql.AppendLine(@"LEFT JOIN public.""Transactions"" t ON t.""CustomerSupplierId"" = cs.""Id"" AND t.""Active"" = true ");
                         sql.AppendLine(@"WHERE LOWER(cs.""Name"") LIKE LOWER(@search) ");
                         sql.AppendLine(@"AND cs.""AccountId"" = @AccountId ");
                         sql.AppendLine(@"AND cs.""Active"" = true ");
@@ -740,7 +741,7 @@ namespace LorveNo.Domain.Repository.Implementation
                                 }
                             };
 
-                            // Locked is set when the grouped count for the row is above zero.
+                            // Locked is set when the customer or supplier has an active transaction.
                             if ((string.IsNullOrEmpty(dr["Count"].ToString()) ? 0 : Convert.ToInt64(dr["Count"].ToString())) > 0)
                             {
                                 customerSupplier.Locked = true;
