@@ -100,6 +100,8 @@ namespace LorveNo.Tests
             var plainRead = account.Get("api/Event/" + plain["id"]);
             Assert.Equal("Feira 2", (string)plainRead["description"]);
             Assert.Equal(5, (int)plainRead["countEventDay"]);
+            account.Put("api/Event", new { id = plain["id"], description = "Feira 3", startDate = "2030-05-01", eventType = new { id = plainType } });
+            Assert.Equal(1, (int)account.Get("api/Event/" + plain["id"])["countEventDay"]);
             Assert.Equal("Dar sal 2", (string)account.Get("api/Event/" + fed["id"])["description"]);
 
             var backwards = account.Client.PostAsync("api/Event", Account.Json(new { description = "x", startDate = "2030-05-04", endDate = "2030-05-03", eventType = new { id = plainType } })).Result;

@@ -440,9 +440,8 @@ namespace LorveNo.Domain.Repository.Implementation
                                 cmd.CommandText = sql.ToString();
 
                                 cmd.Parameters.AddWithValue("startDate", eventt.StartDate);
-                                // This passes eventt.EndDate as given, without falling back to
-                                // StartDate.
-                                cmd.Parameters.AddWithValue("endDate", eventt.EndDate);
+                                // A missing EndDate falls back to StartDate, as in the update above.
+                                cmd.Parameters.AddWithValue("endDate", eventt.EndDate ?? eventt.StartDate);
                                 cmd.Parameters.AddWithValue("eventId", eventt.Id);
 
                                 cmd.ExecuteScalar();
