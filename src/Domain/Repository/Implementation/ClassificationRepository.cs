@@ -370,12 +370,12 @@ namespace LorveNo.Domain.Repository.Implementation
                         cmdText.AppendLine("		c.\"Id\" ");
                         cmdText.AppendLine("		,c.\"Label\" ");
                         cmdText.AppendLine("FROM public.\"Classification\" c ");
-                        // The Gender and Active conditions are appended only for a specific
-                        // gender. With Both, the query has no WHERE clause at all.
+                        // Only active classifications are listed. The Gender condition is
+                        // appended only for a specific gender.
+                        cmdText.AppendLine("WHERE c.\"Active\" = true ");
                         if(gender != GenderEnum.Default)
                         {
-                            cmdText.AppendLine("WHERE c.\"Gender\" = @gender ");
-                            cmdText.AppendLine("AND c.\"Active\" = true ");
+                            cmdText.AppendLine("AND c.\"Gender\" = @gender ");
                         }
                         // The sort uses the untranslated stored Label, so the translated results
                         // may not appear in alphabetical order for the current culture.

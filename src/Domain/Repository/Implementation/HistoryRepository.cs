@@ -100,7 +100,7 @@ namespace LorveNo.Domain.Repository.Implementation
 
                     using (NpgsqlCommand command = conn.CreateCommand())
                     {
-                        StringBuilder builder = new StringBuilder("DELETE FROM public.\"History\" WHERE \"TaskEventId\" = @taskEventId ");
+                        StringBuilder builder = new StringBuilder("DELETE FROM public.\"History\" WHERE \"Id\" IN (SELECT \"HistoryId\" FROM public.\"HistoryTaskEvent\" WHERE \"TaskEventId\" = @taskEventId) ");
 
                         command.CommandText = builder.ToString();
                         command.Parameters.AddWithValue("taskEventId", taskEventId);

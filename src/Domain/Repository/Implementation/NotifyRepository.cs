@@ -547,10 +547,13 @@ namespace LorveNo.Domain.Repository.Implementation
                         sb.AppendLine("FROM public.\"UserNotify\" un ");
                         sb.AppendLine("LEFT JOIN \"Notify\" n ON un.\"NotifyId\" = n.\"Id\" ");
                         sb.AppendLine("LEFT JOIN \"NotifyDevice\" nd ON un.\"NotifyId\" = nd.\"NotifyId\" ");
-                        sb.AppendLine("AND LOWER(a.\"Name\") LIKE LOWER(@Search) ");
+                        sb.AppendLine("LEFT JOIN \"Animal\" a ON a.\"DeviceId\" = nd.\"DeviceId\" ");
+                        sb.AppendLine("LEFT JOIN \"Property\" p ON p.\"Id\" = n.\"PropertyId\" ");
+                        sb.AppendLine("LEFT JOIN \"Area\" ar ON ar.\"Id\" = nd.\"AreaId\" ");
+                        sb.AppendLine("WHERE (LOWER(a.\"NickName\") LIKE LOWER(@Search) ");
                         sb.AppendLine("    OR LOWER(p.\"Name\") LIKE LOWER(@Search) ");
-                        sb.AppendLine("    OR LOWER(ar.\"Name\") LIKE LOWER(@Search) ");
-                        sb.AppendLine("WHERE un.\"UserId\" = @UserId AND n.\"PropertyId\" = @PropertyId ");
+                        sb.AppendLine("    OR LOWER(ar.\"Name\") LIKE LOWER(@Search)) ");
+                        sb.AppendLine("AND un.\"UserId\" = @UserId AND n.\"PropertyId\" = @PropertyId ");
                         sb.AppendLine("GROUP BY ");
                         sb.AppendLine("	un.\"Id\", ");
                         sb.AppendLine("   n.\"Type\", ");
