@@ -188,6 +188,8 @@ namespace LorveNo.Tests
         {
             var (herd, date, customer, supplier) = Trades();
             var account = herd.Account;
+            var deleted = account.Post("api/SaleAnimals", new { CustomerSupplierId = customer, CurrencyId = 1, DateTransaction = date, TotalValue = 700, Active = true, Itens = new[] { new { AnimalId = Animal(herd, "D4", null, 1, DateTime.Today.AddMonths(-6)), Value = 700, Weight = 100 } } });
+            account.Delete("api/Transaction/" + deleted["id"]);
 
             var customers = account.Get("api/TransactionIndicator/customer/proportion")["list"];
             Assert.Equal($"{customer} Comprador:1", string.Join(" ", customers.Select(c => $"{c["customerSupplier"]["id"]} {c["customerSupplier"]["name"]}:{c["qtd"]}")));
@@ -221,6 +223,7 @@ namespace LorveNo.Tests
 
             Files($"api/AnimalReport/reportoutput/{{0}}/2/0/{account.PropertyId}/0/0/0/0/0/null/null/null/null/pt-BR",
                 "Relatório de animais", "Mimosa - A1", Day(birth));
+            Assert.Equal(HttpStatusCode.OK, Anonymous(_api, "api/AnimalReport/reportoutput/xlsx/2/0/0/0/0/0/0/0/null/null/null/null/pt-BR").StatusCode);
             var anonymous = Anonymous(_api, "api/AnimalReport/list", new FormUrlEncodedContent(new Dictionary<string, string> { ["length"] = "10", ["report"] = "{}" }));
             Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
         }
@@ -259,6 +262,7 @@ namespace LorveNo.Tests
 
             var list = Report(account, "HistoryWeightReport", new { TypeOption = 1, PeriodOption = 0, Animal = new { Id = cow } });
             Assert.Equal(new[] { 300d, 330d }, list["data"].Select(w => (double)w["weight"]));
+            Assert.Empty(Report(_api.NewAccount(), "HistoryWeightReport", new { TypeOption = 1, PeriodOption = 0, Animal = new { Id = cow } })["data"]);
 
             Files($"api/HistoryWeightReport/reportoutput/{{0}}/{account.PropertyId}/1/0/{cow}/0/null/null/pt-BR",
                 "Histórico de pesagens", "300", "330", Day(DateTime.Today.AddDays(-30)), Day(DateTime.Today.AddDays(-1)));
@@ -283,6 +287,7 @@ namespace LorveNo.Tests
             Assert.Equal(new[] { "Normal", "Doente" }, list["data"].Select(s => (string)s["status"]));
             var today = Report(account, "HistoryAnimalStatusReport", new { Animal = new { Id = cow }, PeriodOption = 2, StartDate = DateTime.Today, EndDate = DateTime.Today });
             Assert.Equal(2, today["data"].Count());
+            Assert.Empty(Report(_api.NewAccount(), "HistoryAnimalStatusReport", new { Animal = new { Id = cow }, PeriodOption = 0 })["data"]);
 
             Files($"api/HistoryAnimalStatusReport/reportoutput/{{0}}/{cow}/0/null/null/{account.PropertyId}/pt-BR",
                 "Histórico de status dos animais", "Normal", "Doente");
@@ -319,7 +324,7 @@ namespace LorveNo.Tests
 
             var buys = Report(account, "TransactionReport", new { PropertyId = account.PropertyId, TradingType = 0, PeriodOption = 0 });
             Assert.Equal("Fornecedor 1 3000", string.Join(" ", buys["data"].Select(t => $"{t["customerName"]} {t["countAnimals"]} {t["totalValue"]}")));
-            var sales = Report(account, "TransactionReport", new { PropertyId = account.PropertyId, TradingType = 1, PeriodOption = 0 });
+            var sales = Report(account, "TransactionReport", new { PropertyId = account.PropertyId, TradingType = 1, PeriodOption = 0, CustomerSupplier = new { Id = 0 } });
             Assert.Equal("Comprador 1 5000", string.Join(" ", sales["data"].Select(t => $"{t["customerName"]} {t["countAnimals"]} {t["totalValue"]}")));
 
             Files($"api/TransactionReport/reportoutput/{{0}}/1/0/{account.PropertyId}/{customer}/pt-BR",
